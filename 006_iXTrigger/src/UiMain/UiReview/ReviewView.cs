@@ -1,0 +1,97 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace iXTrigger.UiMain.UiReview;
+
+public partial class ReviewView : UserControl
+{
+    public ReviewView()
+    {
+        InitializeComponent();
+    }
+
+    private void OnImageMetadataLayoutChanged(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement element)
+        {
+            return;
+        }
+
+        // The event can come from a child, so the visual tree is walked up to the named grid.
+        var metadataGrid = sender as Grid ?? FindMetadataGrid(element);
+        if (metadataGrid == null)
+        {
+            return;
+        }
+
+        // Deferred to Loaded priority so the ActualWidth values read afterwards reflect the
+        // finished layout pass.
+        Dispatcher.BeginInvoke(() => UpdateImageMetadataLayout(metadataGrid), System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    private void UpdateImageMetadataLayout(Grid metadataGrid)
+    {
+        if (metadataGrid == null)
+        {
+            return;
+        }
+
+        if (metadataGrid.FindName("ImageMetadataLeft") is not FrameworkElement leftItem ||
+            metadataGrid.FindName("ImageMetadataRight") is not FrameworkElement rightItem ||
+            metadataGrid.FindName("ImageMetadataCenter") is not FrameworkElement centerItem)
+        {
+            return;
+        }
+
+        var gridWidth = metadataGrid.ActualWidth;
+        var leftWidth = leftItem.ActualWidth;
+        var rightWidth = rightItem.ActualWidth;
+        var centerWidth = centerItem.ActualWidth;
+
+        // Example: a 400-wide grid with a 100-wide caption gives a centred left of 150; the clamps
+        // below only move it when the side items would overlap.
+        var centeredLeft = (gridWidth - centerWidth) * 0.5;
+        var minLeft = leftWidth + 8;
+        // The 8-pixel gaps keep the caption off the left and right items; maxLeft is where the
+        // caption's right edge meets the gap before the right item.
+        var maxLeft = gridWidth - rightWidth - centerWidth - 8;
+
+        var availableCenterWidth = maxLeft - minLeft;
+        // When the side items leave no room, the caption is hidden rather than overlapping them.
+        if (availableCenterWidth < 0)
+        {
+            centerItem.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        centerItem.Visibility = Visibility.Visible;
+
+        var targetLeft = centeredLeft;
+        if (targetLeft < minLeft)
+        {
+            targetLeft = minLeft;
+        }
+        else if (targetLeft > maxLeft)
+        {
+            targetLeft = maxLeft;
+        }
+
+        centerItem.Margin = new Thickness(targetLeft, centerItem.Margin.Top, centerItem.Margin.Right, centerItem.Margin.Bottom);
+    }
+
+    private static Grid? FindMetadataGrid(DependencyObject element)
+    {
+        var current = element;
+        while (current != null)
+        {
+            if (current is Grid grid && string.Equals(grid.Name, "ImageMetadataGrid", System.StringComparison.Ordinal))
+            {
+                return grid;
+            }
+            current = VisualTreeHelper.GetParent(current);
+        }
+
+        return null;
+    }
+}
