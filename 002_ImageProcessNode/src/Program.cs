@@ -1,4 +1,5 @@
 using P1.ImageSdk;
+using P1Infrastructure.Utils;
 
 namespace ImageProcessNode
 {

@@ -6,8 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using P1.ImageSdk;
-using IIQFile = ImageProcessNode.BatchProcessing.IIQFileList.IIQFile;
-using CapturePoint = ImageProcessNode.BatchProcessing.IIQFileList.CapturePoint;
+using P1Infrastructure.Utils;
+using IIQFile = ImageProcessNode.BatchProcessing.IIQFile;
+using CapturePoint = ImageProcessNode.BatchProcessing.CapturePoint;
 
 
 namespace ImageProcessNode.BatchProcessing
@@ -292,13 +293,12 @@ namespace ImageProcessNode.BatchProcessing
             {
                 var skip = false;
                 // When no filter is given, every capture point is processed. Otherwise a point
-                // passes if its line is listed, or if the point list is empty. That means a point
-                // list alone filters by point, while a line list alone lets every point through.
+                // passes if its line is listed or the point itself is listed.
                 if(_lineList.Count > 0 || _capturePointList.Count > 0)
                 {
                     // A line found in the line list wins over the point list, so "-Lines 3"
                     // processes every point on line 3, even if "-Points" names only some of them.
-                    if(!_lineList.Contains(capturePoint.Line) && _capturePointList.Count > 0)
+                    if(!_lineList.Contains(capturePoint.Line))
                     {
                         var tuple = new Tuple<int, int>(capturePoint.Line, capturePoint.Number);
                         // Tuple equality compares by value, so a newly built (line, number) tuple
@@ -461,7 +461,7 @@ namespace ImageProcessNode.BatchProcessing
             // Do stitching on the pairs
             if(_rgb)
             {
-                foreach(var list in groupRgbFiles.Values)
+                foreach(var list in groupRgbFiles.Values.Where(l => l.Count == 2))
                 {
                     // SortedDictionary orders files by HeadNo, so the lower head number is always
                     // the left file and the master for stitching and output naming.
@@ -476,7 +476,7 @@ namespace ImageProcessNode.BatchProcessing
 
             if(_nir)
             {
-                foreach(var list in groupNirFiles.Values)
+                foreach(var list in groupNirFiles.Values.Where(l => l.Count == 2))
                 {
                     var fileL = list.Values.ElementAt(0);
                     var fileR = list.Values.ElementAt(1);

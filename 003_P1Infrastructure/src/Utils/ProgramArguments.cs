@@ -1,4 +1,9 @@
-namespace ImageProcessNode
+using System;
+using System.Collections.Generic;
+using System.IO;
+using P1Infrastructure.Logging;
+
+namespace P1Infrastructure.Utils
 {
     public class ProgramArguments
     {
@@ -113,7 +118,7 @@ namespace ImageProcessNode
             }
             catch (Exception e)
             {
-                Program.PrintError(e.Message);
+                Logger.LogError(e.Message);
                 throw;
             }
         }
@@ -126,7 +131,7 @@ namespace ImageProcessNode
         {
             if (!IsNamedParameter(parameterName))
             {
-                Program.PrintMessage($"{parameterName} not specified in command line arguments. Specify {parameterName} followed by the desired value.");
+                Logger.LogInformation($"{parameterName} not specified in command line arguments. Specify {parameterName} followed by the desired value.");
                 return false;
             }
             return true;

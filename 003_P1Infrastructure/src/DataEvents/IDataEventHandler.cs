@@ -1,0 +1,7 @@
+namespace P1Infrastructure.DataEvents
+{
+    public interface IDataEventHandler
+    {
+        void HandleDataEvent(int clientId, DataEventBase dataEvent);
+    }
+}
