@@ -3,7 +3,7 @@ using System.Windows;
 using System.Globalization;
 using System.Threading.Tasks;
 using InSight;
-using InSight.ProgramOptions;
+using static InSight.ProgramOptions;
 using P1Infrastructure.Logging;
 using System.Security.Principal;
 using System.IO;

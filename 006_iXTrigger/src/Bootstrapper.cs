@@ -6,7 +6,7 @@ using System.Windows.Data;
 using System.Windows.Media.Imaging;
 using Caliburn.Micro;
 using InSight;
-using InSight.ProgramOptions;
+using static InSight.ProgramOptions;
 using InSight.UiSplashScreen;
 using P1Infrastructure;
 using P1Infrastructure.Logging;

@@ -74,7 +74,7 @@ namespace P1.CameraSdk
 
         private CameraSdkException Gone()
         {
-            return new CameraSdkException(ErrorCode.NotConnected, _closed ? $"Camera {SerialNumber} was closed" : $"Camera {SerialNumber} is not connected");
+            return new CameraSdkException(_closed ? $"Camera {SerialNumber} was closed" : $"Camera {SerialNumber} is not connected");
         }
 
         private bool _closed;

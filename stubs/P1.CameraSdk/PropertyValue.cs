@@ -11,19 +11,11 @@ namespace P1.CameraSdk
             Number = number;
         }
 
-        public PropertyValue(string text)
-        {
-            Text = text;
-        }
-
         public double Number { get; }
-
-        /// <summary>Null for a numeric value.</summary>
-        public string? Text { get; }
 
         public override string ToString()
         {
-            return Text ?? Number.ToString(CultureInfo.InvariantCulture);
+            return Number.ToString(CultureInfo.InvariantCulture);
         }
     }
 
@@ -43,10 +35,6 @@ namespace P1.CameraSdk
 
     public static class PropertyIds
     {
-        public const uint ExposureProgram = 1000;
-        public const uint Iso = 120;
-        public const uint ShutterSpeed = 1002;
-        public const uint Aperture = 1003;
         /// <summary>In EV.</summary>
         public const uint ExposureCompensation = 1004;
         /// <summary>1 when the shutter is released by the hardware trigger input, else 0.</summary>

@@ -46,7 +46,7 @@ namespace P1.CameraSdk
 
         public Camera OpenUsbCamera(string serialNumber)
         {
-            throw new CameraSdkException(ErrorCode.CameraNotFound, $"No USB camera with serial number {serialNumber} is attached");
+            throw new CameraSdkException($"No USB camera with serial number {serialNumber} is attached");
         }
 
         /// <summary>
@@ -56,9 +56,9 @@ namespace P1.CameraSdk
         {
             if (!IPAddress.TryParse(ipAddress, out _))
             {
-                throw new CameraSdkException(ErrorCode.InvalidAddress, $"\"{ipAddress}\" is not an IP address");
+                throw new CameraSdkException($"\"{ipAddress}\" is not an IP address");
             }
-            throw new CameraSdkException(ErrorCode.ConnectionFailed, $"No camera answers at {ipAddress}");
+            throw new CameraSdkException($"No camera answers at {ipAddress}");
         }
     }
 
@@ -74,22 +74,11 @@ namespace P1.CameraSdk
         public string Name { get; }
     }
 
-    public enum ErrorCode
-    {
-        CameraNotFound,
-        ConnectionFailed,
-        InvalidAddress,
-        NotConnected,
-    }
-
     public class CameraSdkException : Exception
     {
-        public CameraSdkException(ErrorCode code, string message)
+        public CameraSdkException(string message)
             : base(message)
         {
-            Code = code;
         }
-
-        public ErrorCode Code { get; }
     }
 }

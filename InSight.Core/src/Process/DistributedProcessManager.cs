@@ -64,6 +64,7 @@ namespace InSight.Process
                         JpegQuality = processRecipe.JpegQuality,
                         TiffOutputFormat = processRecipe.TiffOutputFormat
                     };
+                    Directory.CreateDirectory(Path.GetDirectoryName(parameters.OutputFile));
                     int exitCode = await RunNodeAsync(new[] { parameters.Serialize() });
                     if (exitCode != 0)
                     {

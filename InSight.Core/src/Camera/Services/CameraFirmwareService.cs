@@ -1,0 +1,10 @@
+namespace InSight.Camera.Services
+{
+    /// <summary>
+    /// The service for the cameras' firmware, made once by CameraServicesFactory. The camera
+    /// screens are handed it and only pass it on.
+    /// </summary>
+    public class CameraFirmwareService
+    {
+    }
+}
