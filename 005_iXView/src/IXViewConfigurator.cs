@@ -34,20 +34,15 @@ using InSight.UiMain;
 using InSight.UiMain.UiThumbnailView;
 using InSight.UiStatusBar;
 using InSight.Utilities;
-using MiroRen.Models;
 using InSight.Project.Abstract;
 using InSight.Test;
-using InSight.Miscellaneous;
-using InSight.Logging;
 using InSight.CardDetect.Abstract;
 using InSight.CardDetect;
 using InSight.UiAppRegistration;
 using InSight.UiSplashScreen;
-using MiroRen.Utils;
 using P1WindowsFoundation.Window;
 using Caliburn.Micro;
 using P1Infrastructure.DataEvents;
-using P1Infrastructure.DataObjects.UiElements;
 using Logger = P1Infrastructure.Logging.Logger;
 using Strings = P1Infrastructure.Localization.Strings;
 
@@ -100,7 +95,7 @@ class IXViewConfigurator
         // Both the user domain and the DNS domain must match; only then can the command line
         // change the edition or turn on test mode and metadata dumping.
         bool isP1Domain = Environment.UserDomainName == "IXDEVIK" && Environment.GetEnvironmentVariable("USERDNSDOMAIN") == "IXDEVIK.COM";
-        ProgramArguments pArguments = new ProgramArguments(args);
+        ProgramArguments pArguments = new ProgramArguments(args.Args);
         ProgramOptions.ProgramEdition edition = _applicationContext.DefaultEdition;
         edition = ProgramOptions.ProgramEdition.Basic;
 
@@ -455,10 +450,10 @@ class IXViewConfigurator
                 else
                 {
                     // A name with "ViewModel" in the middle, such as "FooViewModelBar", is cut
-                    // before it and also becomes "Foo". A name starting with "ViewModel" gets no
-                    // view.
+                    // before it and also becomes "Foo". A name starting with or lacking "ViewModel"
+                    // gets no view.
                     int idx = typeName.IndexOf("ViewModel", StringComparison.Ordinal);
-                    if (idx == 0)
+                    if (idx <= 0)
                         return null;
                     abbreviatedName = typeName.Substring(0, idx);
                 }

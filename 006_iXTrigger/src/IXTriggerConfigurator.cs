@@ -82,7 +82,7 @@ namespace iXTrigger
       _applicationContext = (IApplicationContext)Application.Current;
       var extraLicenceInfo = string.Empty;
 
-      ProgramArguments programArguments = new ProgramArguments(args);
+      ProgramArguments programArguments = new ProgramArguments(args.Args);
       bool disableLicense = programArguments.IsNamedParameter("-NoLicense");
 
 
@@ -418,7 +418,7 @@ namespace iXTrigger
       var distributedProcessManager = new DistributedProcessManager(_geometricCalibrationManager);
 
       _projectManager = new ProjectManager(_programOptions.EnableAddImages);
-      _processManager = new ProcessManager(distributedProcessManager, _geometricCalibrationManager, UiProgressBar.ProgressBar.Create);
+      _processManager = new ProcessManager(distributedProcessManager, _geometricCalibrationManager, InSight.UiMain.UiProgressBar.ProgressBar.Create);
 
       progress.IncrementProgress = 1;
 
@@ -648,8 +648,8 @@ namespace iXTrigger
           //Not a familiar name - accept anything before ViewModel
           var viewModelNameIndex = typeName.IndexOf(viewModelPostFix, StringComparison.Ordinal);
           // An index of 0 means the name starts with ViewModel and has no prefix to use. An index
-          // of -1 means the postfix is missing altogether, and Substring then throws.
-          if (viewModelNameIndex == 0)
+          // of -1 means the postfix is missing altogether; neither has a view.
+          if (viewModelNameIndex <= 0)
           {
             return null;
           }

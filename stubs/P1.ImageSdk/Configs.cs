@@ -2,7 +2,8 @@
 // output settings. ConvertConfig's serialized form is the stand-in's own: plain JSON of its
 // settings, e.g. {"OutputFormat":"Bit16","GeometricCorrectionEnabled":true,
 // "GeometricCorrection":{"c":35.5,"h":0.1}}; every property is optional. The stand-in has no lens
-// model, so the geometric correction is carried through, not applied to the pixels.
+// model, so the geometric correction is carried through, not applied to the pixels; so are the
+// output scale, aerial dehazing, clarity and sharpening settings.
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -50,6 +51,38 @@ namespace P1.ImageSdk
         public void SetGeometricCorrectionEnabled(bool enabled)
         {
             GeometricCorrectionEnabled = enabled;
+        }
+
+        [JsonInclude]
+        public double OutputScale { get; private set; } = 1.0;
+
+        [JsonInclude]
+        public float[]? AerialDehazing { get; private set; }
+
+        [JsonInclude]
+        public float[]? Clarity { get; private set; }
+
+        [JsonInclude]
+        public float[]? Sharpening { get; private set; }
+
+        public void SetOutputScale(double scale)
+        {
+            OutputScale = scale;
+        }
+
+        public void SetAerialDehazing(float strength, int mode, float amount)
+        {
+            AerialDehazing = new[] { strength, mode, amount };
+        }
+
+        public void SetClarity(int mode, float amount)
+        {
+            Clarity = new[] { mode, amount };
+        }
+
+        public void SetSharpening(float amount, int radius, int threshold, int haloSuppression)
+        {
+            Sharpening = new[] { amount, radius, threshold, haloSuppression };
         }
     }
 

@@ -65,7 +65,8 @@ using InSight.UiStatusBar;
 using InSight.UIAlarms;
 using InSight.Undo;
 using Microsoft.Win32;
-using GARTARO.ImageSdk;
+using P1.ImageSdk;
+using Logger = P1Infrastructure.Logging.Logger;
 using Menu = P1WindowsFoundation.Window.Menu;
 using ProgressBar = InSight.UiMain.UiProgressBar.ProgressBar;
 
@@ -659,9 +660,9 @@ namespace iXTrigger.UiMain
             }
         }
 
-        public void OnAlarmButton()
+        public void AlarmButton()
         {
-            OnSelectCameraView();
+            OnOpenAlarmWindow();
         }
 
         private async void Diagnostics()
@@ -1209,15 +1210,10 @@ namespace iXTrigger.UiMain
         /// </summary>
         public bool ShowProgressBars => ProgressBarList.Count > 0;
 
-        /// <summary>
-        /// Bars created through this path are not hooked to CloseEvent, so they are never removed
-        /// by RemoveProgressBar.
-        /// </summary>
         private IProgressBar AddProgressBar(string title, Action cancelAction = null)
         {
             var progress = new ProgressBarViewModel(title, cancelAction);
-            ProgressBarList.Add(progress);
-            NotifyOfPropertyChange(nameof(ShowProgressBars));
+            AddProgressBar(progress);
             return progress;
         }
 
@@ -1237,9 +1233,8 @@ namespace iXTrigger.UiMain
                 title.Append(" " + _titleMessage);
             }
 
-            // The built title string is not used; the window title is set to empty.
             TitleBar.IsProjectRed = false;
-            TitleBar.WindowTitle = "";
+            TitleBar.WindowTitle = title.ToString();
         }
 
         #endregion

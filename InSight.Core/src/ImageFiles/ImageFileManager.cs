@@ -59,6 +59,13 @@ namespace InSight.ImageFiles
             CurrentSelectedImage = imageFile;
         }
 
+        public void Select(IEnumerable<ImageFile> imageFiles)
+        {
+            _selected.Clear();
+            _selected.UnionWith(imageFiles);
+            CurrentSelectedImage = _images.FirstOrDefault(_selected.Contains);
+        }
+
         public ImageFile GetImageFile(string path)
         {
             return _images.FirstOrDefault(i => string.Equals(i.ScpRawPath, path, StringComparison.OrdinalIgnoreCase));

@@ -32,6 +32,11 @@ namespace InSight.Preview
         public bool AutomaticallyCreatePreviews { get; set; }
         public bool GenerateJpegs { get; set; }
 
+        /// <summary>
+        /// Whether previews are being made, and how many images wait for one.
+        /// </summary>
+        public event Action<bool, int> StatusChangedEvent;
+
         internal void QueueMissingPreviews(IEnumerable<ImageData> images)
         {
             foreach (var image in images)
@@ -60,10 +65,12 @@ namespace InSight.Preview
                 }
                 if (batch.Count > 0)
                 {
+                    StatusChangedEvent?.Invoke(true, batch.Count + _queue.Count);
                     await _processManager.CreatePreviewsAsync(batch, image => GenerateJpegs ? SidePreviewPath(image) : CachePreviewPath(image));
                     continue;
                 }
                 Interlocked.Exchange(ref _isRunning, 0);
+                StatusChangedEvent?.Invoke(false, 0);
                 // An image queued after the queue was found empty restarts the loop here, unless
                 // a new run has started for it already.
                 if (_queue.IsEmpty || Interlocked.CompareExchange(ref _isRunning, 1, 0) != 0)

@@ -20,6 +20,7 @@ using P1Infrastructure.Logging;
 using P1Infrastructure.Utils;
 using P1WindowsFoundation.KeyboardManager;
 using P1WindowsFoundation.Window;
+using iXTrigger.UiMain.UiExpectedCameras;
 
 namespace iXTrigger.UiMain.UiCameraSettings;
 
@@ -90,7 +91,7 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
         Menu = new Menu("Camera", this);
         IsInfoBarVisible = false;
         _expectedCamerasViewModel = new ExpectedCamerasViewModel("Expected Cameras", cameraManager,
-            keyboardHandler, windowManager, cameraEventGroup);
+            cameraEventGroup, addLocalKeys, removeLocalKeys, keyboardHandler, windowManager);
         AddTab(_expectedCamerasViewModel, RightTabs);
         // Cameras found before the handler was attached raise no event, so the current list is
         // processed once, after construction finishes, on the UI thread.

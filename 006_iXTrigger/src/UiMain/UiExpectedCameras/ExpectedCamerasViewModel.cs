@@ -276,7 +276,7 @@ namespace iXTrigger.UiMain.UiExpectedCameras
                 AddCamera(proxy.Name, proxy.IpAddress);
             }
             );
-            _windowManager.ShowDialogAsync(viewModel, null, null);
+            _windowManager.ShowDialogAsync(viewModel);
         }
 
         private void AddCamera(string name, string ipAddress)

@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using InSight.UiMain.UiReview;
+using System.Windows.Input;
 
 namespace iXTrigger.UiMain.UiReview
 {
@@ -11,6 +11,11 @@ namespace iXTrigger.UiMain.UiReview
         public FocusControlSliderView()
         {
             InitializeComponent();
+        }
+
+        private void OnFocusSliderPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            (DataContext as FocusControlSliderViewModel)?.OnFocusSliderPreviewMouseLeftButtonDown(sender, e);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Windows;
 using InSight.UiMain.UiCamera.Properties;
 using Caliburn.Micro;
 using P1WindowsFoundation.KeyboardManager;
-using P1WindowsFoundation.MessageManager;
 
 namespace iXTrigger.UiMain.UiReview
 {

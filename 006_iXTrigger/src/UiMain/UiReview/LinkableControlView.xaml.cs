@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using InSight.UiMain.UiReview;
 
 namespace iXTrigger.UiMain.UiReview
 {

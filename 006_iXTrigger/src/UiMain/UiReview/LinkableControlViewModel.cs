@@ -4,7 +4,6 @@ using System.Windows;
 using InSight.UiMain.UiCamera.Properties;
 using Caliburn.Micro;
 using P1WindowsFoundation.KeyboardManager;
-using P1WindowsFoundation.MessageManager;
 
 namespace iXTrigger.UiMain.UiReview
 {
@@ -94,10 +93,9 @@ namespace iXTrigger.UiMain.UiReview
         public string CameraSerialNo { get; }
 
         /// <summary>
-        /// True only when HideIfReadonly is set and the property is writable, as the expression
-        /// reads.
+        /// True when HideIfReadonly is set and the property can't be written.
         /// </summary>
-        public bool Hide => HideIfReadonly && IsWritable;
+        public bool Hide => HideIfReadonly && !IsWritable;
 
         public bool HideIfReadonly { get; set; } = false;
 

@@ -1,0 +1,10 @@
+namespace iXTrigger.UiMain
+{
+    public partial class IXTriggerMainView
+    {
+        public IXTriggerMainView()
+        {
+            InitializeComponent();
+        }
+    }
+}

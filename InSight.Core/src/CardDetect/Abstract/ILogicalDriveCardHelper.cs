@@ -1,0 +1,9 @@
+namespace InSight.CardDetect.Abstract
+{
+    /// <summary>
+    /// Maps logical drives to the cards behind them.
+    /// </summary>
+    public interface ILogicalDriveCardHelper
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UIAlarms
+{
+    public partial class AlarmView
+    {
+        public AlarmView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiLicense
+{
+    public partial class LicenseView
+    {
+        public LicenseView()
+        {
+            InitializeComponent();
+        }
+    }
+}

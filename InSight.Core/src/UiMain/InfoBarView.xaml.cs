@@ -1,0 +1,10 @@
+namespace InSight.UiMain
+{
+    public partial class InfoBarView
+    {
+        public InfoBarView()
+        {
+            InitializeComponent();
+        }
+    }
+}

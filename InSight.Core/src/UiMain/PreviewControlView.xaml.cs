@@ -1,0 +1,10 @@
+namespace InSight.UiMain
+{
+    public partial class PreviewControlView
+    {
+        public PreviewControlView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiExternalDrive
+{
+    public partial class ExternalCardView
+    {
+        public ExternalCardView()
+        {
+            InitializeComponent();
+        }
+    }
+}

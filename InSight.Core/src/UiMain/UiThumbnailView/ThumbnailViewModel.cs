@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Caliburn.Micro;
+using InSight.EventGroups;
+using InSight.ImageFiles;
+using InSight.Preview;
+using InSight.Process;
+using InSight.Project;
+using P1Infrastructure.Logging;
+using P1WindowsFoundation.KeyboardManager;
+
+namespace InSight.UiMain.UiThumbnailView
+{
+    /// <summary>
+    /// The thumbnail page: one thumbnail per image of the current project, with its preview once
+    /// PreviewGenerator has found or made it.
+    /// </summary>
+    public class ThumbnailViewModel : MainWindowContents
+    {
+        private static readonly EnumerationOptions _imageSearchOptions = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true };
+
+        private readonly ProjectManager _projectManager;
+        private readonly ImageFileManager _imageFileManager;
+        private readonly UiConfigurationEventGroup _uiConfigurationEventGroup;
+        private string _noImages = string.Empty;
+
+        public ThumbnailViewModel(string title, ProjectManager projectManager, ProcessManager processManager, ProcessControlViewModel processControlViewModel,
+                                  PreviewGenerator previewGenerator, ImageFileManager imageFileManager, Action<List<ImageData>> processImages,
+                                  Action<string, List<KeyList>> addLocalKeys, Action<string> removeLocalKeys, Action<ImageFile, bool> selectImageForViewing,
+                                  UiConfigurationEventGroup uiConfigurationEventGroup, Action setFocus, ProgramOptions programOptions,
+                                  Action addFromFileSystem, Action generateLogs)
+            : base(title, null, addLocalKeys, removeLocalKeys)
+        {
+            _projectManager = projectManager;
+            _imageFileManager = imageFileManager;
+            _uiConfigurationEventGroup = uiConfigurationEventGroup;
+            _imageFileManager.ImagesChangedEvent += () => Execute.OnUIThread(ShowImages);
+            processManager.ProcessPreviewsEvent += isRunning =>
+            {
+                if (!isRunning)
+                {
+                    Execute.OnUIThread(UpdatePreviews);
+                }
+            };
+        }
+
+        public BindableCollection<Thumbnail> Thumbnails { get; } = new BindableCollection<Thumbnail>();
+
+        public int ThumbnailWidth => _uiConfigurationEventGroup.ThumbnailWidth.Data;
+
+        /// <summary>
+        /// The help text shown while there are no images.
+        /// </summary>
+        public string NoImages
+        {
+            get => Thumbnails.Count == 0 ? _noImages : string.Empty;
+            set
+            {
+                _noImages = value;
+                NotifyOfPropertyChange();
+            }
+        }
+
+        /// <summary>
+        /// Adds the given image files and the image files (*.IIQ) in and below the given folders to
+        /// the current project; returns when the page shows them.
+        /// </summary>
+        public async Task AddFilesOrFolder(string[] paths)
+        {
+            var files = new List<string>();
+            foreach (var path in paths)
+            {
+                if (Directory.Exists(path))
+                {
+                    files.AddRange(Directory.EnumerateFiles(path, "*.iiq", _imageSearchOptions).OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
+                }
+                else if (File.Exists(path))
+                {
+                    files.Add(path);
+                }
+            }
+            int added = await _projectManager.CurrentProject.TryAddImages(files, true);
+            await _imageFileManager.FlushQueuedImagesAsync();
+            Logger.LogInformation($"Added {added} of {files.Count} image files from {string.Join(", ", paths)}");
+        }
+
+        private void ShowImages()
+        {
+            var shown = Thumbnails.ToDictionary(t => t.ImageFile);
+            Thumbnails.Clear();
+            Thumbnails.AddRange(_imageFileManager.Images.Select(i => shown.TryGetValue(i, out var thumbnail) ? thumbnail : new Thumbnail(i)));
+            NotifyOfPropertyChange(nameof(NoImages));
+        }
+
+        private void UpdatePreviews()
+        {
+            foreach (var thumbnail in Thumbnails.Where(t => t.Preview == null))
+            {
+                thumbnail.UpdatePreview();
+            }
+        }
+    }
+
+    /// <summary>
+    /// One image on the thumbnail page.
+    /// </summary>
+    public class Thumbnail : PropertyChangedBase
+    {
+        private ImageSource _preview;
+
+        public Thumbnail(ImageFile imageFile)
+        {
+            ImageFile = imageFile;
+            UpdatePreview();
+        }
+
+        public ImageFile ImageFile { get; }
+
+        public string Name => Path.GetFileName(ImageFile.ScpRawPath);
+
+        public ImageSource Preview
+        {
+            get => _preview;
+            private set => Set(ref _preview, value);
+        }
+
+        /// <summary>
+        /// Loads the preview when the image has one.
+        /// </summary>
+        public void UpdatePreview()
+        {
+            var previewPath = ImageFile.ImageData.PreviewPath;
+            if (previewPath == null || !File.Exists(previewPath))
+            {
+                return;
+            }
+            try
+            {
+                var bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.DecodePixelWidth = 400;
+                bitmap.UriSource = new Uri(previewPath);
+                bitmap.EndInit();
+                bitmap.Freeze();
+                Preview = bitmap;
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning($"Could not load preview {previewPath}: {ex.Message}");
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiStatusBar
+{
+    public partial class UiStatusBarView
+    {
+        public UiStatusBarView()
+        {
+            InitializeComponent();
+        }
+    }
+}
