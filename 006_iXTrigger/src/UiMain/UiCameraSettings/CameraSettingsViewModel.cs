@@ -149,13 +149,13 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
             // Unhooking is done before the selection moves, so later property changes on the
             // removed tab no longer affect the selection.
             tab.PropertyChanged -= OnTabPropertyChanged;
+            tabs.Remove(tab);
             if (SelectedTab == tab) // Move selection to first menu item
             {
-                // Selection falls back to the first tab in the list. It can be the tab being
-                // removed if that tab is first.
-                SelectedTab = tabs[0];
+                // Showing the first remaining tab, or the expected cameras tab when none is left,
+                // hides the removed tab and selects the shown one (OnTabPropertyChanged).
+                (tabs.Count > 0 ? tabs[0] : RightTabs[0]).IsVisible = true;
             }
-            Tabs.Remove(tab);
             tab.AlarmEvent -= OnAlarm;
     }
 

@@ -1,6 +1,9 @@
 using System.Windows;
+using System;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
+using Caliburn.Micro;
 
 namespace iXTrigger.UiMain.UiReview;
 
@@ -9,6 +12,50 @@ public partial class ReviewView : UserControl
     public ReviewView()
     {
         InitializeComponent();
+    }
+
+    private ReviewViewModel Model => DataContext as ReviewViewModel;
+
+    private static ActionExecutionContext Context(object sender, EventArgs e)
+    {
+        return new ActionExecutionContext { Source = sender as FrameworkElement, EventArgs = e };
+    }
+
+    private void OnIntervalSecondsKeyDown(object sender, KeyEventArgs e)
+    {
+        Model?.IntervalSecondsCommit(Context(sender, e));
+    }
+
+    private void OnIntervalSecondsPreviewTextInput(object sender, TextCompositionEventArgs e)
+    {
+        Model?.IntervalSecondsValidateInput(Context(sender, e));
+    }
+
+    private void OnIntervalSecondsTextChanged(object sender, TextChangedEventArgs e)
+    {
+        Model?.IntervalSecondsHighlightErrors(Context(sender, e));
+    }
+
+    private void OnCameraMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not ReviewCamera camera)
+        {
+            return;
+        }
+
+        if (e.ClickCount == 2)
+        {
+            camera.OnDoubleClick();
+        }
+        else
+        {
+            camera.OnClick();
+        }
+    }
+
+    private void OnThumbnailMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        ((sender as FrameworkElement)?.DataContext as SmallThumbnail)?.OnClick();
     }
 
     private void OnImageMetadataLayoutChanged(object sender, RoutedEventArgs e)

@@ -952,11 +952,6 @@ namespace iXTrigger.UiMain.UiReview
 					ThumbnailList = _selectedCamera?.RecentImages ?? _emptyThumbnailList;
 					// The exposure models follow the selected tile and are null when nothing is
 					// selected. IsExposureControlValid reports that case.
-					IsoPropertyModel = _selectedCamera?.IsoPropertyModel;
-					ShutterTimePropertyModel = _selectedCamera?.ShutterTimePropertyModel;
-					AperturePropertyModel = _selectedCamera?.AperturePropertyModel;
-					ExposureCompensationPropertyModel = _selectedCamera?.ExposureCompensationPropertyModel;
-					ExposureProgramPropertyModel = _selectedCamera?.ExposureProgramPropertyModel;
 					NotifyOfPropertyChange(() => IsoPropertyModel);
 					NotifyOfPropertyChange(() => ShutterTimePropertyModel);
 					NotifyOfPropertyChange(() => AperturePropertyModel);
@@ -968,11 +963,11 @@ namespace iXTrigger.UiMain.UiReview
 		}
 		private ReviewCamera _selectedCamera;
 
-		public LinkableControlViewModel IsoPropertyModel { get; set; }
-		public LinkableControlViewModel ShutterTimePropertyModel { get; set; }
-		public LinkableControlViewModel AperturePropertyModel { get; set; }
-		public LinkableControlViewModel ExposureCompensationPropertyModel { get; set; }
-		public LinkableControlViewModel ExposureProgramPropertyModel { get; set; }
+		public LinkableControlViewModel IsoPropertyModel => _selectedCamera?.IsoPropertyModel;
+		public LinkableControlViewModel ShutterTimePropertyModel => _selectedCamera?.ShutterTimePropertyModel;
+		public LinkableControlViewModel AperturePropertyModel => _selectedCamera?.AperturePropertyModel;
+		public LinkableControlViewModel ExposureCompensationPropertyModel => _selectedCamera?.ExposureCompensationPropertyModel;
+		public LinkableControlViewModel ExposureProgramPropertyModel => _selectedCamera?.ExposureProgramPropertyModel;
 
 		public bool IsExposureControlValid => SelectedCamera != null;
 
@@ -1076,6 +1071,10 @@ namespace iXTrigger.UiMain.UiReview
 		{
 			Layout = layout;
 		}
+
+		public void OnLayout1() => OnLayout(1);
+
+		public void OnLayout4() => OnLayout(4);
 
 		public void OnStart()
 		{
