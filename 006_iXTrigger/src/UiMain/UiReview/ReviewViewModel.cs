@@ -396,6 +396,7 @@ namespace iXTrigger.UiMain.UiReview
 			{
 				var average = intervals.Average();
 				var max = intervals.Max();
+				Logger.LogInformation("Interval trigger stopped: {0} captures, average {1:0} ms, max {2} ms", intervals.Count, average, max);
 			}
 		}
 

@@ -13,6 +13,7 @@ using InSight.Process;
 using InSight.Project;
 using P1Infrastructure.Logging;
 using P1WindowsFoundation.KeyboardManager;
+using P1WindowsFoundation.Window;
 
 namespace InSight.UiMain.UiThumbnailView
 {
@@ -27,6 +28,8 @@ namespace InSight.UiMain.UiThumbnailView
         private readonly ProjectManager _projectManager;
         private readonly ImageFileManager _imageFileManager;
         private readonly UiConfigurationEventGroup _uiConfigurationEventGroup;
+        private readonly Action<ImageFile, bool> _selectImageForViewing;
+        private readonly Action<List<ImageData>> _processImages;
         private string _noImages = string.Empty;
 
         public ThumbnailViewModel(string title, ProjectManager projectManager, ProcessManager processManager, ProcessControlViewModel processControlViewModel,
@@ -39,6 +42,20 @@ namespace InSight.UiMain.UiThumbnailView
             _projectManager = projectManager;
             _imageFileManager = imageFileManager;
             _uiConfigurationEventGroup = uiConfigurationEventGroup;
+            _selectImageForViewing = selectImageForViewing;
+            _processImages = processImages;
+            Menu = new Menu(title, this);
+            if (addFromFileSystem != null)
+            {
+                Menu.AddActionMenu("Add Images...", addFromFileSystem);
+            }
+            Menu.AddActionMenu("Open Image", () => OpenSelected(true));
+            Menu.AddActionMenu("Process Selected", ProcessSelected);
+            if (generateLogs != null)
+            {
+                Menu.AddMenuSeparator();
+                Menu.AddActionMenu("Generate Logs...", generateLogs);
+            }
             _imageFileManager.ImagesChangedEvent += () => Execute.OnUIThread(ShowImages);
             processManager.ProcessPreviewsEvent += isRunning =>
             {
@@ -89,11 +106,46 @@ namespace InSight.UiMain.UiThumbnailView
             Logger.LogInformation($"Added {added} of {files.Count} image files from {string.Join(", ", paths)}");
         }
 
+        /// <summary>
+        /// One selected thumbnail is the image to view; more are selected together, e.g. for
+        /// Process Selected.
+        /// </summary>
+        private void OnThumbnailSelectionChanged()
+        {
+            var selected = Thumbnails.Where(t => t.IsSelected).Select(t => t.ImageFile).ToList();
+            if (selected.Count == 1)
+            {
+                OpenSelected(false);
+            }
+            else
+            {
+                _imageFileManager.Select(selected);
+            }
+        }
+
+        private void OpenSelected(bool forceOpenImageViewer)
+        {
+            var selected = Thumbnails.FirstOrDefault(t => t.IsSelected);
+            if (selected != null)
+            {
+                _selectImageForViewing?.Invoke(selected.ImageFile, forceOpenImageViewer);
+            }
+        }
+
+        private void ProcessSelected()
+        {
+            var images = _imageFileManager.SelectedImages.Select(i => i.ImageData).ToList();
+            if (images.Count > 0)
+            {
+                _processImages?.Invoke(images);
+            }
+        }
+
         private void ShowImages()
         {
             var shown = Thumbnails.ToDictionary(t => t.ImageFile);
             Thumbnails.Clear();
-            Thumbnails.AddRange(_imageFileManager.Images.Select(i => shown.TryGetValue(i, out var thumbnail) ? thumbnail : new Thumbnail(i)));
+            Thumbnails.AddRange(_imageFileManager.Images.Select(i => shown.TryGetValue(i, out var thumbnail) ? thumbnail : new Thumbnail(i, OnThumbnailSelectionChanged)));
             NotifyOfPropertyChange(nameof(NoImages));
         }
 
@@ -111,12 +163,27 @@ namespace InSight.UiMain.UiThumbnailView
     /// </summary>
     public class Thumbnail : PropertyChangedBase
     {
+        private readonly Action _selectionChanged;
         private ImageSource _preview;
+        private bool _isSelected;
 
-        public Thumbnail(ImageFile imageFile)
+        public Thumbnail(ImageFile imageFile, Action selectionChanged)
         {
             ImageFile = imageFile;
+            _selectionChanged = selectionChanged;
             UpdatePreview();
+        }
+
+        public bool IsSelected
+        {
+            get => _isSelected;
+            set
+            {
+                if (Set(ref _isSelected, value))
+                {
+                    _selectionChanged();
+                }
+            }
         }
 
         public ImageFile ImageFile { get; }
