@@ -1,3 +1,5 @@
+using System.Collections.ObjectModel;
+
 namespace InSight.UiMain.UiAerial
 {
     /// <summary>
@@ -5,5 +7,6 @@ namespace InSight.UiMain.UiAerial
     /// </summary>
     public class AerialAllCameraViewModel
     {
+        public ObservableCollection<AerialCameraViewModel> CameraViewModelList { get; } = new ObservableCollection<AerialCameraViewModel>();
     }
 }

@@ -31,15 +31,24 @@ namespace InSight.UiMain.UiAerial
             : base(name)
         {
             CameraProxy = cameraProxy;
+            ImageModel = new CameraImageModel(captureManager, cameraProxy.Id);
             _captureManager = captureManager;
             _onCameraProxyChanged = onCameraProxyChanged;
             _onImageReceived = onImageReceived;
             _isExpected = cameraProxy.IsExpected;
             cameraProxy.ChangedEvent += OnCameraChanged;
+            cameraProxy.ConnectedEvent += () => CameraConnectedEvent?.Invoke(cameraProxy, true);
+            cameraProxy.DisconnectedEvent += () => CameraConnectedEvent?.Invoke(cameraProxy, false);
             captureManager.CameraManager.AlarmManager.AlarmListChanged += OnAlarmListChanged;
         }
 
+        public event Action<CameraProxy, bool> CameraConnectedEvent;
+
         public CameraProxy CameraProxy { get; }
+
+        public CameraImageModel ImageModel { get; }
+
+        public bool IsConnected => CameraProxy.Connected;
 
         public void Connect()
         {

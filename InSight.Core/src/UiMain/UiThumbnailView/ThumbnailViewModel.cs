@@ -11,6 +11,7 @@ using InSight.ImageFiles;
 using InSight.Preview;
 using InSight.Process;
 using InSight.Project;
+using InSight.UiMain.UiHelpView;
 using P1Infrastructure.Logging;
 using P1WindowsFoundation.KeyboardManager;
 using P1WindowsFoundation.Window;
@@ -69,6 +70,13 @@ namespace InSight.UiMain.UiThumbnailView
         public BindableCollection<Thumbnail> Thumbnails { get; } = new BindableCollection<Thumbnail>();
 
         public int ThumbnailWidth => _uiConfigurationEventGroup.ThumbnailWidth.Data;
+
+        /// <summary>
+        /// The keyboard shortcut list, shown on the empty page when the shortcuts setting is on.
+        /// </summary>
+        public ShortCutViewModel ShortCutView { get; set; }
+
+        public bool IsShortCutViewVisible => Thumbnails.Count == 0 && _uiConfigurationEventGroup.ShowShortCuts.Data;
 
         /// <summary>
         /// The help text shown while there are no images.
@@ -147,6 +155,7 @@ namespace InSight.UiMain.UiThumbnailView
             Thumbnails.Clear();
             Thumbnails.AddRange(_imageFileManager.Images.Select(i => shown.TryGetValue(i, out var thumbnail) ? thumbnail : new Thumbnail(i, OnThumbnailSelectionChanged)));
             NotifyOfPropertyChange(nameof(NoImages));
+            NotifyOfPropertyChange(nameof(IsShortCutViewVisible));
         }
 
         private void UpdatePreviews()

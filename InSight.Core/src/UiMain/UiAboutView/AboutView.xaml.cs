@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiAboutView
+{
+    public partial class AboutView
+    {
+        public AboutView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiCamera.Dialogs
+{
+    public partial class CameraHwSynchSetupView
+    {
+        public CameraHwSynchSetupView()
+        {
+            InitializeComponent();
+        }
+    }
+}

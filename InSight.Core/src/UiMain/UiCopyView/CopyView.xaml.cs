@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiCopyView
+{
+    public partial class CopyView
+    {
+        public CopyView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiHelpView
+{
+    public partial class HelpView
+    {
+        public HelpView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiHelpView
+{
+    public partial class ShortCutView
+    {
+        public ShortCutView()
+        {
+            InitializeComponent();
+        }
+    }
+}

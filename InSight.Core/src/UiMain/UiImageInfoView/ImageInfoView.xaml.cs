@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiImageInfoView
+{
+    public partial class ImageInfoView
+    {
+        public ImageInfoView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiProtoTypeView
+{
+    public partial class ProtoTypeView
+    {
+        public ProtoTypeView()
+        {
+            InitializeComponent();
+        }
+    }
+}

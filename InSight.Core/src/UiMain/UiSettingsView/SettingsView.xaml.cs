@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiSettingsView
+{
+    public partial class SettingsView
+    {
+        public SettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiMain.UiTestView
+{
+    public partial class TestView
+    {
+        public TestView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace InSight.UiPerformanceDashboard
+{
+    public partial class PerformanceDashboardWindowView
+    {
+        public PerformanceDashboardWindowView()
+        {
+            InitializeComponent();
+        }
+    }
+}
