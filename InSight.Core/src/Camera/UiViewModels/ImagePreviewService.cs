@@ -1,14 +1,11 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using InSight.ImageFiles;
+using InSight.Preview;
 using P1Infrastructure.Logging;
-using BitmapFormat = P1.ImageSdk.BitmapFormat;
 using ConvertConfig = P1.ImageSdk.ConvertConfig;
-using JpegConfig = P1.ImageSdk.JpegConfig;
-using RawImage = P1.ImageSdk.RawImage;
 
 namespace InSight.Camera.UiViewModels
 {
@@ -26,29 +23,9 @@ namespace InSight.Camera.UiViewModels
         /// </summary>
         public static ImagePreviewResult ExtractPreview(string fullPath)
         {
-            var jpegPath = Path.Combine(Path.GetTempPath(), "InSight", "CameraPreviews", Guid.NewGuid().ToString("N") + ".jpg");
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(jpegPath));
-                int width;
-                using (var rawImage = new RawImage(fullPath))
-                {
-                    var config = new ConvertConfig();
-                    config.SetOutputFormat(BitmapFormat.Bit8);
-                    double focalLength = 0;
-                    using var bitmap = rawImage.Convert(config, ref focalLength);
-                    width = bitmap.Width;
-                    rawImage.WriteAsJpeg(jpegPath, bitmap, new JpegConfig());
-                }
-
-                var thumbnail = new BitmapImage();
-                thumbnail.BeginInit();
-                thumbnail.CacheOption = BitmapCacheOption.OnLoad;
-                thumbnail.DecodePixelWidth = Math.Min(width, MaxThumbnailWidth);
-                thumbnail.UriSource = new Uri(jpegPath);
-                thumbnail.EndInit();
-                thumbnail.Freeze();
-
+                var thumbnail = PreviewImage.Render(fullPath, new ConvertConfig(), MaxThumbnailWidth);
                 var meanLuminance = MeanLinearLuminance(thumbnail);
                 var valid = meanLuminance > 0;
                 var deviation = valid ? (float)Math.Log2(meanLuminance / MidGrey) : 0f;
@@ -58,17 +35,6 @@ namespace InSight.Camera.UiViewModels
             {
                 Logger.LogWarning("No preview of {0}: {1}", fullPath, ex.Message);
                 return null;
-            }
-            finally
-            {
-                try
-                {
-                    File.Delete(jpegPath);
-                }
-                catch (IOException ex)
-                {
-                    Logger.LogDebug("Preview file {0} not deleted: {1}", jpegPath, ex.Message);
-                }
             }
         }
 

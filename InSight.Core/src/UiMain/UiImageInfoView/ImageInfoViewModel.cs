@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Caliburn.Micro;
 using InSight.Calibrations;
 using InSight.EventGroups;
@@ -18,7 +17,6 @@ using P1.ImageSdk;
 using P1Infrastructure.Logging;
 using P1WindowsFoundation.KeyboardManager;
 using P1WindowsFoundation.Window;
-using WpfBitmapImage = System.Windows.Media.Imaging.BitmapImage;
 
 namespace InSight.UiMain.UiImageInfoView
 {
@@ -168,35 +166,16 @@ namespace InSight.UiMain.UiImageInfoView
 
         private static ImageSource Render(string path, string convertConfigSerialized)
         {
-            var jpegPath = Path.Combine(Path.GetTempPath(), $"InSight-view-{Guid.NewGuid():N}.jpg");
             try
             {
                 var config = ConvertConfig.Deserialize(convertConfigSerialized);
                 config.SetOutputScale(PreviewScale);
-                config.SetOutputFormat(BitmapFormat.Bit8);
-                using (var rawImage = new RawImage(path))
-                {
-                    double focalLength = 0;
-                    using var bitmap = rawImage.Convert(config, ref focalLength);
-                    rawImage.WriteAsJpeg(jpegPath, bitmap, new JpegConfig());
-                }
-                var preview = new WpfBitmapImage();
-                preview.BeginInit();
-                preview.CacheOption = BitmapCacheOption.OnLoad;
-                preview.DecodePixelWidth = PreviewWidth;
-                preview.UriSource = new Uri(jpegPath);
-                preview.EndInit();
-                preview.Freeze();
-                return preview;
+                return PreviewImage.Render(path, config, PreviewWidth);
             }
             catch (Exception ex)
             {
                 Logger.LogWarning("Could not render {0}: {1}", path, ex.Message);
                 return null;
-            }
-            finally
-            {
-                File.Delete(jpegPath);
             }
         }
     }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Caliburn.Micro;
 using InSight.EventGroups;
 using InSight.ImageFiles;
@@ -217,14 +216,7 @@ namespace InSight.UiMain.UiThumbnailView
             }
             try
             {
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.DecodePixelWidth = 400;
-                bitmap.UriSource = new Uri(previewPath);
-                bitmap.EndInit();
-                bitmap.Freeze();
-                Preview = bitmap;
+                Preview = PreviewImage.Load(previewPath, 400);
             }
             catch (Exception ex)
             {
