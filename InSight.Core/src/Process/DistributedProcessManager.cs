@@ -40,11 +40,6 @@ namespace InSight.Process
 
         public async Task ProcessAsync(IProject project, ProcessRecipe processRecipe, List<ImageData> images, IProgressBar progress)
         {
-            if (processRecipe == null)
-            {
-                StatusBar.Status("No process recipe selected", 10);
-                return;
-            }
             progress.SetMax(images.Count);
             int done = 0;
             int failed = 0;

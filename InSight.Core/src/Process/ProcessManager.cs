@@ -54,9 +54,8 @@ namespace InSight.Process
 
         public async Task ProcessAsync(IProject project, ProcessRecipe processRecipe, List<ImageData> images)
         {
-            if (processRecipe == null || images.Count == 0)
+            if (!CanProcess(processRecipe, images, "No images to process"))
             {
-                StatusBar.Status(processRecipe == null ? "No process recipe selected" : "No images to process", 10);
                 return;
             }
             ProcessProjectEvent?.Invoke(true);
@@ -105,9 +104,8 @@ namespace InSight.Process
         /// </summary>
         public async Task CreateSideCarsAsync(IProject project, ProcessRecipe processRecipe, List<ImageData> images)
         {
-            if (processRecipe == null || images.Count == 0)
+            if (!CanProcess(processRecipe, images, "No images selected"))
             {
-                StatusBar.Status(processRecipe == null ? "No process recipe selected" : "No images selected", 10);
                 return;
             }
             try
@@ -134,9 +132,8 @@ namespace InSight.Process
         /// </summary>
         public async Task ProcessFromSideCarsAsync(IProject project, ProcessRecipe processRecipe, SideCarOptions sideCarOptions, List<ImageData> images)
         {
-            if (processRecipe == null || images.Count == 0)
+            if (!CanProcess(processRecipe, images, "No images selected"))
             {
-                StatusBar.Status(processRecipe == null ? "No process recipe selected" : "No images selected", 10);
                 return;
             }
             ProcessProjectEvent?.Invoke(true);
@@ -241,6 +238,19 @@ namespace InSight.Process
             {
                 ProcessPreviewsEvent?.Invoke(false);
             }
+        }
+
+        /// <summary>
+        /// False, with the reason in the status bar, when there is no recipe or no image.
+        /// </summary>
+        private static bool CanProcess(ProcessRecipe processRecipe, List<ImageData> images, string noImagesMessage)
+        {
+            if (processRecipe == null || images.Count == 0)
+            {
+                StatusBar.Status(processRecipe == null ? "No process recipe selected" : noImagesMessage, 10);
+                return false;
+            }
+            return true;
         }
 
         internal static bool IsTiff(ProcessRecipe processRecipe)
