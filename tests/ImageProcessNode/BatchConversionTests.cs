@@ -188,15 +188,12 @@ public class BatchConversionTests
         list.CapturePoints.Add(new CapturePoint { Line = 4, Number = 9, IIQFiles = { new IIQFile { ColorType = "NIR", HeadNo = 1, StitchingGroup = 2, StackingGroup = 3, UniqueId = "u", SerializedConvertConfig = "{}" } } });
 
         var copy = IIQFileList.Deserialize(list.Serialize())!;
-        var output = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(output);
-        var broken = IIQFileList.Deserialize("{\"Format\":1,\"CapturePoints\":[{\"Line\":1");
-        Console.SetOut(previous);
+        IIQFileList? broken = null;
+        var output = NodeRunner.CaptureConsole(() => broken = IIQFileList.Deserialize("{\"Format\":1,\"CapturePoints\":[{\"Line\":1"));
 
         Assert.Equal(list.Serialize(), copy.Serialize());
         Assert.Equal(3, copy.CapturePoints[0].IIQFiles[0].StackingGroup);
         Assert.Null(broken);
-        Assert.StartsWith("ERROR: Cannot deserialize IIQFileList. Exception:", output.ToString());
+        Assert.StartsWith("ERROR: Cannot deserialize IIQFileList. Exception:", output);
     }
 }

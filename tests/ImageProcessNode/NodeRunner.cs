@@ -40,12 +40,21 @@ public sealed class NodeRunner : IDisposable
         var main = typeof(global::ImageProcessNode.ProcessNodeParameters).Assembly
             .GetType("ImageProcessNode.Program")!
             .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
+        int code = 0;
+        var output = CaptureConsole(() => code = (int)main.Invoke(null, new object[] { args })!);
+        return (code, output);
+    }
+
+    /// <summary>Runs the action and returns what it printed.</summary>
+    public static string CaptureConsole(Action action)
+    {
         var previous = Console.Out;
         var output = new StringWriter();
         Console.SetOut(output);
         try
         {
-            return ((int)main.Invoke(null, new object[] { args })!, output.ToString());
+            action();
+            return output.ToString();
         }
         finally
         {
