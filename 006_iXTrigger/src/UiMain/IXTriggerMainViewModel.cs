@@ -313,7 +313,7 @@ namespace iXTrigger.UiMain
             _cameraHwSynchronizationWindow = new CameraHwSynchSetupViewModel(_keyboardHandler,
                 _cameraManager, cameraEventGroup);
 
-            if (programOptions.IsTestMode)
+            if (programOptions.IsTestMode || programOptions.EnableDashboard)
             {
                 _performanceDashboardWindow = new PerformanceDashboardWindowViewModel(_keyboardHandler);
             }
@@ -1982,6 +1982,14 @@ namespace iXTrigger.UiMain
                     await _thumbnailViewModel.AddFilesOrFolder(openFileDialog.FileNames);
                 }
             }
+        }
+
+        /// <summary>
+        /// Adds the files and folders dropped on the main window.
+        /// </summary>
+        public async void AddDroppedFiles(string[] paths)
+        {
+            await _thumbnailViewModel.AddFilesOrFolder(paths);
         }
 
         #endregion

@@ -40,6 +40,7 @@ namespace InSight.ImageFiles
         public event Action ImagesChangedEvent;
         public event Action<List<ImageData>> ImagesRemovedEvent;
         public event Action ImagesClearedEvent;
+        public event Action SelectionChangedEvent;
 
         public bool SortImagesWhenAdded { get; set; }
 
@@ -57,6 +58,7 @@ namespace InSight.ImageFiles
                 _selected.Add(imageFile);
             }
             CurrentSelectedImage = imageFile;
+            SelectionChangedEvent?.Invoke();
         }
 
         public void Select(IEnumerable<ImageFile> imageFiles)
@@ -64,6 +66,7 @@ namespace InSight.ImageFiles
             _selected.Clear();
             _selected.UnionWith(imageFiles);
             CurrentSelectedImage = _images.FirstOrDefault(_selected.Contains);
+            SelectionChangedEvent?.Invoke();
         }
 
         public ImageFile GetImageFile(string path)

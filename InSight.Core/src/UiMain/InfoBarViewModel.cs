@@ -43,6 +43,11 @@ namespace InSight.UiMain
             _uiConfigurationEventGroup.SelectedProcessRecipe.Subscribe(this, 0);
             _uiConfigurationEventGroup.ProcessRecipeListChanged.Subscribe(this, 0);
             _uiConfigurationEventGroup.ThumbnailWidth.Subscribe(this, 0);
+            _uiConfigurationEventGroup.InfoBarShowProcessRecipe.Subscribe(this, 0);
+            _uiConfigurationEventGroup.InfoBarShowDestinationDirectory.Subscribe(this, 0);
+            _uiConfigurationEventGroup.InfoBarShowThumbnailSize.Subscribe(this, 0);
+            _uiConfigurationEventGroup.InfoBarShowCards.Subscribe(this, 0);
+            _uiConfigurationEventGroup.InfoBarShowCamera.Subscribe(this, 0);
         }
 
         public event Action GoBackEvent;
@@ -164,8 +169,7 @@ namespace InSight.UiMain
 
         public void HandleDataEvent(int clientId, DataEventBase dataEvent)
         {
-            NotifyOfPropertyChange(nameof(ProcessRecipeText));
-            NotifyOfPropertyChange(nameof(ThumbnailSize));
+            Refresh();
         }
     }
 }

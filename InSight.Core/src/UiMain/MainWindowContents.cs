@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Input;
 using Caliburn.Micro;
 using P1Infrastructure.Localization;
@@ -10,8 +11,8 @@ namespace InSight.UiMain
 {
     /// <summary>
     /// A page of the main window: title, its own menu and shortcuts. The view's keys
-    /// (ViewKeyList) are the window's local shortcut group named after the title while the page
-    /// is visible; AddLocalKeys adds a group that stays.
+    /// (ViewKeyList) and the menu's keys are the window's local shortcut group named after the
+    /// title while the page is visible; AddLocalKeys adds a group that stays.
     /// </summary>
     public abstract class MainWindowContents : TabViewModel
     {
@@ -53,7 +54,7 @@ namespace InSight.UiMain
                 }
                 if (value)
                 {
-                    _addLocalKeys?.Invoke(Title, ViewKeyList);
+                    _addLocalKeys?.Invoke(Title, LocalKeys());
                 }
                 else
                 {
@@ -67,8 +68,13 @@ namespace InSight.UiMain
             ViewKeyList.Add(new KeyList { Key = key, Action = action, HelpText = Strings.Lookup("Shortcut.HelpText", helpText), ModifierKeys = modifiers });
             if (IsVisible)
             {
-                _addLocalKeys?.Invoke(Title, ViewKeyList);
+                _addLocalKeys?.Invoke(Title, LocalKeys());
             }
+        }
+
+        private List<KeyList> LocalKeys()
+        {
+            return ViewKeyList.Concat(Menu?.DynamicMenuKeys.Values.SelectMany(keys => keys) ?? Enumerable.Empty<KeyList>()).ToList();
         }
 
         protected void AddLocalKeys(string group, List<KeyList> keys)

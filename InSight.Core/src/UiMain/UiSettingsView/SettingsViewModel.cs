@@ -56,7 +56,6 @@ namespace InSight.UiMain.UiSettingsView
             if (cameraEventGroup != null)
             {
                 Settings.Add(new BoolSetting("Show camera button in the info bar", ui.InfoBarShowCamera));
-                Settings.Add(new BoolSetting("Add captured images to the project", cameraEventGroup.AddCapturedImagesToProject));
                 Settings.Add(new BoolSetting("Keep auto exposure images", cameraEventGroup.KeepAutoExposureImages));
                 Settings.Add(new BoolSetting("Write image id log", cameraEventGroup.EnableImageIdLog));
                 Settings.Add(new BoolSetting("Write EXIF log", cameraEventGroup.EnableExifLog));

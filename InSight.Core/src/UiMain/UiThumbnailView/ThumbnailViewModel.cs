@@ -11,6 +11,7 @@ using InSight.Preview;
 using InSight.Process;
 using InSight.Project;
 using InSight.UiMain.UiHelpView;
+using P1Infrastructure.DataEvents;
 using P1Infrastructure.Logging;
 using P1WindowsFoundation.KeyboardManager;
 using P1WindowsFoundation.Window;
@@ -21,7 +22,7 @@ namespace InSight.UiMain.UiThumbnailView
     /// The thumbnail page: one thumbnail per image of the current project, with its preview once
     /// PreviewGenerator has found or made it.
     /// </summary>
-    public class ThumbnailViewModel : MainWindowContents
+    public class ThumbnailViewModel : MainWindowContents, IDataEventHandler
     {
         private static readonly EnumerationOptions _imageSearchOptions = new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive, RecurseSubdirectories = true };
 
@@ -31,6 +32,7 @@ namespace InSight.UiMain.UiThumbnailView
         private readonly Action<ImageFile, bool> _selectImageForViewing;
         private readonly Action<List<ImageData>> _processImages;
         private string _noImages = string.Empty;
+        private bool _isShowingSelection;
 
         public ThumbnailViewModel(string title, ProjectManager projectManager, ProcessManager processManager, ProcessControlViewModel processControlViewModel,
                                   PreviewGenerator previewGenerator, ImageFileManager imageFileManager, Action<List<ImageData>> processImages,
@@ -57,6 +59,9 @@ namespace InSight.UiMain.UiThumbnailView
                 Menu.AddActionMenu("Generate Logs...", generateLogs);
             }
             _imageFileManager.ImagesChangedEvent += () => Execute.OnUIThread(ShowImages);
+            _imageFileManager.SelectionChangedEvent += () => Execute.OnUIThread(ShowSelection);
+            _uiConfigurationEventGroup.ThumbnailWidth.Subscribe(this, 0);
+            _uiConfigurationEventGroup.ShowShortCuts.Subscribe(this, 0);
             processManager.ProcessPreviewsEvent += isRunning =>
             {
                 if (!isRunning)
@@ -119,6 +124,10 @@ namespace InSight.UiMain.UiThumbnailView
         /// </summary>
         private void OnThumbnailSelectionChanged()
         {
+            if (_isShowingSelection)
+            {
+                return;
+            }
             var selected = Thumbnails.Where(t => t.IsSelected).Select(t => t.ImageFile).ToList();
             if (selected.Count == 1)
             {
@@ -154,6 +163,26 @@ namespace InSight.UiMain.UiThumbnailView
             Thumbnails.Clear();
             Thumbnails.AddRange(_imageFileManager.Images.Select(i => shown.TryGetValue(i, out var thumbnail) ? thumbnail : new Thumbnail(i, OnThumbnailSelectionChanged)));
             NotifyOfPropertyChange(nameof(NoImages));
+            NotifyOfPropertyChange(nameof(IsShortCutViewVisible));
+        }
+
+        /// <summary>
+        /// Highlights the images ImageFileManager has selected.
+        /// </summary>
+        private void ShowSelection()
+        {
+            var selected = _imageFileManager.SelectedImages.ToHashSet();
+            _isShowingSelection = true;
+            foreach (var thumbnail in Thumbnails)
+            {
+                thumbnail.IsSelected = selected.Contains(thumbnail.ImageFile);
+            }
+            _isShowingSelection = false;
+        }
+
+        public void HandleDataEvent(int clientId, DataEventBase dataEvent)
+        {
+            NotifyOfPropertyChange(nameof(ThumbnailWidth));
             NotifyOfPropertyChange(nameof(IsShortCutViewVisible));
         }
 
