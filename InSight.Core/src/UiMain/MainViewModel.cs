@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Caliburn.Micro;
@@ -138,26 +137,23 @@ namespace InSight.UiMain
             _imageFileManager.SelectOne(imageFile);
             if (_imageViewModel.IsVisible || forceOpenImageViewer)
             {
-                OpenImage();
+                OpenImage(imageFile);
             }
         }
 
         /// <summary>
-        /// Shows the selected image (else the first) on the image page, rendered with the selected
-        /// process recipe.
+        /// Shows the image on the image page, rendered with the selected process recipe.
         /// </summary>
-        private void OpenImage()
+        private void OpenImage(ImageFile imageFile)
         {
             var processRecipe = _uiConfigurationEventGroup.GetSelectedProcessRecipe();
-            if (_imageFileManager.Images.Count == 0 || processRecipe == null)
+            if (processRecipe == null)
             {
-                PopupMessage.Show(-1, Strings.Lookup("Message.Title", "View Image"), Strings.Lookup("Message.Message",
-                    _imageFileManager.Images.Count == 0 ? "Please add an image before viewing a single image" : "Could not find process recipe"));
+                PopupMessage.Show(-1, Strings.Lookup("Message.Title", "View Image"), Strings.Lookup("Message.Message", "Could not find process recipe"));
                 return;
             }
             _imageViewModel.SetConvertConfig(processRecipe, processRecipe.ConvertConfigSerialized, false, false);
-            _imageViewModel.Image = _imageFileManager.CurrentSelectedImage ?? _imageFileManager.Images.First();
-            _imageFileManager.SelectOne(_imageViewModel.Image);
+            _imageViewModel.Image = imageFile;
             ShowPage(_imageViewModel);
         }
 
