@@ -29,11 +29,12 @@ public class TitleBarViewModel : PropertyChangedBase
         _uiWindow.Window.Loaded += Window_Loaded;
         _uiWindow.Window.StateChanged += Window_StateChanged;
 
-        // Loaded has already fired for a window that is loaded, so the button state must be set
-        // here or it stays at its default until the first state change.
+        // Loaded has already fired for a window that is loaded, so the button state and the icon
+        // must be set here or they stay at their defaults.
         if (_uiWindow.Window.IsLoaded)
         {
             RefreshMaximizeRestoreButton();
+            _uiWindow.Window.Icon = this.IconImageSource;
         }
     }
 
