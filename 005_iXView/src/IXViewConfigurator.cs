@@ -399,6 +399,7 @@ class IXViewConfigurator
             {
                 Logger.LogInformation("Application is not registered");
                 versionLegal += " Not Registered";
+                mainVm.TitleBar.WindowTitle += " Not Registered";
             }
             else
             {
