@@ -63,6 +63,7 @@ namespace P1.ImageSdk
 
         public void WriteAsTiff(string path, IBitmapImage bitmap, TiffConfig config)
         {
+            ObjectDisposedException.ThrowIf(_image == null, this);
             var source = (BitmapImage)bitmap;
             bool sixteenBit = config.commonConfig.outputBitDepth == null
                 ? source.Format == BitmapFormat.Bit16
@@ -72,6 +73,7 @@ namespace P1.ImageSdk
 
         public void WriteAsJpeg(string path, IBitmapImage bitmap, JpegConfig config)
         {
+            ObjectDisposedException.ThrowIf(_image == null, this);
             var source = (BitmapImage)bitmap;
             using var image = new Image<Rgb24>(source.Width, source.Height);
             for (int y = 0; y < source.Height; y++)

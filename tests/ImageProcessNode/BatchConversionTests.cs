@@ -188,12 +188,18 @@ public class BatchConversionTests
         list.CapturePoints.Add(new CapturePoint { Line = 4, Number = 9, IIQFiles = { new IIQFile { ColorType = "NIR", HeadNo = 1, StitchingGroup = 2, StackingGroup = 3, UniqueId = "u", SerializedConvertConfig = "{}" } } });
 
         var copy = IIQFileList.Deserialize(list.Serialize())!;
+        var extra = "\"Extra\":{\"Number\":8,\"x\":[1,{\"HeadNo\":2}]},";
+        var withExtras = IIQFileList.Deserialize(list.Serialize().Replace("\"Format\"", extra + "\"Format\"").Replace("\"Line\"", extra + "\"Line\"").Replace("\"IsNadir\"", extra + "\"IsNadir\""))!;
         IIQFileList? broken = null;
         var output = NodeRunner.CaptureConsole(() => broken = IIQFileList.Deserialize("{\"Format\":1,\"CapturePoints\":[{\"Line\":1"));
+        using var node = new NodeRunner();
+        var missing = node.Run("-File", node.Path("missing.json"), "-OutputFolder", node.Path("out"));
 
         Assert.Equal(list.Serialize(), copy.Serialize());
+        Assert.Equal(list.Serialize(), withExtras.Serialize());
         Assert.Equal(3, copy.CapturePoints[0].IIQFiles[0].StackingGroup);
         Assert.Null(broken);
         Assert.StartsWith("ERROR: Cannot deserialize IIQFileList. Exception:", output);
+        Assert.Contains($"ERROR: Cannot find file {node.Path("missing.json")}", missing.Output);
     }
 }

@@ -220,8 +220,8 @@ namespace ImageProcessNode.BatchProcessing
 
         private bool ReadFile(string fileName)
         {
-            // A missing input file returns false quietly. Run prints the summary even so.
-            if(!File.Exists(fileName)) { return false; }
+            // A missing input file is reported and returns false. Run prints the summary even so.
+            if(!File.Exists(fileName)) { PrintError($"Cannot find file {fileName}"); return false; }
 
             try
             {
@@ -550,6 +550,7 @@ namespace ImageProcessNode.BatchProcessing
                 }
                 else
                 {
+                    masterRawImage?.Dispose();
                     success = false;
                 }
             }
@@ -676,7 +677,7 @@ namespace ImageProcessNode.BatchProcessing
                                 var nirConvertConfig = ConvertConfig.Deserialize(nir.SerializedConvertConfig);
                                 nirConvertConfig.SetGeometricCorrectionEnabled(false);
                                 if(Is8Bit()) { nirConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
-                                var nirRawImage = new RawImage(nir.FullPath);
+                                using var nirRawImage = new RawImage(nir.FullPath);
 
                                 double nirFocal = 0;
                                 stitchedNirBitmap = nirRawImage.Convert(nirConvertConfig, ref nirFocal, null, false);
@@ -706,9 +707,10 @@ namespace ImageProcessNode.BatchProcessing
                                 var masterConvertConfig = ConvertConfig.Deserialize(masterIIQFile.SerializedConvertConfig);
                                 masterConvertConfig.SetGeometricCorrectionEnabled(true);
                                 if(Is8Bit()) { masterConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
-                                // This replaces the NIR master raw image from GetStitchedBitMap
-                                // with the RGB image, so the stacked files are written with the
-                                // RGB file's metadata.
+                                // This replaces the NIR master raw image from GetStitchedBitMap,
+                                // released first, with the RGB image, so the stacked files are
+                                // written with the RGB file's metadata.
+                                masterRawImage.Dispose();
                                 masterRawImage = new RawImage(masterIIQFile.FullPath);
 
                                 stitchedRgbBitmap = masterRawImage.Convert(masterConvertConfig, ref focal, null, false);
@@ -740,7 +742,7 @@ namespace ImageProcessNode.BatchProcessing
                                 var masterConvertConfig = ConvertConfig.Deserialize(masterIIQFile.SerializedConvertConfig);
                                 masterConvertConfig.SetGeometricCorrectionEnabled(false);
                                 if(Is8Bit()) { masterConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
-                                var master = new RawImage(masterIIQFile.FullPath);
+                                using var master = new RawImage(masterIIQFile.FullPath);
 
                                 double nirFocal = 0;
                                 stitchedNirBitmap = master.Convert(masterConvertConfig, ref nirFocal, null, false);
@@ -805,11 +807,6 @@ namespace ImageProcessNode.BatchProcessing
                         {
                             success &= WriteStackedFile(masterRawImage, ndviPath, stackingOutput.hasNdviBitmap, stackingOutput.NdviBitmap, true);
                         }
-                
-                        // Dispose the bitmap once used
-                        stitchedRgbBitmap?.Dispose();
-                        stitchedNirBitmap?.Dispose();
-                        masterRawImage?.Dispose();
 
                         return success;
                     }
@@ -817,6 +814,13 @@ namespace ImageProcessNode.BatchProcessing
                     {
                         PrintError($"Stacking failed with code exception: {e.Message}");
                         return false;
+                    }
+                    finally
+                    {
+                        // Dispose the bitmap once used, or once stacking failed
+                        stitchedRgbBitmap?.Dispose();
+                        stitchedNirBitmap?.Dispose();
+                        masterRawImage?.Dispose();
                     }
                     
                 }
@@ -859,10 +863,8 @@ namespace ImageProcessNode.BatchProcessing
                     rawImage.WriteAsJpeg(outputPath, bitmap, jpegConfig);
                 }
 
-                // WriteStackedFile disposes the raw image it is given, even though the caller
-                // passes the same master image for up to three outputs and disposes it again
-                // afterwards.
-                rawImage?.Dispose();
+                // The caller passes the same master raw image for up to three outputs and disposes
+                // it afterwards, so only the written bitmap is released here.
                 bitmap?.Dispose();
                 Print($"Successfully created {outputPath}");
                 return true;
@@ -878,6 +880,8 @@ namespace ImageProcessNode.BatchProcessing
         private IBitmapImage GetStitchedBitMap(IIQFile fileL, IIQFile fileR, out RawImage masterRawImage, out double outputFocalLength)
         {
             outputFocalLength = 0;
+            RawImage leftIiq = null, rightIiq = null;
+            IBitmapImage left = null, right = null;
             try
             {
                 var leftFile = fileL.FullPath;
@@ -887,8 +891,8 @@ namespace ImageProcessNode.BatchProcessing
 
                 var leftConvertConfig = ConvertConfig.Deserialize(fileL.SerializedConvertConfig);
                 var rightConvertConfig = ConvertConfig.Deserialize(fileR.SerializedConvertConfig);
-                var leftIiq = new RawImage(leftFile);
-                var rightIiq = new RawImage(rightFile);
+                leftIiq = new RawImage(leftFile);
+                rightIiq = new RawImage(rightFile);
                 // Both halves are converted without geometric correction because the stitcher does
                 // its own geometry. For this reason -DistortionCorrection has no effect on
                 // stitched output.
@@ -896,9 +900,9 @@ namespace ImageProcessNode.BatchProcessing
                 rightConvertConfig.SetGeometricCorrectionEnabled(false);
                 if(Is8Bit()) { leftConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); rightConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
                 double leftFocal = 0;
-                var left = leftIiq.Convert(leftConvertConfig, ref leftFocal, null, false);
+                left = leftIiq.Convert(leftConvertConfig, ref leftFocal, null, false);
                 double rightFocal = 0;
-                var right = rightIiq.Convert(rightConvertConfig, ref rightFocal, null, false);
+                right = rightIiq.Convert(rightConvertConfig, ref rightFocal, null, false);
 
                 StitchingResult stiRes;
                 if(_isPasPana)
@@ -959,7 +963,11 @@ namespace ImageProcessNode.BatchProcessing
             {
                 PrintError($"Unable to stitch image {fileL.FullPath}+{fileR.FullPath}. Exception: {ex.Message}");
                 // On an exception the left raw image is not returned, so the caller sees null and
-                // treats the stitch as failed.
+                // treats the stitch as failed; both raw images and bitmaps are released here.
+                leftIiq?.Dispose();
+                rightIiq?.Dispose();
+                left?.Dispose();
+                right?.Dispose();
                 masterRawImage = null;
                 return null;
             }

@@ -52,10 +52,10 @@ namespace ImageProcessNode.BatchProcessing
                                 result.CapturePoints = capturePoints;
                             }
                             break;
-                        // An unknown property with an object or array value is not skipped. Its
-                        // inner PropertyName tokens are read as if they belonged to this object,
-                        // and its EndObject ends the read early.
+                        // An unknown property's value is skipped whole, nested objects and arrays
+                        // included, so their names and closing braces are not read as this object's.
                         default:
+                            reader.Skip();
                             break;
                     }
                 }
@@ -122,6 +122,7 @@ namespace ImageProcessNode.BatchProcessing
                             }
                             break;
                         default:
+                            reader.Skip();
                             break;
                     }
                 }
@@ -199,6 +200,7 @@ namespace ImageProcessNode.BatchProcessing
                             break;
 
                         default:
+                            reader.Skip();
                             break;
                     }
                 }
