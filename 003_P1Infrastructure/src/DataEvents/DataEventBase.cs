@@ -19,6 +19,14 @@ namespace P1Infrastructure.DataEvents
             }
         }
 
+        public void Unsubscribe(IDataEventHandler handler)
+        {
+            lock (_subscribers)
+            {
+                _subscribers.RemoveAll(subscriber => subscriber.Handler == handler);
+            }
+        }
+
         /// <summary>
         /// Notifies every subscriber without changing the value.
         /// </summary>

@@ -500,7 +500,7 @@ namespace iXTrigger.UiMain
                 {
                     _copyViewModel = new CopyViewModel("Card",
                         projectManager, uiConfigurationEventGroup,
-                        AddLocalShortcut, RemoveGlobalShortcut,
+                        AddLocalShortcut, RemoveLocalShortcut,
                         fileCopyManager);
                     _copyViewModel.CloseEvent += OnPreviousView;
                 }
@@ -667,11 +667,11 @@ namespace iXTrigger.UiMain
 
         private async void Diagnostics()
         {
-            // Any exception while collecting logs or exporting is caught and logged as a warning.
-            // If it happens before Dispose is reached, the busy cursor is not disposed.
+            // Any exception while collecting logs or exporting is caught and logged as a warning,
+            // and the busy cursor is disposed then as well.
+            BusyCursor busyCursor = new BusyCursor();
             try
             {
-                BusyCursor busyCursor = new BusyCursor();
                 var optionalDiagnosticsFiles = new Dictionary<string, string>();
                 optionalDiagnosticsFiles.Add("Recipe",
                     ((IApplicationContext)System.Windows.Application.Current).RecipeFolder);
@@ -701,6 +701,7 @@ namespace iXTrigger.UiMain
             }
             catch (Exception exception)
             {
+                busyCursor.Dispose();
                 Logger.LogWarning("Unable to create diagnostics log: " + exception.Message);
             }
         }
@@ -803,7 +804,8 @@ namespace iXTrigger.UiMain
                     // The monitor is created only when visibility is on and none exists yet, and
                     // destroyed only when visibility is off and one exists. Because creation
                     // publishes through the dispatcher, a second toggle before it lands can start
-                    // another creation.
+                    // another creation; CreateResourceMonitor stops any monitor that is no longer
+                    // wanted when it lands.
                     if (_uiConfigurationEventGroup.ResourceMonitorVisibility.Data && ResourceMonitor == null)
                     {
                         // Create ResourceMonitorViewModel on background thread to avoid blocking UI
@@ -995,16 +997,21 @@ namespace iXTrigger.UiMain
                 return;
             }
             // Sorting on add is forced on while the project is cleared and reloaded, then
-            // restored, so the reloaded images come back sorted whatever the user's setting. If
-            // TryAddImages or the flush throws, the old sort setting is not restored.
+            // restored, so the reloaded images come back sorted whatever the user's setting.
             var oldSort = _imageFileManager.SortImagesWhenAdded;
             _imageFileManager.SortImagesWhenAdded = true;
-            // The project is cleared before the re-add, so every image with a raw path is read
-            // again and picks up the new GPS-time interpretation in ImageMetaData.GpsTimeIsUTC.
-            _projectManager.CurrentProject.Clear();
-            await _projectManager.CurrentProject.TryAddImages(filesToReRead, true);
-            await _imageFileManager.FlushQueuedImagesAsync();
-            _imageFileManager.SortImagesWhenAdded = oldSort;
+            try
+            {
+                // The project is cleared before the re-add, so every image with a raw path is read
+                // again and picks up the new GPS-time interpretation in ImageMetaData.GpsTimeIsUTC.
+                _projectManager.CurrentProject.Clear();
+                await _projectManager.CurrentProject.TryAddImages(filesToReRead, true);
+                await _imageFileManager.FlushQueuedImagesAsync();
+            }
+            finally
+            {
+                _imageFileManager.SortImagesWhenAdded = oldSort;
+            }
         }
 
         private void AnalyzeResult(string logName, ImageLogReport report)
@@ -1077,8 +1084,8 @@ namespace iXTrigger.UiMain
                         }
                     }
 
-                    // Drives no longer in use are dropped from the monitor's warning list but stay
-                    // in _outputDriveList, so a drive that comes back later is not added again.
+                    // Drives no longer in use are dropped from the monitor's warning list and from
+                    // _outputDriveList, so a drive that comes back later is added again.
                     foreach (var drive in _outputDriveList)
                     {
                         if (!selectedDrives.Contains(drive))
@@ -1086,6 +1093,7 @@ namespace iXTrigger.UiMain
                             ResourceMonitor?.RemoveDriveFromWarningList(drive);
                         }
                     }
+                    _outputDriveList.RemoveAll(drive => !selectedDrives.Contains(drive));
 
                     foreach (var drive in selectedDrives)
                     {
@@ -1304,6 +1312,14 @@ namespace iXTrigger.UiMain
                 // Must set on UI thread since StatusBar.Status and NotifyOfPropertyChange are UI operations
                 _uiDispatcher.BeginInvoke(new Action(() =>
                 {
+                    // A monitor that lands after visibility was turned off, or after another
+                    // monitor was published, is stopped instead of replacing the current one.
+                    if (!_uiConfigurationEventGroup.ResourceMonitorVisibility.Data || ResourceMonitor != null)
+                    {
+                        resourceMonitor.StopMonitoring();
+                        return;
+                    }
+
                     ResourceMonitor = resourceMonitor;
 
                     if (resourceMonitor.FailedToStart)
@@ -1315,6 +1331,10 @@ namespace iXTrigger.UiMain
                     // The system drive "C" is always put on the warning list when the monitor is
                     // created, in addition to any output drives tracked in _outputDriveList.
                     ResourceMonitor?.AddDriveToWarningList("C"); // System drive
+                    foreach (var drive in _outputDriveList)
+                    {
+                        ResourceMonitor.AddDriveToWarningList(drive);
+                    }
 
                     NotifyOfPropertyChange(nameof(ResourceMonitor));
                 }));
@@ -1390,19 +1410,17 @@ namespace iXTrigger.UiMain
             get => _contents;
             private set
             {
-                if (_contents != null)
-                {
-                    _contents.IsVisible = false;
-                }
-
                 // While a project is processing, only the thumbnail view may become the contents;
-                // any other target is logged and ignored. The outgoing view has already been
-                // hidden at this point, so a refused switch leaves the current view with IsVisible
-                // false.
+                // any other target is logged and ignored, and the current view stays shown.
                 if (ProcessingProjectInProgress && value != _thumbnailViewModel)
                 {
                     Logger.LogInformation("Tried to switch to other view while processing");
                     return;
+                }
+
+                if (_contents != null)
+                {
+                    _contents.IsVisible = false;
                 }
 
                 Set(ref _contents, value);
@@ -1711,7 +1729,12 @@ namespace iXTrigger.UiMain
             // more views remain on the stack.
             if (_viewModelStack.Count > 0)
             {
-                Contents = _viewModelStack.Pop();
+                Contents = _viewModelStack.Peek();
+                // A switch the Contents setter refused keeps the view on the stack.
+                if (Contents == _viewModelStack.Peek())
+                {
+                    _viewModelStack.Pop();
+                }
                 if (_goBackMenu != null)
                 {
                     _goBackMenu.IsEnabled = _viewModelStack.Count > 0;
@@ -1807,12 +1830,13 @@ namespace iXTrigger.UiMain
                 // Contents is dereferenced without a null check, so GoToViewModel must not be
                 // called before Contents has been set. The constructor sets it last, to the review
                 // view model, which is null when there is no camera manager.
-                if (Contents.PutOnViewStack)
-                {
-                    _viewModelStack.Push(Contents);
-                }
-
+                var previous = Contents;
                 Contents = viewModel;
+                // A switch the Contents setter refused leaves nothing on the stack.
+                if (Contents == viewModel && previous.PutOnViewStack)
+                {
+                    _viewModelStack.Push(previous);
+                }
             }
 
 
@@ -1933,10 +1957,15 @@ namespace iXTrigger.UiMain
 
             var progress = ProgressBar.Create("Distributed Processing");
             progress.SetMax(imageDataList.Count);
-            await _distributedProcessManager.ProcessAsync(_projectManager.CurrentProject, processRecipe, imageDataList,
-                progress);
-            // The progress bar is closed only when processing completes without throwing.
-            progress.Close();
+            try
+            {
+                await _distributedProcessManager.ProcessAsync(_projectManager.CurrentProject, processRecipe, imageDataList,
+                    progress);
+            }
+            finally
+            {
+                progress.Close();
+            }
         }
 
         #endregion

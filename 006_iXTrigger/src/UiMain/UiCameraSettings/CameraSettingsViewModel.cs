@@ -199,8 +199,9 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
                             $"Connected: {camera.Connected}");
         }
 
-        // A view model is created once per camera id and kept even when the camera is not
-        // expected, so a later change to IsExpected can add its tab through OnCameraProxyChanged.
+        // A view model is created once per camera id while the camera is listed, and kept even
+        // when the camera is not expected, so a later change to IsExpected can add its tab
+        // through OnCameraProxyChanged.
         foreach (var camera in cameras)
         {
             var name = camera.DisplayName;
@@ -253,6 +254,7 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
         {
             aerialCameraViewModel.Close();
             RemoveTab(aerialCameraViewModel, Tabs);
+            _aerialCameraViewModels.Remove(aerialCameraViewModel);
         }
     }
 

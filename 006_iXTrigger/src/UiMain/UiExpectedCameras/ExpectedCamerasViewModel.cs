@@ -152,6 +152,7 @@ namespace iXTrigger.UiMain.UiExpectedCameras
                     // auto expect implementation 
                     if (noOfExpected < _maxCameraTabs &&
                         _cameraEventGroup.AutoExpect.Data &&
+                        !cameraProxy.IsExpected &&
                         cameraProxy.IsUsb)
                     {
                         noOfExpected++;
@@ -214,15 +215,17 @@ namespace iXTrigger.UiMain.UiExpectedCameras
 
         private void AutoExpectIsEnabled()
         {
+            NoOfExpected = CameraList.Count(camera => camera.IsExpected);
             foreach (KnownCameraViewModel camera in CameraList)
             {
-                // Works from the stored _noOfExpected count, which this loop keeps incrementing.
+                // Counts from the cameras expected now, manual choices included, and keeps
+                // incrementing through NoOfExpected so the checkboxes follow.
                 if (_noOfExpected < _maxCameraTabs &&
                     _cameraEventGroup.AutoExpect.Data &&
                     (camera.IsExpected == false) &&
                     camera.CameraIsUsb)
                 {
-                    _noOfExpected++;
+                    NoOfExpected++;
                     camera.IsExpected = true;  // does not (have to) change UI
                 }
             }

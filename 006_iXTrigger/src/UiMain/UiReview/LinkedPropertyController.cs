@@ -26,17 +26,20 @@ namespace iXTrigger.UiMain.UiReview
             {
                 if (disposing)
                 {
-                    // Only the lists are dropped; event handlers on the controls stay attached.
-                    _linkableControls.Clear();
+                    Clear();
                 }
                 _disposed = true;
             }
         }
         /// <summary>
-        /// Drops all groups without unsubscribing from the controls' events.
+        /// Drops all groups and unsubscribes from the controls' events.
         /// </summary>
         public void Clear()
         {
+            foreach (var item in _linkableControls.Values.SelectMany(group => group).ToList())
+            {
+                Remove(item);
+            }
             _linkableControls.Clear();
         }
         public void Add(LinkableControlViewModel linkableControl)
@@ -88,8 +91,8 @@ namespace iXTrigger.UiMain.UiReview
         }
         /// <summary>
         /// ToList copies the matches because Remove changes the list being scanned; a group emptied
-        /// here is removed from the dictionary during the outer loop, which makes enumeration
-        /// throw.
+        /// here is removed from the dictionary during the outer loop, which Dictionary allows
+        /// during enumeration.
         /// </summary>
         public void RemoveAll(string cameraSerialNo)
         {

@@ -75,11 +75,11 @@ namespace iXTrigger.UiMain.UiReview
 
             // DataEvent callbacks are sent to the dispatcher of the constructing thread, so
             // HandleDataEvent runs there. The constructor is expected to run on the UI thread.
-            var cameraEventDispatcher = new P1Infrastructure.DataEvents.DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
-            _cameraEventGroup.InvertIsoControl.Subscribe(cameraEventDispatcher, (int)EventId.kIsoInvertedChanged);
-            _cameraEventGroup.InvertTvControl.Subscribe(cameraEventDispatcher, (int)EventId.kTvInvertedChanged);
-            _cameraEventGroup.InvertAvControl.Subscribe(cameraEventDispatcher, (int)EventId.kAvInvertedChanged);
-            _cameraEventGroup.InvertExposureCompensationControl.Subscribe(cameraEventDispatcher, (int)EventId.kExposureCompensationChanged);
+            _cameraEventDispatcher = new P1Infrastructure.DataEvents.DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
+            _cameraEventGroup.InvertIsoControl.Subscribe(_cameraEventDispatcher, (int)EventId.kIsoInvertedChanged);
+            _cameraEventGroup.InvertTvControl.Subscribe(_cameraEventDispatcher, (int)EventId.kTvInvertedChanged);
+            _cameraEventGroup.InvertAvControl.Subscribe(_cameraEventDispatcher, (int)EventId.kAvInvertedChanged);
+            _cameraEventGroup.InvertExposureCompensationControl.Subscribe(_cameraEventDispatcher, (int)EventId.kExposureCompensationChanged);
 
             // Applies the state at construction. Otherwise an already connected camera would have
             // no property models until its next connect event.
@@ -92,18 +92,18 @@ namespace iXTrigger.UiMain.UiReview
             switch ((EventId)clientId)
             {
                 case EventId.kIsoInvertedChanged:
-                    // The models are null while disconnected, so a toggle then would throw. The
+                    // The models are null while disconnected, so a toggle then is skipped. The
                     // current values are applied again on connect.
-                    IsoPropertyModel.IsIncrementDecrementInverted = _cameraEventGroup.InvertIsoControl.Data;
+                    IsoPropertyModel?.IsIncrementDecrementInverted = _cameraEventGroup.InvertIsoControl.Data;
                     break;
                 case EventId.kTvInvertedChanged:
-                    ShutterTimePropertyModel.IsIncrementDecrementInverted = _cameraEventGroup.InvertTvControl.Data;
+                    ShutterTimePropertyModel?.IsIncrementDecrementInverted = _cameraEventGroup.InvertTvControl.Data;
                     break;
                 case EventId.kAvInvertedChanged:
-                    AperturePropertyModel.IsIncrementDecrementInverted = _cameraEventGroup.InvertAvControl.Data;
+                    AperturePropertyModel?.IsIncrementDecrementInverted = _cameraEventGroup.InvertAvControl.Data;
                     break;
                 case EventId.kExposureCompensationChanged:
-                    ExposureCompensationPropertyModel.IsIncrementDecrementInverted = _cameraEventGroup.InvertExposureCompensationControl.Data;
+                    ExposureCompensationPropertyModel?.IsIncrementDecrementInverted = _cameraEventGroup.InvertExposureCompensationControl.Data;
                     break;
             }
         }
@@ -197,23 +197,22 @@ namespace iXTrigger.UiMain.UiReview
             try
             {
                 // SetThumbnail may leave _preview unchanged. If preview extraction fails, _preview
-                // still holds the last good image or null, so the null check below only catches
-                // the case where nothing was ever loaded.
+                // still holds the last good image or null, so both cases are skipped below.
+                var previousPreview = _preview;
                 SetThumbnail(fullPath, temporaryImage);
 
                 //- sometimes _preview is not filled because file in not locked and has been deleted
-                if (_preview == null)
+                if (_preview == null || _preview == previousPreview)
                 {
-                    Logger.LogWarning("AddImage: _preview is null for image " + fullPath);
+                    Logger.LogWarning("AddImage: no preview for image " + fullPath);
                     return;
                 }
 
                 // ImageCount counts images that were added, not the length of the strip. It is
                 // never decremented when thumbnails are removed or cleared.
                 ImageCount++;
-                // The preview values for the new thumbnail are read from _preview right after
-                // SetThumbnail. This depends on SetThumbnail having just replaced _preview for
-                // this path.
+                // The preview values for the new thumbnail are read from _preview, which
+                // SetThumbnail has just replaced for this path.
                 var smallThumbnail = new SmallThumbnail(fullPath, _preview.Thumbnail, _preview.ExposureDeviation, _preview.ExposureDeviationValid, temporaryImage);
                 smallThumbnail.OnClickedEvent += OnThumbnailClick;
 
@@ -539,6 +538,9 @@ namespace iXTrigger.UiMain.UiReview
                     FocusControlSlider.Dispose();
 
                     // Unsubscribe from camera proxy events to prevent memory leaks
+                    CameraProxy.ConnectedEvent -= OnCameraConnected;
+                    CameraProxy.DisconnectedEvent -= OnCameraDisconnected;
+                    CameraProxy.ChangedEvent -= OnCameraChanged;
                     CameraProxy.ReadyForCaptureChanged -= OnReadyForCaptureChanged;
 
                     // Unsubscribe from property change callbacks
@@ -549,6 +551,10 @@ namespace iXTrigger.UiMain.UiReview
                     CameraProxy.UnsubscribeFromProperty(1000u, OnExposurePropertyChanged);
 
                     _imageReceiverThread?.Unsubscribe(OnImageReceived);
+                    _cameraEventGroup.InvertIsoControl.Unsubscribe(_cameraEventDispatcher);
+                    _cameraEventGroup.InvertTvControl.Unsubscribe(_cameraEventDispatcher);
+                    _cameraEventGroup.InvertAvControl.Unsubscribe(_cameraEventDispatcher);
+                    _cameraEventGroup.InvertExposureCompensationControl.Unsubscribe(_cameraEventDispatcher);
                     _autoExposureService?.Cancel();
                     UnLinkProperties(CameraProxy.SerialNo);
                 }
@@ -1083,6 +1089,7 @@ namespace iXTrigger.UiMain.UiReview
         #region Member Fields
         private readonly CameraImageReceiverThread _imageReceiverThread;
         private readonly CameraEventGroup _cameraEventGroup;
+        private readonly P1Infrastructure.DataEvents.DataEventDispatcher _cameraEventDispatcher;
         private CameraPropertyService _cameraPropertyService;
         private LinkedPropertyController _linkedPropertyController;
         private DataEvent<bool> _keepTemporaryImages;

@@ -106,9 +106,10 @@ public partial class ReviewView : UserControl
 
         var availableCenterWidth = maxLeft - minLeft;
         // When the side items leave no room, the caption is hidden rather than overlapping them.
+        // Hidden, unlike Collapsed, keeps its width measured, so the next pass sees the real width.
         if (availableCenterWidth < 0)
         {
-            centerItem.Visibility = Visibility.Collapsed;
+            centerItem.Visibility = Visibility.Hidden;
             return;
         }
 

@@ -718,7 +718,7 @@ namespace iXTrigger.UiMain.UiReview
 			get
 			{
 				// Display in seconds
-				return (_intervalTrigger.IntervalMs/1000.0).ToString("0.###");
+				return (_intervalTrigger.IntervalMs/1000.0).ToString("0.###", CultureInfo.InvariantCulture);
 			}
 			set
 			{
