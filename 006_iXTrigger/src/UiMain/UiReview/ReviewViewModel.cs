@@ -361,6 +361,7 @@ namespace iXTrigger.UiMain.UiReview
 				camera.Dispose();
 			}
 			CameraList.Clear();
+			_linkedPropertyController.Dispose();
 		}
 
 		/// <summary>
