@@ -170,9 +170,8 @@ namespace InSight.Camera
                 }
                 var isExpected = _cameraEventGroup.ExpectedCameraList.Data.Contains(id);
                 cameraProxy = new CameraProxy(id, isUsb, serialNo, name, ipAddress, isExpected, _focusControlService, GetImageFolder);
-                var addedProxy = cameraProxy;
                 cameraProxy.StateChanged += OnCameraStateChanged;
-                cameraProxy.ChangedEvent += () => UpdateConnection(addedProxy);
+                cameraProxy.ChangedEvent += () => UpdateConnection(cameraProxy);
                 CaptureManager.Attach(cameraProxy);
                 CameraList[id] = cameraProxy;
             }
