@@ -42,8 +42,7 @@ namespace InSight.CaptureManagement
         {
             foreach (var fullPath in _queue.GetConsumingEnumerable())
             {
-                var project = _projectManager.CurrentProject;
-                if (project == null || !project.TryAddImage(fullPath))
+                if (!_projectManager.CurrentProject.TryAddImage(fullPath))
                 {
                     Logger.LogDebug("{0} not added to the project", fullPath);
                 }
