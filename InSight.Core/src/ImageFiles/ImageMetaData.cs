@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using P1Infrastructure.Logging;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Metadata.Profiles.Exif;
 
@@ -29,9 +31,9 @@ namespace InSight.ImageFiles
             {
                 info = Image.Identify(path);
             }
-            catch (Exception ex) when (ex is System.IO.IOException || ex is UnknownImageFormatException || ex is InvalidImageContentException)
+            catch (Exception ex) when (ex is IOException || ex is UnknownImageFormatException || ex is InvalidImageContentException)
             {
-                P1Infrastructure.Logging.Logger.LogWarning("No metadata for {0}: {1}", path, ex.Message);
+                Logger.LogWarning("No metadata for {0}: {1}", path, ex.Message);
             }
             var exif = info?.Metadata.ExifProfile;
             if (exif == null)
