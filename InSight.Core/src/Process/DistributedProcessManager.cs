@@ -17,9 +17,9 @@ using P1WindowsFoundation.UiProgressBar;
 namespace InSight.Process
 {
     /// <summary>
-    /// Converts images in ImageProcessNode child processes (the 002 program, found beside this
-    /// application), one per image with its ProcessNodeParameters JSON as the only argument, at
-    /// most MaxNoOfParallelJobs at a time.
+    /// Converts images in ImageProcessNode child processes (found beside this application), one
+    /// per image with its ProcessNodeParameters JSON as the only argument, at most
+    /// MaxNoOfParallelJobs at a time.
     /// </summary>
     public class DistributedProcessManager
     {
