@@ -90,7 +90,7 @@ namespace ImageProcessNode
 
                 if (!File.Exists(inputFile))
                 {
-                    PrintError($"Cannot find input file \"{(inputFile ?? "")}\"");
+                    PrintError($"Cannot find input file \"{inputFile}\"");
                     return kInputFileNotFound;
                 }
 
@@ -99,7 +99,7 @@ namespace ImageProcessNode
                 {
                     if (!parameters.Overwrite)
                     {
-                        PrintError($"Output file already exists \"{(outputFile ?? "")}\"");
+                        PrintError($"Output file already exists \"{outputFile}\"");
                         return kOutputFileExists;
                     }
                 }
@@ -110,7 +110,7 @@ namespace ImageProcessNode
                 {
                     case "JPG":
                         convertConfig.SetOutputFormat(BitmapFormat.Bit8);
-                        Print( "8-bit");
+                        Print("8-bit");
                         break;
                     default:
                         switch (parameters.TiffOutputFormat)
@@ -178,10 +178,10 @@ namespace ImageProcessNode
                         break;
                 }
 
-                ((IDisposable)bitmap).Dispose();
+                bitmap.Dispose();
                 rawFile.Dispose();
 
-                Print($"Successfully processed {(inputFile ?? "")}");
+                Print($"Successfully processed {inputFile}");
                 return kSuccess;
             }
             catch (Exception e)
@@ -195,7 +195,7 @@ namespace ImageProcessNode
 
         private static void Print(string message)
         {
-            Console.WriteLine(message ?? "");
+            Console.WriteLine(message);
         }
 
         public static void PrintMessage(string message)
