@@ -7,8 +7,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using P1.ImageSdk;
 using P1Infrastructure.Utils;
-using IIQFile = ImageProcessNode.BatchProcessing.IIQFile;
-using CapturePoint = ImageProcessNode.BatchProcessing.CapturePoint;
 
 
 namespace ImageProcessNode.BatchProcessing
@@ -523,10 +521,7 @@ namespace ImageProcessNode.BatchProcessing
                     }
                 }
 
-                IBitmapImage stitchedBitmap = null;
-                RawImage masterRawImage;
-                double outputFocalLength;
-                stitchedBitmap = GetStitchedBitMap(fileL, fileR, out masterRawImage, out outputFocalLength);
+                var stitchedBitmap = GetStitchedBitMap(fileL, fileR, out var masterRawImage, out var outputFocalLength);
                 if(stitchedBitmap != null && masterRawImage != null)
                 {
                     if(_fileType == "TIF")
@@ -609,7 +604,6 @@ namespace ImageProcessNode.BatchProcessing
                     return false;
                 }
 
-                var rgbFilePath = allRgb[0].FullPath;
                 var irgPath = GetOutputPath(allRgb[0], _ext, "_Cir3");
                 // CIR4 always gets a .tiff path, because WriteStackedFile is called with allowJpeg
                 // false for it. Presumably a JPEG cannot hold the four-channel RGBI output.
@@ -773,10 +767,8 @@ namespace ImageProcessNode.BatchProcessing
 
                 if(stitchedRgbBitmap != null && stitchedNirBitmap != null && masterRawImage != null)
                 {
-                    StackingOutput stackingOutput = null;
-
                     var stacking = new Stacking();
-                    stackingOutput = new StackingOutput();
+                    var stackingOutput = new StackingOutput();
                     stackingOutput.hasIrgBitmap = _cir3; //generate the CIR3
                     stackingOutput.hasRgbiBitmap = _cir4; // generate the CIr4
                     stackingOutput.hasNdviBitmap = _ndvi; // generate the NDVI                    
@@ -1074,14 +1066,12 @@ namespace ImageProcessNode.BatchProcessing
                 }
                 catch(Exception ex)
                 {
-                    var sr = new StitchingResult()
+                    return new StitchingResult()
                     {
                         Image = null,
                         Result = stitching.GetLastResult(),
                         ErrorMessage = ex.Message
                     };
-
-                    return sr;
                 }
             }
         }
@@ -1130,14 +1120,12 @@ namespace ImageProcessNode.BatchProcessing
                 }
                 catch(Exception ex)
                 {
-                    var sr = new StitchingResult()
+                    return new StitchingResult()
                     {
                         Image = null,
                         Result = stitching.GetLastResult(),
                         ErrorMessage = ex.Message
                     };
-
-                    return sr;
                 }
             }
         }
@@ -1192,8 +1180,7 @@ namespace ImageProcessNode.BatchProcessing
 
             CreateDirectoryIfItDoesNotExist(folder);
 
-            var fileName = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(iiqFile.FullPath)}{postfix}{extension}");
-            return fileName;
+            return Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(iiqFile.FullPath)}{postfix}{extension}");
         }
 
         private bool CreateDirectoryIfItDoesNotExist(string folder)

@@ -276,8 +276,7 @@ namespace ImageProcessNode.BatchProcessing
         {
             try
             {
-                IIQFileList? obj = JsonSerializer.Deserialize<IIQFileList>(value);
-                return obj;
+                return JsonSerializer.Deserialize<IIQFileList>(value);
             }
             catch (Exception ex)
             {
