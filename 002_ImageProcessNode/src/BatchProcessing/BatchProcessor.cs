@@ -562,13 +562,13 @@ namespace ImageProcessNode.BatchProcessing
         {
             bool success = true;
             // find all relevant StackGroups
-            var list = capturePoint.IIQFiles.Select(f => f.StackingGroup).Distinct().ToList();
+            var stackingGroups = capturePoint.IIQFiles.Select(f => f.StackingGroup).Distinct().ToList();
             // Group 0 means the file is not in any stacking group, so it is never stacked.
-            list.Remove(0);
+            stackingGroups.Remove(0);
 
-            foreach(var num in list)
+            foreach(var stackingGroup in stackingGroups)
             {
-                success &= ProcessStackGroup(capturePoint, num);
+                success &= ProcessStackGroup(capturePoint, stackingGroup);
             }
 
             return success;
@@ -732,14 +732,14 @@ namespace ImageProcessNode.BatchProcessing
                             if(stitchedRgbBitmap != null && masterRawImage != null)
                             {
                                 // load the NIR file with geometric correction disabled
-                                var masterIIQFile = allNir[0];
-                                var masterConvertConfig = ConvertConfig.Deserialize(masterIIQFile.SerializedConvertConfig);
-                                masterConvertConfig.SetGeometricCorrectionEnabled(false);
-                                if(Is8Bit()) { masterConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
-                                using var master = new RawImage(masterIIQFile.FullPath);
+                                var nir = allNir[0];
+                                var nirConvertConfig = ConvertConfig.Deserialize(nir.SerializedConvertConfig);
+                                nirConvertConfig.SetGeometricCorrectionEnabled(false);
+                                if(Is8Bit()) { nirConvertConfig.SetOutputFormat(BitmapFormat.FORMAT_8BIT_BGR); }
+                                using var nirRawImage = new RawImage(nir.FullPath);
 
                                 double nirFocal = 0;
-                                stitchedNirBitmap = master.Convert(masterConvertConfig, ref nirFocal, null, false);
+                                stitchedNirBitmap = nirRawImage.Convert(nirConvertConfig, ref nirFocal, null, false);
                                 // C is read but not used: c is taken from the focal length
                                 // returned by stitching, and only h comes from the XMP. This call
                                 // still fails the group when the calibration tags are missing.
