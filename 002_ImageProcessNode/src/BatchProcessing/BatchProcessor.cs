@@ -386,22 +386,22 @@ namespace ImageProcessNode.BatchProcessing
 
             foreach(var f in capturePoint.IIQFiles.Where(f => f.IsNadir))
             {
-                var s = f.StitchingGroup;
+                var stitchingGroup = f.StitchingGroup;
                 var head = f.HeadNo;
                 if(f.ColorType == IIQFile.kRGB)
                 {
-                    if(s > 0)
+                    if(stitchingGroup > 0)
                     {
-                        if(!groupRgbFiles.ContainsKey(s))
+                        if(!groupRgbFiles.ContainsKey(stitchingGroup))
                         {
-                            groupRgbFiles.Add(s, new SortedDictionary<int, IIQFile>());
+                            groupRgbFiles.Add(stitchingGroup, new SortedDictionary<int, IIQFile>());
                         }
 
                         // A duplicate HeadNo in a group is reported, and that file is converted on
                         // its own, while the first file with that head stays in the group.
-                        if(!groupRgbFiles[s].TryAdd(head, f))
+                        if(!groupRgbFiles[stitchingGroup].TryAdd(head, f))
                         {
-                            PrintError($"Stitching group {s} does not have images with unique headNo");
+                            PrintError($"Stitching group {stitchingGroup} does not have images with unique headNo");
                             noStitchingRgbFiles.Add(f);
                         }
                     }
@@ -412,16 +412,16 @@ namespace ImageProcessNode.BatchProcessing
                 }
                 else //NIR
                 {
-                    if(s > 0)
+                    if(stitchingGroup > 0)
                     {
-                        if(!groupNirFiles.ContainsKey(s))
+                        if(!groupNirFiles.ContainsKey(stitchingGroup))
                         {
-                            groupNirFiles.Add(s, new SortedDictionary<int, IIQFile>());
+                            groupNirFiles.Add(stitchingGroup, new SortedDictionary<int, IIQFile>());
                         }
 
-                        if(!groupNirFiles[s].TryAdd(head, f))
+                        if(!groupNirFiles[stitchingGroup].TryAdd(head, f))
                         {
-                            PrintError($"Stitching group {s} does not have images with unique headNo");
+                            PrintError($"Stitching group {stitchingGroup} does not have images with unique headNo");
                             noStitchingNirFiles.Add(f);
                         }
                     }
@@ -433,24 +433,24 @@ namespace ImageProcessNode.BatchProcessing
             }
 
             // for stitching we always need two images. Remove anything without two, and add the single files to the list
-            foreach(var list in groupRgbFiles.Values)
+            foreach(var group in groupRgbFiles.Values)
             {
-                if(list.Count != 2)
+                if(group.Count != 2)
                 {
-                    foreach(var iiqFile in list.Values)
+                    foreach(var iiqFile in group.Values)
                     {
-                        PrintError($"Stitching Group contains {list.Count} files, and will not be stitched");
+                        PrintError($"Stitching Group contains {group.Count} files, and will not be stitched");
                         noStitchingRgbFiles.Add(iiqFile);
                     }
                 }
             }
-            foreach(var list in groupNirFiles.Values)
+            foreach(var group in groupNirFiles.Values)
             {
-                if(list.Count != 2)
+                if(group.Count != 2)
                 {
-                    foreach(var iiqFile in list.Values)
+                    foreach(var iiqFile in group.Values)
                     {
-                        PrintError($"Stitching Group contains {list.Count} files, and will not be stitched");
+                        PrintError($"Stitching Group contains {group.Count} files, and will not be stitched");
                         noStitchingNirFiles.Add(iiqFile);
                     }
                 }
@@ -459,12 +459,12 @@ namespace ImageProcessNode.BatchProcessing
             // Do stitching on the pairs
             if(_rgb)
             {
-                foreach(var list in groupRgbFiles.Values.Where(l => l.Count == 2))
+                foreach(var group in groupRgbFiles.Values.Where(l => l.Count == 2))
                 {
                     // SortedDictionary orders files by HeadNo, so the lower head number is always
                     // the left file and the master for stitching and output naming.
-                    var fileL = list.Values.ElementAt(0);
-                    var fileR = list.Values.ElementAt(1);
+                    var fileL = group.Values.ElementAt(0);
+                    var fileR = group.Values.ElementAt(1);
                     success &= ProcessStitch(fileL, fileR);
                 }
 
@@ -474,10 +474,10 @@ namespace ImageProcessNode.BatchProcessing
 
             if(_nir)
             {
-                foreach(var list in groupNirFiles.Values.Where(l => l.Count == 2))
+                foreach(var group in groupNirFiles.Values.Where(l => l.Count == 2))
                 {
-                    var fileL = list.Values.ElementAt(0);
-                    var fileR = list.Values.ElementAt(1);
+                    var fileL = group.Values.ElementAt(0);
+                    var fileR = group.Values.ElementAt(1);
                     success &= ProcessStitch(fileL, fileR);
                 }
 
