@@ -115,10 +115,10 @@ namespace ImageProcessNode.BatchProcessing
                             break;
                         case "IIQFiles":
                             // A JSON null leaves the default empty list in place.
-                            List<IIQFile>? iqqfiles = JsonSerializer.Deserialize<List<IIQFile>>(ref reader, options);
-                            if (iqqfiles != null)
+                            List<IIQFile>? iiqFiles = JsonSerializer.Deserialize<List<IIQFile>>(ref reader, options);
+                            if (iiqFiles != null)
                             {
-                                result.IIQFiles = iqqfiles;
+                                result.IIQFiles = iiqFiles;
                             }
                             break;
                         default:
