@@ -133,8 +133,6 @@ namespace ImageProcessNode
 
                 var rawFile = new RawImage(inputFile);
                 double outputFocalLengthInMm = 0;
-                // Convert fills outputFocalLengthInMm through the ref argument; it is later logged
-                // and optionally written into the JPEG.
                 var bitmap = rawFile.Convert(convertConfig, ref outputFocalLengthInMm);
 
                 switch (parameters.FileType)

@@ -189,7 +189,6 @@ namespace ImageProcessNode.BatchProcessing
                                 var toFrom = pointparameter[1].Split("-");
                                 if(toFrom.Length == 2 && int.TryParse(toFrom[0], out int from) && int.TryParse(toFrom[1], out int to))
                                 {
-                                    // The range is inclusive on both ends.
                                     for(int i = from; i <= to; i++)
                                     {
                                         var tuple = new Tuple<int, int>(lineno, i);
@@ -299,8 +298,6 @@ namespace ImageProcessNode.BatchProcessing
                     if(!_lineList.Contains(capturePoint.Line))
                     {
                         var tuple = new Tuple<int, int>(capturePoint.Line, capturePoint.Number);
-                        // Tuple equality compares by value, so a newly built (line, number) tuple
-                        // matches one stored from the -Points parsing.
                         if(!_capturePointList.Contains(tuple))
                         {
                             skip = true;
@@ -606,7 +603,7 @@ namespace ImageProcessNode.BatchProcessing
 
                 var irgPath = GetOutputPath(allRgb[0], _ext, "_Cir3");
                 // CIR4 always gets a .tiff path, because WriteStackedFile is called with allowJpeg
-                // false for it. Presumably a JPEG cannot hold the four-channel RGBI output.
+                // false for it.
                 var rgbiPath = GetOutputPath(allRgb[0], ".tiff", "_Cir4");
                 var ndviPath = GetOutputPath(allRgb[0], _ext, "_Ndvi");
 
@@ -1150,9 +1147,6 @@ namespace ImageProcessNode.BatchProcessing
 
             try
             {
-                // InvariantCulture makes the parse expect a dot as the decimal separator on every
-                // machine, e.g. "35.5" reads as 35.5 even where the local culture writes decimals
-                // with a comma.
                 double C = double.Parse(cMatch.Groups[1].Value, CultureInfo.InvariantCulture);
                 double H = double.Parse(hMatch.Groups[1].Value, CultureInfo.InvariantCulture);
                 return (C, H);

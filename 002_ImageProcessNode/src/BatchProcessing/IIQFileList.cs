@@ -209,14 +209,9 @@ namespace ImageProcessNode.BatchProcessing
                     return result;
                 }
             }
-            // This message names ProcessSpec, although it comes from the IIQFile reader.
             throw new JsonException("couldn't load ProcessSpec");
         }
 
-        /// <summary>
-        /// The write order differs from the read order for the two group numbers. Reading matches
-        /// by name, so the order has no effect on round-tripping.
-        /// </summary>
         public override void Write(Utf8JsonWriter writer, IIQFile value, JsonSerializerOptions options)
         {
             writer.WriteStartObject();
@@ -303,10 +298,6 @@ namespace ImageProcessNode.BatchProcessing
     [JsonConverter(typeof(IIQFileJsonConverter))]
     public class IIQFile
     {
-        /// <summary>
-        /// These are mutable static fields, so assigning one changes the value for every later
-        /// comparison.
-        /// </summary>
         public static string kRGB = "RGB";
         public static string kNIR = "NIR";
         public static string kFront = "Front";
@@ -327,17 +318,11 @@ namespace ImageProcessNode.BatchProcessing
         public string FileName { get; set; } = string.Empty;
         public string FullPath { get; set; } = string.Empty;
         public string UniqueId { get; set; } = string.Empty;
-        /// <summary>
-        /// Carried through as an opaque string. It is written back verbatim and never parsed here.
-        /// </summary>
         public string SerializedConvertConfig { get; set; } = string.Empty;
     }
 
     public class ProcessResult
     {
-        /// <summary>
-        /// The capture point is required, so every result is tied to the point it came from.
-        /// </summary>
         public ProcessResult(CapturePoint capturePoint)
         {
             CapturePoint = capturePoint;
@@ -345,9 +330,6 @@ namespace ImageProcessNode.BatchProcessing
 
         public List<string> Messages { get; set; } = new();     // Process result messages 
 
-        /// <summary>
-        /// Success and Skipped are separate flags. Nothing here keeps them consistent.
-        /// </summary>
         public bool Success { get; set; }
         public bool Skipped { get; set; }
         public CapturePoint CapturePoint { get; set; }

@@ -13,9 +13,6 @@ namespace ImageProcessNode.BatchProcessing
         public StitcherResult? Result { get; set; }
         public bool HasError { get; set; }
         public bool HasWarning { get; set; }
-        /// <summary>
-        /// Empty rather than null when there is no calibration data.
-        /// </summary>
         public byte[] Calibration { get; set; } = Array.Empty<byte>();
         public string ErrorMessage { get; set; } = string.Empty;
         public string GetMessageFromResult { get; set; } = string.Empty;
