@@ -186,8 +186,8 @@ namespace ImageProcessNode.BatchProcessing
                         {
                             if(pointparameter[1].Contains("-"))
                             {
-                                var toFrom = pointparameter[1].Split("-");
-                                if(toFrom.Length == 2 && int.TryParse(toFrom[0], out int from) && int.TryParse(toFrom[1], out int to))
+                                var fromTo = pointparameter[1].Split("-");
+                                if(fromTo.Length == 2 && int.TryParse(fromTo[0], out int from) && int.TryParse(fromTo[1], out int to))
                                 {
                                     for(int i = from; i <= to; i++)
                                     {
