@@ -100,7 +100,7 @@ namespace iXTrigger.UiMain
         private readonly UiConfigurationEventGroup _uiConfigurationEventGroup;
         private readonly ProjectEventGroup _projectEventGroup;
         private readonly CameraEventGroup _cameraEventGroup;
-        private readonly BindableCollection<Menu> _menuView = [];
+        private readonly BindableCollection<Menu> _menus = [];
         private System.Windows.Controls.Menu _menu;
         private readonly string _applicationName;
         private ProgramOptions _programOptions;
@@ -297,15 +297,15 @@ namespace iXTrigger.UiMain
 
             ProgressBar.Initialize(AddProgressBar);
 
-            Menu fileMenuView = new Menu("File", this, _keyboardHandler);
+            Menu fileMenu = new Menu("File", this, _keyboardHandler);
 
             if (programOptions.EnableProcessing)
             {
-                fileMenuView.AddActionMenu("Process All Images",
+                fileMenu.AddActionMenu("Process All Images",
                     Process, Key.P, ModifierKeys.Control);
                 if (_programOptions.Edition != ProgramOptions.ProgramEdition.Ixt1)
                 {
-                    fileMenuView.AddActionMenu("Process Selected Images",
+                    fileMenu.AddActionMenu("Process Selected Images",
                         ProcessSelected);
                 }
             }
@@ -320,7 +320,7 @@ namespace iXTrigger.UiMain
 
             if (programOptions.EnableCopying)
             {
-                fileMenuView.AddActionMenu("Copy Images", ImportFromFileSystem, Key.None, ModifierKeys.None,
+                fileMenu.AddActionMenu("Copy Images", ImportFromFileSystem, Key.None, ModifierKeys.None,
                     "Copy files or folders using current copy recipe");
             }
 
@@ -330,10 +330,10 @@ namespace iXTrigger.UiMain
                 settingsIcon = System.Windows.Application.Current.Resources["SettingsIcon"] as DrawingImage;
             }
 
-            fileMenuView.AddActionMenu("Settings", () => { GoToViewModel(_settingsViewModel); },
+            fileMenu.AddActionMenu("Settings", () => { GoToViewModel(_settingsViewModel); },
                 Key.S, ModifierKeys.None, string.Empty, settingsIcon);
-            fileMenuView.AddMenuSeparator();
-            fileMenuView.AddActionMenu("Exit", OnClose);
+            fileMenu.AddMenuSeparator();
+            fileMenu.AddActionMenu("Exit", OnClose);
 
             Menu helpMenu = new Menu("Help", this, _keyboardHandler);
             helpMenu.AddActionMenu("Keyboard Shortcuts", ShowHelp,
@@ -528,30 +528,30 @@ namespace iXTrigger.UiMain
             StatusBarViewModel = new UiStatusBarViewModel(_keyboardHandler, projectEventGroup);
 
             // create main Menu
-            _menuView.Add(fileMenuView);
-            _menuView.Add(_thumbnailViewModel.Menu);
-            _menuView.Add(_imageViewModel.Menu);
+            _menus.Add(fileMenu);
+            _menus.Add(_thumbnailViewModel.Menu);
+            _menus.Add(_imageViewModel.Menu);
             if (_uiConfigurationEventGroup.IsDebugMode.Data)
             {
-                _menuView.Add(_testMenu);
+                _menus.Add(_testMenu);
             }
 
             if (_cameraSettingsViewModel != null)
             {
-                _menuView.Add(_cameraSettingsViewModel.Menu);
+                _menus.Add(_cameraSettingsViewModel.Menu);
             }
 
             if (_reviewViewModel != null)
             {
-                _menuView.Add(_reviewViewModel.Menu);
+                _menus.Add(_reviewViewModel.Menu);
             }
 
             if (_copyViewModel != null)
             {
-                _menuView.Add(_copyViewModel.Menu);
+                _menus.Add(_copyViewModel.Menu);
             }
 
-            _menuView.Add(helpMenu);
+            _menus.Add(helpMenu);
 
             // _goBackMenu is always assigned earlier, so Back starts disabled with an empty stack.
             if (_goBackMenu != null)
@@ -1265,18 +1265,18 @@ namespace iXTrigger.UiMain
                 // Menu items may already belong to another menu control, so each is detached from
                 // its old parent before being added here; WPF does not allow one element to have
                 // two logical parents.
-                foreach (var view1 in _menuView)
+                foreach (var menu in _menus)
                 {
-                    if (view1.MenuItem != null)
+                    if (menu.MenuItem != null)
                     {
                         // Menus whose MenuItem is null are skipped and do not appear in the main
                         // menu.
-                        if (view1.MenuItem.Parent is System.Windows.Controls.Menu parent)
+                        if (menu.MenuItem.Parent is System.Windows.Controls.Menu parent)
                         {
-                            parent.Items.Remove(view1.MenuItem);
+                            parent.Items.Remove(menu.MenuItem);
                         }
 
-                        _menu.Items.Add(view1.MenuItem);
+                        _menu.Items.Add(menu.MenuItem);
                     }
                 }
             }
@@ -1667,10 +1667,10 @@ namespace iXTrigger.UiMain
                 InfoBar.ExternalDrives.Clear();
                 foreach (var driveInformation in externalDrives)
                 {
-                    ExternalCardViewModel tmpExternalCardViewModel =
+                    ExternalCardViewModel externalCardViewModel =
                         new ExternalCardViewModel(driveInformation, "External drive");
-                    tmpExternalCardViewModel.OpenCardEvent += OpenCopyWindow;
-                    InfoBar.ExternalDrives.Add(tmpExternalCardViewModel);
+                    externalCardViewModel.OpenCardEvent += OpenCopyWindow;
+                    InfoBar.ExternalDrives.Add(externalCardViewModel);
                 }
             }
         }
@@ -2287,7 +2287,7 @@ namespace iXTrigger.UiMain
         {
             var shortcuts = new List<Dictionary<string, List<KeyList>>>();
 
-            foreach (var menu in _menuView)
+            foreach (var menu in _menus)
             {
                 if (menu.DynamicMenuKeys.Count > 0)
                 {
