@@ -325,7 +325,7 @@ namespace iXTrigger.UiMain
             }
 
             DrawingImage settingsIcon = null;
-            if (System.Windows.Application.Current.Resources.Contains(("SettingsIcon")))
+            if (System.Windows.Application.Current.Resources.Contains("SettingsIcon"))
             {
                 settingsIcon = System.Windows.Application.Current.Resources["SettingsIcon"] as DrawingImage;
             }
@@ -374,8 +374,7 @@ namespace iXTrigger.UiMain
                 _testMenu.AddActionMenu("Show Alarms", OnOpenAlarmWindow);
             }
 
-            Menu viewMenu = null;
-            viewMenu = new Menu("View", this, _keyboardHandler);
+            Menu viewMenu = new Menu("View", this, _keyboardHandler);
             _goBackMenu = viewMenu.AddActionMenu("Back", OnPreviousView, Key.Escape);
             viewMenu.AddMenuSeparator();
             viewMenu.AddActionMenu("Thumbnails", () => { GoToViewModel(_thumbnailViewModel); }, Key.T);
@@ -434,7 +433,7 @@ namespace iXTrigger.UiMain
             // SaveRecipe is chained after any handler already set, so updating a recipe in the
             // image view also writes it out as an indented JSON file named after the recipe, with
             // ".txt" added, in the recipe folder.
-            _imageViewModel.OnUpdateRecipe = (Action<ProcessRecipe>)Delegate.Combine(_imageViewModel.OnUpdateRecipe, (Action<ProcessRecipe>)SaveRecipe);
+            _imageViewModel.OnUpdateRecipe += SaveRecipe;
 
             if (_uiConfigurationEventGroup.IsDebugMode.Data)
             {
@@ -491,10 +490,7 @@ namespace iXTrigger.UiMain
 
             if (fileCopyManager != null)
             {
-                if (fileCopyManager != null)
-                {
-                    fileCopyManager.IsRunningEvent += OnFileCopyManagerIsRunning;
-                }
+                fileCopyManager.IsRunningEvent += OnFileCopyManagerIsRunning;
 
                 if (programOptions.EnableCopying)
                 {
@@ -898,7 +894,7 @@ namespace iXTrigger.UiMain
                                 Strings.Lookup("Generic", "Unable to set ImageSDK to use Cuda - try to upgrade the NVIDIA driver"), 10);
                         }
 
-                        Logger.LogWarning("Unable to use Cuda. Exception: " + exception.Message + "");
+                        Logger.LogWarning("Unable to use Cuda. Exception: " + exception.Message);
                     }
 
                     break;
@@ -950,8 +946,7 @@ namespace iXTrigger.UiMain
 
         private void GenerateLogs()
         {
-            iXTrigger.UiMain.UiGenerateLogs.GenerateLogsViewModel generateLogsViewModel =
-                new iXTrigger.UiMain.UiGenerateLogs.GenerateLogsViewModel();
+            GenerateLogsViewModel generateLogsViewModel = new GenerateLogsViewModel();
             PopupMessage.ShowYesNoWithContent(-1, "Generate Logs", generateLogsViewModel, () =>
              {
                  if (!generateLogsViewModel.AnyLogSelected)
@@ -1528,7 +1523,7 @@ namespace iXTrigger.UiMain
                 try
                 {
                     using (var icon =
-                           System.Drawing.Icon.ExtractAssociatedIcon((AppDomain.CurrentDomain.BaseDirectory ?? ".") +
+                           System.Drawing.Icon.ExtractAssociatedIcon(AppDomain.CurrentDomain.BaseDirectory +
                                                                      "/" + _iconName + ".ico"))
                     {
                         return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
@@ -1995,8 +1990,7 @@ namespace iXTrigger.UiMain
             };
 
             var result = openFileDialog.ShowDialog();
-            // ShowDialog returns a nullable bool; only an explicit true continues.
-            if (result != null && (bool)result)
+            if (result == true)
             {
                 // With CheckFileExists off, accepting the dialog while the placeholder title is
                 // still the file name means a folder was chosen, so its directory is added instead
@@ -2391,7 +2385,7 @@ namespace iXTrigger.UiMain
             }
             else
             {
-                window = (viewModel.GetView() as Window);
+                window = viewModel.GetView() as Window;
                 if (window != null)
                 {
                     window.Activate();
