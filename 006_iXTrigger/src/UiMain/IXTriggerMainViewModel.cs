@@ -230,8 +230,6 @@ namespace iXTrigger.UiMain
                 uiConfigurationEventGroup, !_programOptions.EnableAerial);
 
             _uiDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-            // Events delivered through this dispatcher reach HandleDataEvent on the constructing
-            // thread at Normal priority.
             _dataEventDispatcher = new DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher,
                 System.Windows.Threading.DispatcherPriority.Normal);
 
@@ -239,8 +237,6 @@ namespace iXTrigger.UiMain
             _projectEventGroup.IsFilesImported.Subscribe(_dataEventDispatcher, (int)EventId.kIsFilesImported);
             _projectEventGroup.SelectedThumbnailImageId.Subscribe(_dataEventDispatcher,
                 (int)EventId.kSelectedThumbnailImageId);
-            // The recipe list and the selected recipe share one client id, so either change runs
-            // the same handler.
             _uiConfigurationEventGroup.ProcessRecipeListChanged.Subscribe(_dataEventDispatcher,
                 (int)EventId.kProcessRecipesChanged);
             _uiConfigurationEventGroup.SelectedProcessRecipe.Subscribe(_dataEventDispatcher,
@@ -280,12 +276,8 @@ namespace iXTrigger.UiMain
             _distributedProcessManager = processManager.DistributedProcessManager;
 
             _imageFileManager.ImagesChangedEvent += OnImageFileImagesChangedEvent;
-            // The static GPS-time flag is seeded once here, then kept up to date through
-            // kGpsTimeIsUTC events.
             ImageMetaData.GpsTimeIsUTC = _cameraEventGroup.GpsTimeIsUTC.Data;
 
-            // Card support is wired only when both the monitor and the drive helper are given;
-            // otherwise UpdateExternalDrives returns early.
             if (cardMonitor != null && logicalDriveHelper != null)
             {
                 _cardMonitor = cardMonitor;
@@ -405,7 +397,6 @@ namespace iXTrigger.UiMain
             _selectedBrush = System.Windows.Application.Current.FindResource("SelectionBrush") as Brush;
             _unselectedBrush = System.Windows.Application.Current.FindResource("ColorGrayBrush") as Brush;
             var green = System.Windows.Application.Current.FindResource("Green") as Color?;
-            // If the theme colors are missing, built-in green and red are used as fallbacks.
             _greenBrush = new SolidColorBrush(green ?? Color.FromRgb(0x00, 0xAE, 0x00));
             var red = System.Windows.Application.Current.FindResource("Red") as Color?;
             _redBrush = new SolidColorBrush(red ?? Color.FromRgb(0xFF, 0x00, 0x00));
@@ -430,9 +421,6 @@ namespace iXTrigger.UiMain
                 keyboardHandler, windowManager,
                 processRecipeManager, programOptions);
 
-            // SaveRecipe is chained after any handler already set, so updating a recipe in the
-            // image view also writes it out as an indented JSON file named after the recipe, with
-            // ".txt" added, in the recipe folder.
             _imageViewModel.OnUpdateRecipe += SaveRecipe;
 
             if (_uiConfigurationEventGroup.IsDebugMode.Data)
@@ -549,7 +537,6 @@ namespace iXTrigger.UiMain
 
             _menus.Add(helpMenu);
 
-            // _goBackMenu is always assigned earlier, so Back starts disabled with an empty stack.
             if (_goBackMenu != null)
             {
                 _goBackMenu.IsEnabled = false;
@@ -572,11 +559,7 @@ namespace iXTrigger.UiMain
             // Drain any messages that were produced before this VM subscribed.
             foreach (var pending in StatusBar.GetAllMessages())
             {
-                // Pending message times are rebased onto the status bar reference time and clamped
-                // at zero, so a message stamped before the reference never gets a negative start.
                 var elapsed = Math.Max(0L, pending.StartMs - StatusBar.ReferenceTimeMs);
-                // Drained messages are replayed as already complete, with a 20 second display
-                // time.
                 OnStatusBarStart(pending.Id, elapsed, true, pending.Message, 20);
             }
 
@@ -589,8 +572,6 @@ namespace iXTrigger.UiMain
             _keyboardHandler.AddClient(_processControlViewModel);
 
             BuildShortcutHelpText();
-            // Review is the start view. It is null without a camera manager, and in that case the
-            // Contents setter leaves the contents empty.
             Contents = _reviewViewModel;
         }
 
@@ -612,8 +593,6 @@ namespace iXTrigger.UiMain
 
         private void IncrementNoOfParallelJobs()
         {
-            // There is no upper bound here; only the decrement is clamped, so that at least one
-            // parallel job always remains.
             _distributedProcessManager.MaxNoOfParallelJobs++;
             StatusBar.Status($"Max Job Nodes: {_distributedProcessManager.MaxNoOfParallelJobs}", 10);
         }
@@ -632,9 +611,6 @@ namespace iXTrigger.UiMain
             NotifyOfPropertyChange(nameof(IsSelectImageViewEnabled));
         }
 
-        /// <summary>
-        /// Levels outside 0 to 2 leave the alarm display unchanged.
-        /// </summary>
         private void OnAlarm(int alarmLevel)
         {
             switch (alarmLevel)
@@ -663,16 +639,12 @@ namespace iXTrigger.UiMain
 
         private async void Diagnostics()
         {
-            // Any exception while collecting logs or exporting is caught and logged as a warning,
-            // and the busy cursor is disposed then as well.
             BusyCursor busyCursor = new BusyCursor();
             try
             {
                 var optionalDiagnosticsFiles = new Dictionary<string, string>();
                 optionalDiagnosticsFiles.Add("Recipe",
                     ((IApplicationContext)System.Windows.Application.Current).RecipeFolder);
-                // Camera logs are included only when a camera manager exists and at least one log
-                // was fetched into the camera log folder.
                 if (_cameraManager != null &&
                     (await _cameraManager.GetCameraLogsAsync(
                         ((IApplicationContext)System.Windows.Application.Current).CameraLogFolder, true) > 0))
@@ -870,8 +842,6 @@ namespace iXTrigger.UiMain
                     {
                         switch (_uiConfigurationEventGroup.ProcessType.Data)
                         {
-                            // Auto is treated the same as Cuda: the SDK is asked for Cuda, and
-                            // IsCudaUsed is set only if SetArchitecture does not throw.
                             case UiConfigurationEventGroup.ImageSdkProcessType.Auto:
                             case UiConfigurationEventGroup.ImageSdkProcessType.Cuda:
                                 Sdk.SetArchitecture(Sdk.Architecture.Cuda);
@@ -885,8 +855,6 @@ namespace iXTrigger.UiMain
                     }
                     catch (Exception exception)
                     {
-                        // The driver hint is shown only for an explicit Cuda choice; a failed Auto
-                        // attempt is only logged, and IsCudaUsed keeps its previous value.
                         if (_uiConfigurationEventGroup.ProcessType.Data ==
                             UiConfigurationEventGroup.ImageSdkProcessType.Cuda)
                         {
@@ -985,8 +953,6 @@ namespace iXTrigger.UiMain
             {
                 filesToReRead.Add(imageData.AbsoluteRawPath);
             }
-            // With no images there is nothing to reload, and the project is left untouched instead
-            // of being cleared.
             if (filesToReRead.Count == 0)
             {
                 return;
@@ -1106,8 +1072,6 @@ namespace iXTrigger.UiMain
                     // drive.
                     if (processRecipe.DestinationRootDirectory.Length > 0)
                     {
-                        // This assumes the destination begins with a drive letter; a UNC path
-                        // would yield a backslash here.
                         var drive = processRecipe.DestinationRootDirectory.Substring(0, 1).ToUpper();
                         var noDriveFound = true;
                         foreach (var drv in _outputDriveList)
@@ -1135,8 +1099,6 @@ namespace iXTrigger.UiMain
 
         private void SelectImageForViewing(string path, bool forceOpenImageViewer)
         {
-            // If no image has this ScpRawPath, FirstOrDefault returns null and the overload below
-            // ignores the request.
             ImageFile selectedImage = _imageFileManager.Images.FirstOrDefault(i => i.ScpRawPath == path);
             SelectImageForViewing(selectedImage, forceOpenImageViewer);
         }
@@ -1149,8 +1111,6 @@ namespace iXTrigger.UiMain
             }
 
             _imageFileManager.SelectOne(imageFile);
-            // The selection always changes, but the image view is switched to only when it is
-            // already visible or the caller forces it.
             if (_imageViewModel.IsVisible || forceOpenImageViewer)
             {
                 EditAdjustment();
@@ -1207,10 +1167,6 @@ namespace iXTrigger.UiMain
                 }
             }
         }
-        /// <summary>
-        /// ProgressBarList changes go through AddProgressBar and RemoveProgressBar, which raise
-        /// this notification so the visibility binding updates.
-        /// </summary>
         public bool ShowProgressBars => ProgressBarList.Count > 0;
 
         private IProgressBar AddProgressBar(string title, Action cancelAction = null)
@@ -1264,8 +1220,6 @@ namespace iXTrigger.UiMain
                 {
                     if (menu.MenuItem != null)
                     {
-                        // Menus whose MenuItem is null are skipped and do not appear in the main
-                        // menu.
                         if (menu.MenuItem.Parent is System.Windows.Controls.Menu parent)
                         {
                             parent.Items.Remove(menu.MenuItem);
@@ -1681,8 +1635,6 @@ namespace iXTrigger.UiMain
 
         private void OnStatusBarStart(int id, long startMs, bool isComplete, string message, int seconds)
         {
-            // The queue is shared with other threads and is locked for every enqueue; the signal
-            // is sent after the lock is released.
             lock (_projectEventGroup.StatusBarQueue)
             {
                 _projectEventGroup.StatusBarQueue.Enqueue(new StatusMessage(id, startMs, message, isComplete));
@@ -1720,8 +1672,6 @@ namespace iXTrigger.UiMain
 
         private void OnPreviousView()
         {
-            // With an empty stack, Back does nothing. After a pop, Back stays enabled only while
-            // more views remain on the stack.
             if (_viewModelStack.Count > 0)
             {
                 Contents = _viewModelStack.Peek();
@@ -1747,8 +1697,6 @@ namespace iXTrigger.UiMain
 
         private void OnCameraListChanged(ConcurrentDictionary<string, CameraProxy> cameraList)
         {
-            // The info bar shows the camera button if any camera in the list is available, and
-            // hides it otherwise.
             foreach (var cameraProxy in cameraList)
             {
                 if (cameraProxy.Value.Available)
@@ -1777,7 +1725,6 @@ namespace iXTrigger.UiMain
                 else
                 {
                     var text = Strings.Lookup("Generic", "Images");
-                    // Exactly one image uses the singular label; zero images clears the text.
                     if (noOfImages == 1)
                     {
                         text = Strings.Lookup("Generic", "Image");
@@ -1795,8 +1742,6 @@ namespace iXTrigger.UiMain
             Execute.OnUIThread(() =>
             {
                 ProcessingProjectInProgress = processingInProgress;
-                // MainMenu is the menu taken from the view in OnViewLoaded; if processing starts
-                // before the view has loaded, this dereferences null.
                 MainMenu.IsEnabled = !processingInProgress;
                 _keyboardHandler.IsEnabled = !processingInProgress;
                 IsShortcutKeysEnabled = !processingInProgress;
@@ -1822,9 +1767,6 @@ namespace iXTrigger.UiMain
 
             if (viewModel != Contents)
             {
-                // Contents is dereferenced without a null check, so GoToViewModel must not be
-                // called before Contents has been set. The constructor sets it last, to the review
-                // view model, which is null when there is no camera manager.
                 var previous = Contents;
                 Contents = viewModel;
                 // A switch the Contents setter refused leaves nothing on the stack.
@@ -2022,8 +1964,6 @@ namespace iXTrigger.UiMain
         public ConvertConfig CreateConvertConfig()
         {
             var config = new ConvertConfig();
-            // Preview conversion renders at one tenth scale with fixed dehaze, clarity and
-            // sharpening settings.
             config.SetOutputScale(0.1);
             config.SetAerialDehazing(0.8f, 2, 1.0f);
             config.SetClarity(1, 0.5f);
@@ -2042,8 +1982,6 @@ namespace iXTrigger.UiMain
 
         private void EditAdjustment(Guid processRecipeId)
         {
-            // The image view requires at least one loaded image and a selected process recipe, and
-            // shows a popup otherwise.
             if (_imageFileManager.Images.Count == 0)
             {
                 PopupMessage.Show(-1, Strings.Lookup("Message.Title", "View Image"), Strings.Lookup("Message.Message",
@@ -2105,8 +2043,6 @@ namespace iXTrigger.UiMain
             try
             {
                 text = JsonSerializer.Serialize(processRecipe, options);
-                // The recipe name is used directly as the file name; any failure, such as invalid
-                // characters, is only logged as a warning.
                 var filePath = Path.Combine(((IApplicationContext)System.Windows.Application.Current).RecipeFolder, processRecipe.Name);
 
                 File.WriteAllText(filePath + ".txt", text);
@@ -2164,8 +2100,6 @@ namespace iXTrigger.UiMain
                     Logger.LogInformation("PerformanceDashboard: Initialized CaptureManager events");
                 }
 
-                // This warning is logged after a successful setup as well, because nothing returns
-                // before it.
                 Logger.LogWarning("PerformanceDashboard: Could not initialize dashboard");
             }
             catch (Exception ex)
@@ -2377,8 +2311,6 @@ namespace iXTrigger.UiMain
             }
 
             Window window = null;
-            // An inactive model is shown as a new window; an active one is brought to the front
-            // and restored if minimized.
             if (viewModel.IsActive == false)
             {
                 _windowManager.ShowWindowAsync(viewModel);
@@ -2414,10 +2346,6 @@ namespace iXTrigger.UiMain
             InfoBar.IsEnabled = true;
         }
 
-        /// <summary>
-        /// Values are used as client ids in Subscribe and cast back in HandleDataEvent.
-        /// kIsFilesImported is subscribed but has no case, so it does nothing.
-        /// </summary>
         private enum EventId
         {
             kIsFilesImported,
