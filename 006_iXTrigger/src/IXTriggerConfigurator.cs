@@ -285,7 +285,7 @@ namespace iXTrigger
       _storage.RegisterDataEvent(uiConfigurationEventGroup.InfoBarShowThumbnailSize, "InfoBarShowThumbnailSize", "Settings");
 
       _storage.RegisterDataEvent(uiConfigurationEventGroup.InfoBarShowDestinationDirectory, "InfoBarShowDestinationDirectory", "Settings");
-                 
+
 
       var projectEventGroup = new ProjectEventGroup();
 
@@ -403,14 +403,13 @@ namespace iXTrigger
       });
       #endregion
 
-#region setup recipes
+      #region setup recipes
 
 
       progress.ProgressText = "Image Adjustment Recipes";
       progress.IncrementProgress = 1;
 
-      // BaseDirectory is not expected to be null; "." is a fallback to the working directory.
-      var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory ?? ".", "Recipes");
+      var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recipes");
       var recipeManager = new ProcessRecipeManager(folder, uiConfigurationEventGroup, _programOptions.EnableSelectRecipes);
 
       _geometricCalibrationManager = new GeometricCalibrationManager(Path.Combine(_applicationContext.GeometricCalibrationsFolder, "GeometricCalibrations.txt"));
@@ -441,8 +440,8 @@ namespace iXTrigger
       var imageSdkVersion = Sdk.GetVersion();
       // A major version of 0 leaves the version text out of the log line and keeps only the build
       // hash and date.
-      var imageSDkMajorVersion = (imageSdkVersion.Major != 0) ? $" {imageSdkVersion.Major}.{imageSdkVersion.Minor}.{imageSdkVersion.Build}," : "";
-      Logger.LogInformation($"{applicationName} is using ImageSDK{imageSDkMajorVersion} #{Sdk.GetBuildHash()}, from: {Sdk.GetBuildDate()}");
+      var imageSdkMajorVersion = (imageSdkVersion.Major != 0) ? $" {imageSdkVersion.Major}.{imageSdkVersion.Minor}.{imageSdkVersion.Build}," : "";
+      Logger.LogInformation($"{applicationName} is using ImageSDK{imageSdkMajorVersion} #{Sdk.GetBuildHash()}, from: {Sdk.GetBuildDate()}");
 
       //The IsCudaSupported function checks if the computer supports CUDA. If so it checks the driver minimum driver version too.
       var cudaIsSupported = Sdk.IsCudaSupported(out var errorString);
@@ -620,7 +619,7 @@ namespace iXTrigger
 
       // The backup runs after the windows are closed. If Terminate runs on the licence-only path,
       // _storage was never assigned and is still null here.
-      _storage.CreateBackup(true);      
+      _storage.CreateBackup(true);
     }
 
     private void SetupViewLocator(string viewFolderName)
