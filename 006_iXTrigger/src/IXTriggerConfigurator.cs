@@ -170,8 +170,6 @@ namespace iXTrigger
       }
       #endregion
 
-      // EnableTouchUI is set to true just above, so the Desktop folder and the desktop skin are
-      // never picked here. The branches are kept so the flag alone selects the UI.
       var viewFolderName = _programOptions.EnableTouchUI ? "Touch" : "Desktop";
       SetupViewLocator(viewFolderName);
 
@@ -293,8 +291,6 @@ namespace iXTrigger
 
 
       CameraEventGroup cameraEventGroup = null;
-      // With camera support off, cameraEventGroup stays null and none of the camera services are
-      // created; they are passed on as null.
       if (_programOptions.EnableCameraSupport)
       {
         cameraEventGroup = new CameraEventGroup();
@@ -438,8 +434,6 @@ namespace iXTrigger
       Sdk.Initalize();
 
       var imageSdkVersion = Sdk.GetVersion();
-      // A major version of 0 leaves the version text out of the log line and keeps only the build
-      // hash and date.
       var imageSdkMajorVersion = (imageSdkVersion.Major != 0) ? $" {imageSdkVersion.Major}.{imageSdkVersion.Minor}.{imageSdkVersion.Build}," : "";
       Logger.LogInformation($"{applicationName} is using ImageSDK{imageSdkMajorVersion} #{Sdk.GetBuildHash()}, from: {Sdk.GetBuildDate()}");
 
@@ -449,8 +443,6 @@ namespace iXTrigger
 
       try
       {
-        // Auto is handled exactly like CUDA: it does not check cudaIsSupported. A failure drops
-        // into the catch below.
         switch (uiConfigurationEventGroup.ProcessType.Data)
         {
           case UiConfigurationEventGroup.ImageSdkProcessType.CPU:
@@ -466,8 +458,6 @@ namespace iXTrigger
       }
       catch (Exception e)
       {
-        // The status bar message appears only when CUDA was chosen explicitly; Auto falls back
-        // with just the log warning.
         if (uiConfigurationEventGroup.ProcessType.Data == UiConfigurationEventGroup.ImageSdkProcessType.CUDA)
         {
           StatusBar.Status(Strings.Lookup("Generic", "Unable to set ImageSDK to use Cuda - try to upgrade the NVIDIA driver"), 10);
@@ -500,7 +490,6 @@ namespace iXTrigger
         }
       });
 
-      // The ImageSDK thread pool is fixed at 12 threads whatever the number of processor cores.
       Sdk.SetThreadPoolThreadCount(12);
 
       var cameraSdkVersion = P1.CameraSdk.Sdk.Get.GetVersion();
@@ -511,9 +500,6 @@ namespace iXTrigger
 
       #region UIMain Init
 
-      // The nulls stand for the connection manager and the file mover, which this tool does not
-      // use. The camera arguments are null when camera support is off, except
-      // _cameraManager.CaptureManager, which is dereferenced directly here.
       var model = new IXTriggerMainViewModel(
         applicationName,
         _programOptions,
@@ -553,7 +539,6 @@ namespace iXTrigger
 
       #endregion
 
-      // Jumps straight to the maximum, whatever number of steps were counted so far.
       progress.Progress = maxProgress;
       _windowManager.ShowWindowAsync(model);
 
@@ -575,15 +560,10 @@ namespace iXTrigger
         var dialogTitle = "Warning";
         var dialogMessage = $"Another instance of {proc.ProcessName} is already running,\nwhich can lead to highly unpredictable results\n\nIt is strongly recommended to run only one instance.\n\nIf it cannot be terminated, a restart of the computer should help\n\nContinue anyway?";
 
-        // Answering yes does nothing and lets this copy carry on; answering no calls Terminate,
-        // which closes every open window.
         PopupMessage.ShowYesNo(-1 /*messageBoxId*/, dialogTitle, dialogMessage, () => { }, Terminate, null, true);
       }
     }
 
-    /// <summary>
-    /// Leaves the count at 0 whenever the generator is idle, whatever queue length is reported.
-    /// </summary>
     private void OnPreviewGeneratorStatusChanged(bool isRunning, int noOfFilesInQueue)
     {
       if (isRunning)
