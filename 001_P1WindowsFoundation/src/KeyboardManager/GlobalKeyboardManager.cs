@@ -45,19 +45,19 @@ namespace P1WindowsFoundation.KeyboardManager
                 return;
 
             var modifier = Keyboard.Modifiers; // e.g. control
-            string ks = keyboardUtils.ConvertKeysToString(args.Key, modifier);
+            string pressedShortcut = keyboardUtils.ConvertKeysToString(args.Key, modifier);
 
             // Iterate over global key list
-            foreach (var value in _globalKeyList.Values)
+            foreach (var keyLists in _globalKeyList.Values)
             {
-                foreach (var keyValue in value)
+                foreach (var keyList in keyLists)
                 {
                     // Keys are compared by their display string, so two registrations that render
                     // the same, such as layout-dependent punctuation, count as the same shortcut.
-                    if (keyboardUtils.ConvertKeysToString(keyValue.Key, keyValue.ModifierKeys) == ks)
+                    if (keyboardUtils.ConvertKeysToString(keyList.Key, keyList.ModifierKeys) == pressedShortcut)
                     {
-                        if (keyValue.Action != null)
-                            keyValue.Action();
+                        if (keyList.Action != null)
+                            keyList.Action();
 
                         // The first match wins and marks the event handled, which stops WPF from
                         // raising the non-preview KeyDown; later duplicates never run.

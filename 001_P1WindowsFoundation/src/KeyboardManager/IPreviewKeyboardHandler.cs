@@ -35,13 +35,13 @@ namespace P1WindowsFoundation.KeyboardManager
         {
             var element = Keyboard.FocusedElement;
 
-            var tt = element as System.Windows.FrameworkElement;
+            var frameworkElement = element as System.Windows.FrameworkElement;
 
             bool thisIsInputControl = false;
-            if (tt is not null)
+            if (frameworkElement is not null)
             {
                 
-                if (tt.GetType().Name == "TextBox" || tt.GetType().Name == "MenuItem" || tt.GetType().Name == "ItemsTextBox")
+                if (frameworkElement.GetType().Name == "TextBox" || frameworkElement.GetType().Name == "MenuItem" || frameworkElement.GetType().Name == "ItemsTextBox")
                 {
                     thisIsInputControl = true;
                 }
@@ -54,7 +54,7 @@ namespace P1WindowsFoundation.KeyboardManager
                 // next keys reach the shortcut handlers.
                 if (thisIsInputControl && args.Key == Key.Escape)
                 {
-                    DependencyObject parent = tt.Parent;
+                    DependencyObject parent = frameworkElement.Parent;
                     while (parent != null)
                     {
                         if (parent is UIElement p && p.Focusable)
@@ -100,19 +100,19 @@ namespace P1WindowsFoundation.KeyboardManager
                 keyString = GetCharsFromKeys(convertedKey, shiftModifier, altModifier);
             }
 
-            string ks = "";
+            string shortcut = "";
             if (modifierString == "")
             {
-                ks = keyString;
+                shortcut = keyString;
             }
             else
             {
                 // For example, Control with S gives "Ctrl+S" and Control|Shift with S gives
                 // "Ctrl+Shift+S".
-                ks = modifierString + "+" + keyString;
+                shortcut = modifierString + "+" + keyString;
             }
 
-            return ks;
+            return shortcut;
         }
 
         static string GetCharsFromKeys(Keys keys, bool shift, bool altGr)
