@@ -18,16 +18,16 @@ namespace P1WindowsFoundation.Resources.Converters
         {
             // The bound value must be a MessageBoxButton and the parameter must not be null;
             // either violation throws here.
-            var v = (MessageBoxButton)value;
+            var buttons = (MessageBoxButton)value;
             var param = parameter.ToString();
 
-            if ((v == MessageBoxButton.OK) && param == "OK")
+            if ((buttons == MessageBoxButton.OK) && param == "OK")
                 return Visibility.Visible;
-            if ((v == MessageBoxButton.OKCancel) && param == "OKCancel")
+            if ((buttons == MessageBoxButton.OKCancel) && param == "OKCancel")
                 return Visibility.Visible;
-            if ((v == MessageBoxButton.YesNo) && param == "YesNo")
+            if ((buttons == MessageBoxButton.YesNo) && param == "YesNo")
                 return Visibility.Visible;
-            if ((v == MessageBoxButton.YesNoCancel) && param == "YesNoCancel")
+            if ((buttons == MessageBoxButton.YesNoCancel) && param == "YesNoCancel")
                 return Visibility.Visible;
 
             // Any mismatch, including an unrecognised parameter string, collapses the element
