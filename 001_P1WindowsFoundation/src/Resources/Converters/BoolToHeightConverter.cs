@@ -48,10 +48,9 @@ namespace P1WindowsFoundation.Resources.Converters
             }
         }
 
-
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is bool && ((bool)value) == true)
+            if (value is true)
             {
                 return _onGridLength;
             }
