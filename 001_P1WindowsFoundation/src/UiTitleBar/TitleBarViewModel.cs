@@ -14,11 +14,11 @@ namespace P1WindowsFoundation.UiTitleBar;
 /// </summary>
 public class TitleBarViewModel : PropertyChangedBase
 {
-    public TitleBarViewModel(UiWindow uiWindow, Action closeButtonDelegate, bool ShowMaximize, string iconName = "")
+    public TitleBarViewModel(UiWindow uiWindow, Action closeButtonDelegate, bool showMaximize, string iconName = "")
     {
         _uiWindow = uiWindow;
         _closeButtonDelegate = closeButtonDelegate;
-        _showMaximize = ShowMaximize;
+        _showMaximize = showMaximize;
         _title = uiWindow.WindowTitle;
         _project = "";
         string defaultName = AppDomain.CurrentDomain.FriendlyName;
@@ -194,13 +194,13 @@ public class TitleBarViewModel : PropertyChangedBase
 
                 // The path is the base directory plus "/", the icon name and ".ico"; a name of
                 // "App" resolves to "<base>/App.ico".
-                using var _icon = System.Drawing.Icon.ExtractAssociatedIcon((AppDomain.CurrentDomain.BaseDirectory ?? ".") + "/" + _iconName + ".ico");
+                using var icon = System.Drawing.Icon.ExtractAssociatedIcon(AppDomain.CurrentDomain.BaseDirectory + "/" + _iconName + ".ico");
 
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(_icon.Handle, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             }
             catch (Exception ex)
             {
-                P1Infrastructure.Logging.Logger.LogError("MainWindowViewModel: failed getting the application icon. " + ex.Message);
+                Logger.LogError("MainWindowViewModel: failed getting the application icon. " + ex.Message);
                 return null!;
             }
         }
