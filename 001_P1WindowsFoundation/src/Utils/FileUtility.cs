@@ -13,7 +13,7 @@ namespace P1WindowsFoundation.Utils
         /// </summary>
         public static bool CopyApplicationFiles(string sourceSubfolder, string targetFolder, string pattern, bool overwrite = false)
         {
-            var sourceFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory ?? ".", sourceSubfolder);
+            var sourceFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sourceSubfolder);
             try
             {
                 if (!Directory.Exists(sourceFolder))
