@@ -7,9 +7,6 @@ namespace P1WindowsFoundation.Histogram
     /// </summary>
     public partial class HistogramView : UserControl
     {
-        /// <summary>
-        /// The view holds no content; the markup declares an empty control.
-        /// </summary>
         public HistogramView()
         {
             InitializeComponent();

@@ -47,7 +47,6 @@ namespace P1WindowsFoundation.KeyboardManager
             var modifier = Keyboard.Modifiers; // e.g. control
             string pressedShortcut = keyboardUtils.ConvertKeysToString(args.Key, modifier);
 
-            // Iterate over global key list
             foreach (var keyLists in _globalKeyList.Values)
             {
                 foreach (var keyList in keyLists)
@@ -67,7 +66,6 @@ namespace P1WindowsFoundation.KeyboardManager
                 }
             }
 
-            // Iterate over client key list
             foreach (var keyClient in _clientList)
             {
                 // Every client sees every unmatched key in registration order; setting Handled
@@ -85,7 +83,6 @@ namespace P1WindowsFoundation.KeyboardManager
             if (keyboardUtils.InputControlHasKeyFocus(args))
                 return;
 
-            // Iterate over client key list
             foreach (var keyClient in _clientList)
             {
                 keyClient.OnKeyUp(args);
@@ -155,7 +152,6 @@ namespace P1WindowsFoundation.KeyboardManager
         /// <returns></returns>
         public Dictionary<string, List<KeyList>> GetGlobalKeys()
         {
-            // Clone
             var dic = _globalKeyList.ToDictionary(item => item.Key, item => new List<KeyList>(item.Value));
             // The lists are copied, but the KeyList objects inside are shared, so changing an
             // entry still affects the live registration.

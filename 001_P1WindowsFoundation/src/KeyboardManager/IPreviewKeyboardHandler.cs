@@ -40,7 +40,6 @@ namespace P1WindowsFoundation.KeyboardManager
             bool thisIsInputControl = false;
             if (frameworkElement is not null)
             {
-                
                 if (frameworkElement.GetType().Name == "TextBox" || frameworkElement.GetType().Name == "MenuItem" || frameworkElement.GetType().Name == "ItemsTextBox")
                 {
                     thisIsInputControl = true;
@@ -94,7 +93,6 @@ namespace P1WindowsFoundation.KeyboardManager
             // so that for example OemPlus appears as the typed symbol.
             if (keyString.Contains("Oem")) //OemPeriod or OemPlus or OemComma or OemMinus
             {
-                // These flags are true only when the modifier is exactly Shift or exactly Alt.
                 var shiftModifier = modifier == ModifierKeys.Shift;
                 var altModifier = modifier == ModifierKeys.Alt;
                 keyString = GetCharsFromKeys(convertedKey, shiftModifier, altModifier);
@@ -107,8 +105,6 @@ namespace P1WindowsFoundation.KeyboardManager
             }
             else
             {
-                // For example, Control with S gives "Ctrl+S" and Control|Shift with S gives
-                // "Ctrl+Shift+S".
                 shortcut = modifierString + "+" + keyString;
             }
 

@@ -9,10 +9,6 @@ namespace P1WindowsFoundation.UiResourceMonitor
     /// </summary>
     public partial class ResourceMonitorView : UserControl
     {
-        /// <summary>
-        /// Code-behind only builds the XAML tree; all other behaviour lives in the markup and its
-        /// bound view model.
-        /// </summary>
         public ResourceMonitorView()
         {
             InitializeComponent();

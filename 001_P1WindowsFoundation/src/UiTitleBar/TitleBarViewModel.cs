@@ -192,8 +192,6 @@ public class TitleBarViewModel : PropertyChangedBase
                     return null!;
                 }
 
-                // The path is the base directory plus "/", the icon name and ".ico"; a name of
-                // "App" resolves to "<base>/App.ico".
                 using var icon = System.Drawing.Icon.ExtractAssociatedIcon(AppDomain.CurrentDomain.BaseDirectory + "/" + _iconName + ".ico");
 
                 return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(icon.Handle, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
