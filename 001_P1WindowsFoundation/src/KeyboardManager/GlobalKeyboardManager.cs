@@ -121,7 +121,7 @@ namespace P1WindowsFoundation.KeyboardManager
                 IsGlobal = true
             };
 
-            List<KeyList> keyLists = new List<KeyList>();
+            List<KeyList> keyLists;
             // Conflicts are only logged, never rejected, so a clashing shortcut is still added but
             // may be shadowed at dispatch.
             ShortcutConflictDetector.LogConflicts("global", title, keyList, _globalKeyList);
