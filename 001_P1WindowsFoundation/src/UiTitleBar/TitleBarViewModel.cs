@@ -189,7 +189,7 @@ public class TitleBarViewModel : PropertyChangedBase
                 // An empty name yields no icon and the window keeps its default.
                 if (string.IsNullOrEmpty(_iconName))
                 {
-                    return null!;
+                    return null;
                 }
 
                 using var icon = System.Drawing.Icon.ExtractAssociatedIcon(AppDomain.CurrentDomain.BaseDirectory + "/" + _iconName + ".ico");
@@ -199,7 +199,7 @@ public class TitleBarViewModel : PropertyChangedBase
             catch (Exception ex)
             {
                 Logger.LogError("MainWindowViewModel: failed getting the application icon. " + ex.Message);
-                return null!;
+                return null;
             }
         }
     }
