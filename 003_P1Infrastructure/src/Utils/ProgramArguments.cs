@@ -15,12 +15,11 @@ namespace P1Infrastructure.Utils
             {
                 var actualArgs = new List<string>();
 
-                // process input
                 foreach (var argument in arguments)
                 {
                     // A missing @file is silently ignored, and an @ line inside a file is not
                     // expanded again.
-                    if(argument.StartsWith("@"))
+                    if (argument.StartsWith("@"))
                     {
                         var atFile = argument.Substring(1);
                         if (File.Exists(atFile))
