@@ -1,11 +1,5 @@
-using System.Security.Cryptography;
-
-
 namespace P1Infrastructure.Utils
 {
-    /// <summary>
-    /// Mutable value type: assigning or passing it copies all five public fields.
-    /// </summary>
     public struct ApplicationVersion
     {
         public int major;
@@ -13,6 +7,5 @@ namespace P1Infrastructure.Utils
         public int build;
         public string releaseType;
         public string copyright;
-
     }
 }
