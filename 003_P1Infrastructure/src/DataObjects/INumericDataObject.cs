@@ -2,13 +2,9 @@ using P1Infrastructure.DataEvents;
 
 namespace P1Infrastructure.DataObjects
 {
-    /// <summary>
-    /// Numeric value contract: T is left unconstrained, so nothing here enforces that MinValue,
-    /// MaxValue and StepValue stay consistent with Value.
-    /// </summary>
     public interface INumericDataObject<T>
     {
-        public string Name { get;  }
+        public string Name { get; }
         public T Value { get; set; }
         public string ValueAsString { get; set; }
         public T MaxValue { get; set; }
