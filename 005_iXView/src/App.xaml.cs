@@ -66,7 +66,7 @@ namespace iXView
                 CreateDirectoryIfItDoesNotExist(TempFolder);
                 CreateDirectoryIfItDoesNotExist(CameraLogFolder);
             }
-            catch(Exception )
+            catch (Exception)
             {
                 MessageBox.Show("Fatal error: application cannot create files in\n" + sProgramPath + "\n\nCheck access rights or run as administrator");
                 throw;
@@ -77,8 +77,6 @@ namespace iXView
                 CleanTempFolder();
             });
 
-
-
             WindowPlace = new WindowPlace(ConfigFolder + "\\ui.config");
             UiWindow.RegisterWindow = RegisterWindowPlace;
 
@@ -88,7 +86,6 @@ namespace iXView
 
         private void CleanTempFolder()
         {
-            //clean up temp files
             try
             {
                 var allFiles = Directory.GetFiles(TempFolder);
