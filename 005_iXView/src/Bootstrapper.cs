@@ -22,9 +22,8 @@ namespace iXView
         {
             Logger.LogInformation("Caliburn logging is disabled - enable in Bootstrapper.cs");
 
-           Initialize();
+            Initialize();
         }
-       
 
         protected override void OnStartup(object sender, StartupEventArgs e)
         {
