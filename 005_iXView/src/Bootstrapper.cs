@@ -43,9 +43,8 @@ namespace iXView
             if (revInfo.major == 0 && revInfo.minor == 0 && revInfo.build == 0)
                 revInfo.releaseType = "Debug";
 
-            var name = ((IApplicationContext)Application.Current).ProgramName ?? "iXView";
+            var name = ((IApplicationContext)Application.Current).ProgramName;
 
-            // Load splash screen bitmap from pack URI
             BitmapImage splashBitmap = new BitmapImage(new Uri("pack://application:,,,/iXView;component/iXViewSplashScreen.png"));
             splashBitmap.Freeze();
 
