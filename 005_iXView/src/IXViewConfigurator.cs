@@ -160,9 +160,9 @@ class IXViewConfigurator
 
         // Kept static and nullable so Terminate can back up settings even if construction stopped
         // before this point.
-        _storage = new DataEventStorage(((IApplicationContext)Application.Current).FirstTimeRun,
-                                        ((IApplicationContext)Application.Current).ConfigFolder,
-                                        ((IApplicationContext)Application.Current).ConfigBackupFolder ,
+        _storage = new DataEventStorage(_applicationContext.FirstTimeRun,
+                                        _applicationContext.ConfigFolder,
+                                        _applicationContext.ConfigBackupFolder,
                                         "settings");
         // Every setting below is registered into this group, so the group must exist before the
         // first RegisterDataEvent call.
@@ -234,9 +234,9 @@ class IXViewConfigurator
         
         DataObjectBase.Lookup = Strings.Lookup;
 
-        string colorProfileFolder = ((IApplicationContext)Application.Current).ColorProfileFolder;
+        string colorProfileFolder = _applicationContext.ColorProfileFolder;
 
-        string filmCurveFolder = ((IApplicationContext)Application.Current).FilmCurveFolder;
+        string filmCurveFolder = _applicationContext.FilmCurveFolder;
 
         // The profile and curve copies run in the background and startup does not wait for them; a
         // failed copy is only logged.
@@ -316,7 +316,7 @@ class IXViewConfigurator
 
         // Despite the variable name, this is the path of the calibration file itself, not a
         // folder.
-        string geometricCalibrationFolder = Path.Combine(((IApplicationContext)Application.Current).GeometricCalibrationsFolder, "GeometricCalibrations.txt");
+        string geometricCalibrationFolder = Path.Combine(_applicationContext.GeometricCalibrationsFolder, "GeometricCalibrations.txt");
         _geometricCalibrationManager = new GeometricCalibrationManager(geometricCalibrationFolder);
 
         DistributedProcessManager distributedProcessManager = new DistributedProcessManager(_geometricCalibrationManager);
