@@ -314,10 +314,8 @@ class IXViewConfigurator
         // current directory when BaseDirectory is null.
         ProcessRecipeManager processRecipeManager = new ProcessRecipeManager(Path.Combine(AppDomain.CurrentDomain.BaseDirectory ?? ".", "Recipes"), uce, _programOptions.EnableSelectRecipes);
 
-        // Despite the variable name, this is the path of the calibration file itself, not a
-        // folder.
-        string geometricCalibrationFolder = Path.Combine(_applicationContext.GeometricCalibrationsFolder, "GeometricCalibrations.txt");
-        _geometricCalibrationManager = new GeometricCalibrationManager(geometricCalibrationFolder);
+        string geometricCalibrationFile = Path.Combine(_applicationContext.GeometricCalibrationsFolder, "GeometricCalibrations.txt");
+        _geometricCalibrationManager = new GeometricCalibrationManager(geometricCalibrationFile);
 
         DistributedProcessManager distributedProcessManager = new DistributedProcessManager(_geometricCalibrationManager);
         
