@@ -501,13 +501,11 @@ class IXViewConfigurator
         _isTerminating = true;
         Termination.Terminate();
 
-        // Each entry in Application.Current.Windows is cast to Window before it is closed.
-        foreach (object? window in Application.Current.Windows)
+        foreach (Window window in Application.Current.Windows)
         {
-            ((Window)window).Close();
+            window.Close();
         }
 
-        // The settings backup is made last, after all windows have closed.
         _storage?.CreateBackup();
     }
 }
