@@ -310,9 +310,7 @@ class IXViewConfigurator
         progress.ProgressText = "Setting up image processing";
         progress.Progress = 4;
 
-        // Recipes are read from a "Recipes" folder beside the executable, falling back to the
-        // current directory when BaseDirectory is null.
-        ProcessRecipeManager processRecipeManager = new ProcessRecipeManager(Path.Combine(AppDomain.CurrentDomain.BaseDirectory ?? ".", "Recipes"), uce, _programOptions.EnableSelectRecipes);
+        ProcessRecipeManager processRecipeManager = new ProcessRecipeManager(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recipes"), uce, _programOptions.EnableSelectRecipes);
 
         string geometricCalibrationFile = Path.Combine(_applicationContext.GeometricCalibrationsFolder, "GeometricCalibrations.txt");
         _geometricCalibrationManager = new GeometricCalibrationManager(geometricCalibrationFile);
