@@ -125,7 +125,7 @@ class IXViewConfigurator
         if (pArguments.IsNamedParameter("-DumpAll"))
             _programOptions.EnableMetaDataDumpAll = isP1Domain;
 
-        Logger.LogInformation($"{applicationName} Version: {SemanticVersion.Version.ToString()} {version.releaseType} - {_programOptions.EditionName}");
+        Logger.LogInformation($"{applicationName} Version: {SemanticVersion.Version} {version.releaseType} - {_programOptions.EditionName}");
 
         progress.ProgressText = "Initializing ImageSDK";
         progress.Progress = 2;
