@@ -75,7 +75,6 @@ class IXViewConfigurator
         {
             string message = $"Another instance of {proc.ProcessName} is already running,\nwhich can lead to highly unpredictable results\n\n" +
                              "It is strongly recommended to run only one instance.\n\nIf it cannot be terminated, a restart of the computer should help\n\nContinue anyway?";
-            // Choosing Yes continues startup with no action; choosing No calls Terminate.
             PopupMessage.ShowYesNo(-1, "Warning", message, () => {}, Terminate, null, true);
         }
 
@@ -133,8 +132,6 @@ class IXViewConfigurator
         Sdk.Initalize();
 
         Version v = Sdk.GetVersion();
-        // A major version of 0 gives an empty string, so the log line then shows only the build
-        // hash and date.
         string sdkVersion = v.Major == 0 ? "" : $" {v.Major}.{v.Minor}.{v.Build},";
         
         Logger.LogInformation($"{applicationName} is using ImageSDK{sdkVersion} #{Sdk.GetBuildHash()}, from: {Sdk.GetBuildDate()}");
@@ -199,8 +196,6 @@ class IXViewConfigurator
         _storage.RegisterDataEvent(uce.IsProfileSettingsExpanded, nameof(UiConfigurationEventGroup.IsProfileSettingsExpanded), "Settings");
         _storage.RegisterDataEvent(uce.IsFileSettingsExpanded, nameof(UiConfigurationEventGroup.IsFileSettingsExpanded), "Settings");
 
-        // The selected process recipe and its info-bar flag are only persisted when recipe
-        // selection is enabled for this edition.
         if (_programOptions.EnableSelectRecipes)
         {
             // Persisted under "SelectedProcessRecipeId", not the property name; keep this key
@@ -228,8 +223,6 @@ class IXViewConfigurator
         ProjectEventGroup pe = new ProjectEventGroup();
         AdjustmentsEventGroup aeg = new AdjustmentsEventGroup();
 
-        // Not registered with storage, so it follows the current test mode on every start instead
-        // of a saved value.
         uce.IsDebugMode.Data = _programOptions.IsTestMode;
         
         DataObjectBase.Lookup = Strings.Lookup;
@@ -238,8 +231,6 @@ class IXViewConfigurator
 
         string filmCurveFolder = _applicationContext.FilmCurveFolder;
 
-        // The profile and curve copies run in the background and startup does not wait for them; a
-        // failed copy is only logged.
         Task.Run(() =>
         {
             if (!FileUtility.CopyApplicationFiles("ColorProfiles", colorProfileFolder, "*.icm", true))
@@ -255,8 +246,6 @@ class IXViewConfigurator
             // registered above.
             switch (uce.ProcessType.Data)
             {
-                // Any value at or below P1_Accelerated selects the accelerated architecture. A
-                // value matching neither case leaves the architecture and IsCudaUsed unchanged.
                 case <= UiConfigurationEventGroup.ImageSdkProcessType.P1_Accelerated:
                     P1.ImageSdk.Sdk.SetArchitecture(P1.ImageSdk.Sdk.Architecture.Accelerated);
                     uce.IsCudaUsed.Data = true;
@@ -270,8 +259,6 @@ class IXViewConfigurator
         }
         catch (Exception ex)
         {
-            // Only a failed accelerated choice shows the driver hint in the status bar for 10
-            // seconds. IsCudaUsed is cleared for any failure.
             if (uce.ProcessType.Data == UiConfigurationEventGroup.ImageSdkProcessType.P1_Accelerated)
                 StatusBar.Status(Strings.Lookup("Generic", "Unable to set ImageSDK to use Cuda - try to upgrade the NVIDIA driver"), 10);
         
@@ -280,8 +267,6 @@ class IXViewConfigurator
             uce.IsCudaUsed.Data = false;
         }
 
-        // Routes SDK messages into the application log with an "ImageSDK: " prefix. Levels not
-        // listed are logged as debug.
         Sdk.SetLoggingHandler((level, message) => 
         {
             switch (level)
@@ -319,11 +304,8 @@ class IXViewConfigurator
         
         _projectManager = new ProjectManager(_programOptions.EnableAddImages);
         
-        // The process manager shares the same calibration manager as the distributed processor, so
-        // both see the same calibrations.
         _processManager = new ProcessManager(distributedProcessManager, _geometricCalibrationManager, InSight.UiMain.UiProgressBar.ProgressBar.Create);
 
-        // The preview options are copied from the stored settings once, at construction time.
         PreviewGenerator generator = new PreviewGenerator(_processManager)
         {
             AutomaticallyCreatePreviews = uce.AutomaticallyCreatePreviews.Data,
@@ -333,8 +315,6 @@ class IXViewConfigurator
         progress.ProgressText = "Setting up services";
         progress.Progress = 5;
 
-        // The registration library gets a logger only when a "Main" log exists; otherwise its
-        // logging is left as is.
         if (ApplicationLog.Logs.TryGetValue("Main", out ApplicationLog? log))
             MiroRen.Logger.Setup(log._mslog);
 
@@ -353,8 +333,6 @@ class IXViewConfigurator
         Logger.LogInformation($"Registration service initialized ApplicationID: {applicationID}, VersionID: {versionId}");
         
         
-        // Text shown beside the version, such as " beta (TestMode)". It starts empty when there is
-        // no release type.
         string versionLegal = string.Empty;
         if (!string.IsNullOrEmpty(version.releaseType))
             versionLegal = " " + version.releaseType;
@@ -376,8 +354,6 @@ class IXViewConfigurator
         progress.Progress = 6;
 
         PopupMessage.AppIsReady = true;
-        // Jumps straight to the last step so the splash progress reads complete before the main
-        // window appears.
         progress.Progress = maxProgress;
 
         // The main window is requested before the registration check, so the registration dialog
@@ -403,8 +379,6 @@ class IXViewConfigurator
             }
         }
         
-        // The import runs only when the main content is the thumbnail view and the folder exists;
-        // otherwise the argument is silently ignored.
         if (pArguments.TryGetNamedParameter("-Import", out string? folder))
         {
             if (mainVm.Contents is ThumbnailViewModel thumbnailViewModel && Directory.Exists(folder))
@@ -412,14 +386,11 @@ class IXViewConfigurator
                 async Task Import()
                 {
                     string[] folders = { folder };
-                    // The status bar key links this entry to its Completed call after the files
-                    // are added.
                     int key = StatusBar.Start("Import from folder " + folder);
                     await thumbnailViewModel.AddFilesOrFolder(folders);
                     StatusBar.Completed(key);
                 }
 
-                // Runs off the UI thread so startup finishes without waiting for the import.
                 Task.Run(Import);
             }
         }
@@ -434,7 +405,6 @@ class IXViewConfigurator
             {
                 string ns = modelType.Namespace!;
                 string typeName = modelType.Name;
-                // Types without a namespace get no view.
                 if (string.IsNullOrEmpty(ns))
                     return null;
 
@@ -455,7 +425,6 @@ class IXViewConfigurator
                     abbreviatedName = typeName.Substring(0, idx);
                 }
                 string viewTypename = ns + "." + viewFolderName + "." + abbreviatedName + "View";
-                // Only the view model's own assembly is searched.
                 Type? viewType = modelType.Assembly.GetType(viewTypename);
                 if (viewType == null)
                 {
