@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using Caliburn.Micro;
 using P1Infrastructure.Localization;
 using P1WindowsFoundation.KeyboardManager;
 using P1WindowsFoundation.Window;
