@@ -22,7 +22,7 @@ namespace iXTrigger
     {
         public App()
         {
-            // Force application to always use an en-US locale. This ensures the use of a culture that 
+            // Force application to always use an en-US locale. This ensures the use of a culture that
             // is invariant with Insight scripting and the us of the "." character as a decimal separator
             var cultureInfo = CultureInfo.CreateSpecificCulture("en-US");
             CultureInfo.DefaultThreadCurrentCulture = cultureInfo;
@@ -78,7 +78,7 @@ namespace iXTrigger
             });
 
             WindowPlace = new WindowPlace(ConfigFolder + "\\ui.config");
-                UiWindow.RegisterWindow = RegisterWindowPlace;
+            UiWindow.RegisterWindow = RegisterWindowPlace;
 
             var fileFriendlyDateTimeText = $"MainLog {DateTime.Now:yyyy-MM-dd HH.mm.ss}.txt";
             Logger.MainLogSetup(DebugLogFolder, "", fileFriendlyDateTimeText);

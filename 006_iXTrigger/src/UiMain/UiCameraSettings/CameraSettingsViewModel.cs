@@ -145,18 +145,17 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
 
     private void RemoveTab(TabViewModel tab, ObservableCollection<TabViewModel> tabs)
     {
-
-            // Unhooking is done before the selection moves, so later property changes on the
-            // removed tab no longer affect the selection.
-            tab.PropertyChanged -= OnTabPropertyChanged;
-            tabs.Remove(tab);
-            if (SelectedTab == tab) // Move selection to first menu item
-            {
-                // Showing the first remaining tab, or the expected cameras tab when none is left,
-                // hides the removed tab and selects the shown one (OnTabPropertyChanged).
-                (tabs.Count > 0 ? tabs[0] : RightTabs[0]).IsVisible = true;
-            }
-            tab.AlarmEvent -= OnAlarm;
+        // Unhooking is done before the selection moves, so later property changes on the
+        // removed tab no longer affect the selection.
+        tab.PropertyChanged -= OnTabPropertyChanged;
+        tabs.Remove(tab);
+        if (SelectedTab == tab) // Move selection to first menu item
+        {
+            // Showing the first remaining tab, or the expected cameras tab when none is left,
+            // hides the removed tab and selects the shown one (OnTabPropertyChanged).
+            (tabs.Count > 0 ? tabs[0] : RightTabs[0]).IsVisible = true;
+        }
+        tab.AlarmEvent -= OnAlarm;
     }
 
     private void OnTabPropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -149,7 +149,7 @@ namespace iXTrigger.UiMain.UiExpectedCameras
                     // change is stored in the expected list.
                     camera.PropertyChanged += OnExpectedChange;
 
-                    // auto expect implementation 
+                    // auto expect implementation
                     if (noOfExpected < _maxCameraTabs &&
                         _cameraEventGroup.AutoExpect.Data &&
                         !cameraProxy.IsExpected &&

@@ -8,7 +8,7 @@ namespace iXTrigger.UiMain.UiGenerateLogs
         private bool _generateExifLog = true;
         private bool _overwriteExistingFiles;
 
-        
+
         /// <summary>
         /// Derived from both flags, so each flag setter also raises a change for this property.
         /// </summary>

@@ -16,7 +16,7 @@ namespace iXTrigger.UiMain.UiReview
     {
         #region Constructor
 
-        public FocusControlSliderViewModel(ReviewCamera reviewCamera) 
+        public FocusControlSliderViewModel(ReviewCamera reviewCamera)
         {
             // A null camera is rejected at once, since every property below reads through it.
             _reviewCamera = reviewCamera ?? throw new ArgumentNullException(nameof(reviewCamera));
@@ -85,7 +85,7 @@ namespace iXTrigger.UiMain.UiReview
         /// <summary>
         /// Forwards the raw mouse event to the camera, which handles the slider press.
         /// </summary>
-        public void OnFocusSliderPreviewMouseLeftButtonDown(object source, MouseButtonEventArgs e) 
+        public void OnFocusSliderPreviewMouseLeftButtonDown(object source, MouseButtonEventArgs e)
         {
             _reviewCamera.OnFocusSliderPreviewMouseLeftButtonDown(source, e);
         }
@@ -112,8 +112,8 @@ namespace iXTrigger.UiMain.UiReview
         /// <summary>
         /// Writes go straight to the camera, which raises the change that refreshes this property.
         /// </summary>
-        public bool IsFocusSliderExpanded 
-        { 
+        public bool IsFocusSliderExpanded
+        {
             get => _reviewCamera.IsFocusSliderExpanded;
             set => _reviewCamera.IsFocusSliderExpanded = value;
         }
@@ -133,8 +133,8 @@ namespace iXTrigger.UiMain.UiReview
         /// <summary>
         /// Two-way binding target for the slider; the value is stored on the camera, not here.
         /// </summary>
-        public int EncoderTarget 
-        { 
+        public int EncoderTarget
+        {
             get => _reviewCamera.EncoderTarget;
             set => _reviewCamera.EncoderTarget = value;
         }

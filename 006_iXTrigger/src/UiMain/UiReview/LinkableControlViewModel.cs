@@ -30,7 +30,7 @@ namespace iXTrigger.UiMain.UiReview
         /// controls refresh on every update.
         /// </summary>
         protected override string ValueToText(PropertyValue value)
-        {           
+        {
 
             var text = base.ValueToText(value);
 
@@ -52,14 +52,14 @@ namespace iXTrigger.UiMain.UiReview
 
         #endregion
 
-        #region Commands        
+        #region Commands
 
         /// <summary>
         /// Stepping is delegated to the controller through the event, so a linked step reaches
         /// every camera.
         /// </summary>
         public void OnIncrement()
-        {            
+        {
             if (!EnableIncrementCombined)
             {
                 return;
@@ -134,7 +134,7 @@ namespace iXTrigger.UiMain.UiReview
                 return _enableDecrement && DecrementEnabled;
             }
             set
-            {               
+            {
                 _enableDecrement = value;
                 NotifyOfPropertyChange(() => EnableDecrementCombined);
             }
@@ -153,7 +153,7 @@ namespace iXTrigger.UiMain.UiReview
             }
         }
 
-        #endregion       
+        #endregion
 
 
         #region Member Variables

@@ -33,7 +33,7 @@ namespace iXTrigger.UiMain.UiReview
             CameraProxy cameraProxy,
             CameraEventGroup cameraEventGroup,
             CameraPropertyService cameraPropertyService,
-            LinkedPropertyController linkedPropertyController, 
+            LinkedPropertyController linkedPropertyController,
             DataEvent<bool> keepTemporaryImages)
         {
             CameraProxy = cameraProxy;
@@ -576,7 +576,7 @@ namespace iXTrigger.UiMain.UiReview
 
         #endregion Events
 
-        #region Properties 
+        #region Properties
 
         public CameraProxy CameraProxy { get; }
 
@@ -727,7 +727,7 @@ namespace iXTrigger.UiMain.UiReview
                     var ImageDateTimeSplit = ImageDateTime.Split(" ");
                     // Parsed as UTC and kept as UTC, so the time shown is the raw metadata clock
                     // time with no local offset applied.
-                    var dateTime = DateTime.Parse(ImageDateTimeSplit[0].Replace(":", "/") + " " + ImageDateTimeSplit[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal); 
+                    var dateTime = DateTime.Parse(ImageDateTimeSplit[0].Replace(":", "/") + " " + ImageDateTimeSplit[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal);
                     return dateTime.ToString("HH:mm:ss");
                 }
                 catch (Exception ex)

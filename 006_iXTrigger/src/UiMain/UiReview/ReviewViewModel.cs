@@ -189,12 +189,12 @@ namespace iXTrigger.UiMain.UiReview
 					NotifyOfPropertyChange(() => IntervalAsText);
 					NotifyOfPropertyChange(() => IntervalSliderValue);
 					break;
-					
+
 				case EventId.kCaptureIntervalLimitsChanged:
 					// Interval trigger limits changed
 					UpdateIntervalLimits();
 					break;
-					
+
 				case EventId.kUiShowAdvancedSettingsChanged:
 					NotifyOfPropertyChange(() => IsAdvancedSettingsVisible);
 					break;
@@ -546,7 +546,7 @@ namespace iXTrigger.UiMain.UiReview
 					// resets the count to zero in IsFrozen.
 					_noOfImagesInQueue++;
 				}
-				
+
 				NotifyOfPropertyChange(() => QueueText);
 				NotifyOfPropertyChange(() => IsQueueTextVisible);
 			});
@@ -656,7 +656,7 @@ namespace iXTrigger.UiMain.UiReview
 			{
 				return;
 			}
-			
+
 			// The first foreground seen is remembered as the normal colour, so it can be restored
 			// after the error colour has been shown.
 			if (_textColorNormal == null)
@@ -672,7 +672,7 @@ namespace iXTrigger.UiMain.UiReview
 			{
 				source.Foreground = _textColorError;
 			}
-		} 
+		}
 		#endregion
 
 		protected Brush _textColorNormal;
@@ -913,8 +913,8 @@ namespace iXTrigger.UiMain.UiReview
 			NotifyOfPropertyChange(() => ShowCaptureButton);
 		}
 
-		public ObservableCollection<SmallThumbnail> ThumbnailList 
-		{ 
+		public ObservableCollection<SmallThumbnail> ThumbnailList
+		{
 			get
 			{
 				return _thumbnailList;
@@ -928,8 +928,8 @@ namespace iXTrigger.UiMain.UiReview
 		private ObservableCollection<SmallThumbnail> _emptyThumbnailList = new ObservableCollection<SmallThumbnail>();
 		private ObservableCollection<SmallThumbnail> _thumbnailList = new ObservableCollection<SmallThumbnail>();
 
-		public ReviewCamera SelectedCamera 
-		{ 
+		public ReviewCamera SelectedCamera
+		{
 			get
 			{
 				return _selectedCamera;
