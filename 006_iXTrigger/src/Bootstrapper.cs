@@ -50,15 +50,15 @@ namespace iXTrigger
             var bitmapImage = new BitmapImage(new Uri("pack://application:,,,/iXTrigger;component/iXTriggerSplashScreen.png"));
             bitmapImage.Freeze();
             var splashScreenController = new SplashScreenController(
-                versionData.major!,
-                versionData.minor!,
-                versionData.build!,
-                versionData.releaseType!,
-                versionData.copyright!,
-                programName!,
+                versionData.major,
+                versionData.minor,
+                versionData.build,
+                versionData.releaseType,
+                versionData.copyright,
+                programName,
                 bitmapImage);
 
-            var localConfigurator = new IXTriggerConfigurator(splashScreenController, programName, versionData, e);
+            new IXTriggerConfigurator(splashScreenController, programName, versionData, e);
 
             splashScreenController.CloseSplashScreen();
         }
