@@ -82,7 +82,7 @@ namespace iXTrigger.UiMain.UiExpectedCameras
             CameraList.CollectionChanged += UpdateShowNoCameraText;
 
             DataEventDispatcher dispatcher = new DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
-            _cameraEventGroup.AutoExpect.Subscribe(dispatcher, 0);
+            _cameraEventGroup.AutoExpect.Subscribe(dispatcher, (int)EventId.kAutoExpect);
         }
 
         public void HandleDataEvent(int clientId, DataEventBase dataEvent)
@@ -294,20 +294,20 @@ namespace iXTrigger.UiMain.UiExpectedCameras
         private void OnRemove(CameraProxy cameraProxy)
         {
             List<Tuple<string, string>> ipCameraList = _cameraEventGroup.IpCameraList.Data;
-            int no = -1;
+            int indexToRemove = -1;
             int i = 0;
             // Matched by IP address; if several entries match, only the last is removed.
             foreach (Tuple<string, string> item in ipCameraList)
             {
                 if (item.Item2 == cameraProxy.IpAddress)
                 {
-                    no = i;
+                    indexToRemove = i;
                 }
                 i++;
             }
-            if (no >= 0)
+            if (indexToRemove >= 0)
             {
-                ipCameraList.RemoveAt(no);
+                ipCameraList.RemoveAt(indexToRemove);
             }
 
             _cameraEventGroup.IpCameraList.Data = ipCameraList;
