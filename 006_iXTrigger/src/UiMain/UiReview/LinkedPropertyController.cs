@@ -96,9 +96,9 @@ namespace iXTrigger.UiMain.UiReview
         /// </summary>
         public void RemoveAll(string cameraSerialNo)
         {
-            foreach (var pair in _linkableControls.Values)
+            foreach (var group in _linkableControls.Values)
             {
-                foreach (var item in pair.Where(lc => lc.CameraSerialNo == cameraSerialNo).ToList())
+                foreach (var item in group.Where(lc => lc.CameraSerialNo == cameraSerialNo).ToList())
                 {
                     Remove(item);
                 }
@@ -106,9 +106,9 @@ namespace iXTrigger.UiMain.UiReview
         }
         public void UpdateAllControls()
         {
-            foreach (var entry in _linkableControls.Keys)
+            foreach (var propertyId in _linkableControls.Keys)
             {
-                UpdateControls(entry);
+                UpdateControls(propertyId);
             }
         }
         /// <summary>
