@@ -103,16 +103,16 @@ namespace iXTrigger.UiMain.UiReview
 
 			// The dispatcher is created on the constructing thread's dispatcher, so
 			// HandleDataEvent runs there. The minimum and maximum limits share one event id.
-			var layoutDispatcher = new DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
-			cameraEventGroup.CaptureIntervalMs.Subscribe(layoutDispatcher, (int)EventId.kCaptureIntervalChanged);
-			cameraEventGroup.CaptureIntervalMinMs.Subscribe(layoutDispatcher, (int)EventId.kCaptureIntervalLimitsChanged);
-			cameraEventGroup.CaptureIntervalMaxMs.Subscribe(layoutDispatcher, (int)EventId.kCaptureIntervalLimitsChanged);
-			cameraEventGroup.UiShowAdvancedSettings.Subscribe(layoutDispatcher, (int)EventId.kUiShowAdvancedSettingsChanged);
-			cameraEventGroup.LinkEnabled.Subscribe(layoutDispatcher, (int)EventId.kLinkEnabledChanged);
-			cameraEventGroup.EnableIntervalTriggering.Subscribe(layoutDispatcher, (int)EventId.kEnableIntervalTriggeringChanged);
-			cameraEventGroup.Layout.Subscribe(layoutDispatcher, (int)EventId.kLayoutChanged);
-			cameraEventGroup.EnableHwSynchronization.Subscribe(layoutDispatcher, (int)EventId.kEnableHwSynchronizationChanged);
-			cameraEventGroup.ShowFocusControls.Subscribe(layoutDispatcher, (int)EventId.kShowFocusControlsChanged);
+			var dispatcher = new DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
+			cameraEventGroup.CaptureIntervalMs.Subscribe(dispatcher, (int)EventId.kCaptureIntervalChanged);
+			cameraEventGroup.CaptureIntervalMinMs.Subscribe(dispatcher, (int)EventId.kCaptureIntervalLimitsChanged);
+			cameraEventGroup.CaptureIntervalMaxMs.Subscribe(dispatcher, (int)EventId.kCaptureIntervalLimitsChanged);
+			cameraEventGroup.UiShowAdvancedSettings.Subscribe(dispatcher, (int)EventId.kUiShowAdvancedSettingsChanged);
+			cameraEventGroup.LinkEnabled.Subscribe(dispatcher, (int)EventId.kLinkEnabledChanged);
+			cameraEventGroup.EnableIntervalTriggering.Subscribe(dispatcher, (int)EventId.kEnableIntervalTriggeringChanged);
+			cameraEventGroup.Layout.Subscribe(dispatcher, (int)EventId.kLayoutChanged);
+			cameraEventGroup.EnableHwSynchronization.Subscribe(dispatcher, (int)EventId.kEnableHwSynchronizationChanged);
+			cameraEventGroup.ShowFocusControls.Subscribe(dispatcher, (int)EventId.kShowFocusControlsChanged);
 
 			// The controller takes the persisted link state at start. Afterwards it is kept in
 			// step through LinkCameras.
@@ -643,7 +643,7 @@ namespace iXTrigger.UiMain.UiReview
 			}
 
 			// Validate numeric input in seconds format (e.g., "0.1", "1.5")
-			var parsedSuccessfully = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double test);
+			var parsedSuccessfully = double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
 			// A lone "." does not parse but is let through so the user can start typing ".5".
 			// Setting Handled to true drops the keystroke.
 			args.Handled = !(parsedSuccessfully || (text == "."));
@@ -977,7 +977,7 @@ namespace iXTrigger.UiMain.UiReview
 		{
 			get
 			{
-				return _cameraEventGroup.LinkEnabled.Data;;
+				return _cameraEventGroup.LinkEnabled.Data;
 			}
 			set
 			{
