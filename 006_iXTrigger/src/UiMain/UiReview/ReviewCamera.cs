@@ -75,7 +75,7 @@ namespace iXTrigger.UiMain.UiReview
 
             // DataEvent callbacks are sent to the dispatcher of the constructing thread, so
             // HandleDataEvent runs there. The constructor is expected to run on the UI thread.
-            _cameraEventDispatcher = new P1Infrastructure.DataEvents.DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
+            _cameraEventDispatcher = new DataEventDispatcher(this, System.Windows.Threading.Dispatcher.CurrentDispatcher, System.Windows.Threading.DispatcherPriority.Normal);
             _cameraEventGroup.InvertIsoControl.Subscribe(_cameraEventDispatcher, (int)EventId.kIsoInvertedChanged);
             _cameraEventGroup.InvertTvControl.Subscribe(_cameraEventDispatcher, (int)EventId.kTvInvertedChanged);
             _cameraEventGroup.InvertAvControl.Subscribe(_cameraEventDispatcher, (int)EventId.kAvInvertedChanged);
@@ -260,7 +260,7 @@ namespace iXTrigger.UiMain.UiReview
             if (preview == null)
             {
                 return;
-            };
+            }
             _preview = preview;
             Thumbnail = preview.Thumbnail;
             FullPath = fullPath;
@@ -683,7 +683,7 @@ namespace iXTrigger.UiMain.UiReview
                     // cut to 0 and gives "1/0".
                     value = value % 10 == 0 ? value : value + (10 - value % 10);
                     tv = $"1/{value:F0}";
-                };
+                }
 
                 return tv;
             }
@@ -1089,7 +1089,7 @@ namespace iXTrigger.UiMain.UiReview
         #region Member Fields
         private readonly CameraImageReceiverThread _imageReceiverThread;
         private readonly CameraEventGroup _cameraEventGroup;
-        private readonly P1Infrastructure.DataEvents.DataEventDispatcher _cameraEventDispatcher;
+        private readonly DataEventDispatcher _cameraEventDispatcher;
         private CameraPropertyService _cameraPropertyService;
         private LinkedPropertyController _linkedPropertyController;
         private DataEvent<bool> _keepTemporaryImages;
