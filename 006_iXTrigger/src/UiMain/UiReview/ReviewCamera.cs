@@ -58,9 +58,6 @@ namespace iXTrigger.UiMain.UiReview
             cameraProxy.SubscribeToProperty(1004u, OnExposurePropertyChanged);
             cameraProxy.SubscribeToProperty(1000u, OnExposurePropertyChanged);
 
-            // The "as Color?" gives null when the resource is not a Color, and the literal RGB is
-            // used then. FindResource itself throws if the key is missing. Brushes are frozen so
-            // they can be shared.
             var green = Application.Current.FindResource("Green") as Color?;
             _greenBrush = new SolidColorBrush(green ?? Color.FromRgb(0, 174, 0));
             _greenBrush.Freeze();
@@ -211,8 +208,6 @@ namespace iXTrigger.UiMain.UiReview
                 // ImageCount counts images that were added, not the length of the strip. It is
                 // never decremented when thumbnails are removed or cleared.
                 ImageCount++;
-                // The preview values for the new thumbnail are read from _preview, which
-                // SetThumbnail has just replaced for this path.
                 var smallThumbnail = new SmallThumbnail(fullPath, _preview.Thumbnail, _preview.ExposureDeviation, _preview.ExposureDeviationValid, temporaryImage);
                 smallThumbnail.OnClickedEvent += OnThumbnailClick;
 
@@ -510,7 +505,6 @@ namespace iXTrigger.UiMain.UiReview
 
         public AutoExposureService GetOrCreateAutoExposureService()
         {
-            // Created lazily, once per ReviewCamera. Dispose cancels it only if it was created.
             if (_autoExposureService == null)
             {
                 _autoExposureService = new AutoExposureService(CameraProxy);
@@ -760,8 +754,6 @@ namespace iXTrigger.UiMain.UiReview
                 {
                     if (_cameraEventGroup.EnableNoGpsAlarm.Data)
                     {
-                        // With the alarm on, a missing position adds the prefix. Otherwise only
-                        // the capture time is shown.
                         return "No GPS data " + ImageTime;
                     }
                     return ImageTime;
@@ -799,8 +791,6 @@ namespace iXTrigger.UiMain.UiReview
                 if (_preview == null || !_preview.ExposureDeviationValid)
                     return false;
 
-                // Out of range at 2 or more in either direction. Example: -2.0 is shown red, 1.9
-                // is not.
                 return Math.Abs(_preview.ExposureDeviation) >= 2;
             }
         }
@@ -897,7 +887,6 @@ namespace iXTrigger.UiMain.UiReview
                 var value = AperturePropertyModel?.PropertyValueAsText ?? "-";
                 if (value != "-")
                 {
-                    // The "-" placeholder never gets the "f/" prefix.
                     value = "f/" + value;
                 }
                 return value.Trim();
@@ -1027,8 +1016,6 @@ namespace iXTrigger.UiMain.UiReview
             get => CameraProxy.EncoderTarget;
             set
             {
-                // Nothing is written when the value is unchanged, which avoids a needless write to
-                // the camera proxy.
                 if (CameraProxy.EncoderTarget == value)
                     return;
 
@@ -1057,8 +1044,6 @@ namespace iXTrigger.UiMain.UiReview
         /// </summary>
         public void OnFocusSliderPreviewMouseLeftButtonDown(object source, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // Only Shift plus a click steps the value. A plain click is left to the slider's
-            // normal handling.
             if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != System.Windows.Input.ModifierKeys.Shift)
                 return;
 

@@ -114,8 +114,6 @@ namespace iXTrigger.UiMain.UiReview
 			cameraEventGroup.EnableHwSynchronization.Subscribe(dispatcher, (int)EventId.kEnableHwSynchronizationChanged);
 			cameraEventGroup.ShowFocusControls.Subscribe(dispatcher, (int)EventId.kShowFocusControlsChanged);
 
-			// The controller takes the persisted link state at start. Afterwards it is kept in
-			// step through LinkCameras.
 			_linkedPropertyController.EnableLink = cameraEventGroup.LinkEnabled.Data;
 
 			Menu.AddOptionMenu("Show Focus Controls", "ShowFocusControls", Key.F, ModifierKeys.None, "Show focus control for cameras with focus lens");
@@ -185,13 +183,11 @@ namespace iXTrigger.UiMain.UiReview
 			switch (eventId)
 			{
 				case EventId.kCaptureIntervalChanged:
-					// Interval value updated
 					NotifyOfPropertyChange(() => IntervalAsText);
 					NotifyOfPropertyChange(() => IntervalSliderValue);
 					break;
 
 				case EventId.kCaptureIntervalLimitsChanged:
-					// Interval trigger limits changed
 					UpdateIntervalLimits();
 					break;
 
@@ -218,8 +214,6 @@ namespace iXTrigger.UiMain.UiReview
 					break;
 
 				case EventId.kShowFocusControlsChanged:
-					// Focus visibility is pushed to every tile before the view model's own
-					// property is raised.
 					SetupFocusControls();
 					NotifyOfPropertyChange(() => ShowFocusControls);
 					break;
@@ -248,7 +242,6 @@ namespace iXTrigger.UiMain.UiReview
 			camera.ShowFocusControls = _cameraEventGroup.ShowFocusControls.Data;
 
 			CameraList.Add(camera);
-			// The first tile added becomes the selection when nothing is selected yet.
 			if (SelectedCamera == null)
 			{
 				SelectedCamera = camera;
@@ -307,8 +300,6 @@ namespace iXTrigger.UiMain.UiReview
 				Logger.LogDebug($"ReviewViewModel: Removed camera tile for {cameraProxy.Name}");
 			}
 
-			// This runs even when no tile was found. If the removed camera was selected, the
-			// selection falls back to the first remaining tile, or null when the list is empty.
 			if (SelectedCamera?.CameraProxy.Id == cameraProxy.Id)
 			{
 				if (CameraList.Count > 0)
@@ -381,8 +372,6 @@ namespace iXTrigger.UiMain.UiReview
 			_intervalTrigger.Start();
 			IsIntervalActive = true;
 
-			// The capture count starts from zero on each start. It is raised in
-			// OnCaptureTriggered.
 			_intervalCount = 0;
 			NotifyOfPropertyChange(() => IntervalCountText);
 		}
@@ -406,8 +395,6 @@ namespace iXTrigger.UiMain.UiReview
 			_intervalTick = tick;
 			NotifyOfPropertyChange(() => IntervalTickAsText);
 
-			// The end tick is notified only when it changes. The tick itself is notified on every
-			// call.
 			if (endTick != IntervalMaxProgress)
 			{
 				IntervalMaxProgress = endTick;
@@ -418,13 +405,10 @@ namespace iXTrigger.UiMain.UiReview
 			NotifyOfPropertyChange(() => IntervalProgress);
 		}
 
-		// Method to handle dynamic changes to interval limits
 		private void UpdateIntervalLimits()
 		{
-			// Ensure current value is within new limits
 			IntervalSliderValue = Math.Clamp(IntervalSliderValue, IntervalMinValue, IntervalMaxValue);
 
-			// Update UI
 			NotifyOfPropertyChange(() => IntervalAsText);
 			NotifyOfPropertyChange(() => IntervalSliderValue);
 			NotifyOfPropertyChange(() => IntervalMinValue);
@@ -433,8 +417,6 @@ namespace iXTrigger.UiMain.UiReview
 
 		private void OnCaptureTriggered(CaptureTriggeredEventArgs args)
 		{
-			// Interval captures are recognised by this exact source string. Any other source does
-			// not change the count.
 			bool isIntervalTriggered = args.TriggerSource == "IntervalTrigger";
 			if (isIntervalTriggered)
 			{
@@ -484,8 +466,6 @@ namespace iXTrigger.UiMain.UiReview
 				return;
 			}
 
-			// Auto exposure is not started while the camera manager blocks capture. The user sees
-			// a message instead.
 			if (_captureManager.CameraManager.IsCaptureBlocked)
 			{
 				PopupMessage.Show(-1, "Auto Exposure", "Auto exposure is blocked due to non-unique image folder");
@@ -500,8 +480,6 @@ namespace iXTrigger.UiMain.UiReview
 			}
 
 			string progressTitle = Strings.Lookup("Camera", "Auto Exposure");
-			// One batch covers all tiles. Services are created on demand by
-			// GetOrCreateAutoExposureService.
 			var autoExposureBatch = new AutoExposureBatch(CameraList.Select(c => c.GetOrCreateAutoExposureService()), _captureManager.CameraManager, progressTitle, 5);
 			autoExposureBatch.Finished += OnAutoExposureFinished;
 			// The live view is unfrozen only when the batch actually starts. On failure the
@@ -518,8 +496,6 @@ namespace iXTrigger.UiMain.UiReview
 
 		private void OnAutoExposureFinished(IReadOnlyList<string> failures, bool cancelled)
 		{
-			// A popup is shown only when the run completed and at least one camera failed. Each
-			// failure appears on its own line.
 			if (cancelled || failures.Count == 0)
 			{
 				return;
@@ -539,11 +515,8 @@ namespace iXTrigger.UiMain.UiReview
 			// changed there.
 			Execute.OnUIThread(() =>
 			{
-				// Track queue size when frozen
 				if (IsFrozen)
 				{
-					// Images arriving while the view is frozen are counted as queued. Unfreezing
-					// resets the count to zero in IsFrozen.
 					_noOfImagesInQueue++;
 				}
 
@@ -952,8 +925,6 @@ namespace iXTrigger.UiMain.UiReview
 					// An empty list is used instead of null, so the thumbnail binding always has a
 					// collection.
 					ThumbnailList = _selectedCamera?.RecentImages ?? _emptyThumbnailList;
-					// The exposure models follow the selected tile and are null when nothing is
-					// selected. IsExposureControlValid reports that case.
 					NotifyOfPropertyChange(() => IsoPropertyModel);
 					NotifyOfPropertyChange(() => ShutterTimePropertyModel);
 					NotifyOfPropertyChange(() => AperturePropertyModel);
@@ -981,8 +952,6 @@ namespace iXTrigger.UiMain.UiReview
 			}
 			set
 			{
-				// The persisted setting and the controller are written together, and only on a
-				// real change, so the two stay in step.
 				if (value != _cameraEventGroup.LinkEnabled.Data)
 				{
 					_cameraEventGroup.LinkEnabled.Data = value;
@@ -1014,8 +983,6 @@ namespace iXTrigger.UiMain.UiReview
 			}
 			set
 			{
-				// The frozen state is pushed to every tile, and the queue text is refreshed
-				// whether freezing or unfreezing.
 				Set(ref _isFrozen, value);
 				foreach (var camera in CameraList)
 				{
@@ -1055,8 +1022,6 @@ namespace iXTrigger.UiMain.UiReview
 
 		public void OnSynch()
 		{
-			// Linking is switched off while each model is synchronized and restored afterwards to
-			// whatever it was before, on or off.
 			bool savedSetting = LinkCameras;
 			LinkCameras = false;
 
