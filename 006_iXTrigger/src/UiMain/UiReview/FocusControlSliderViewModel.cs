@@ -18,15 +18,12 @@ namespace iXTrigger.UiMain.UiReview
 
         public FocusControlSliderViewModel(ReviewCamera reviewCamera)
         {
-            // A null camera is rejected at once, since every property below reads through it.
             _reviewCamera = reviewCamera ?? throw new ArgumentNullException(nameof(reviewCamera));
 
             // This subscription keeps the view model reachable from the camera until Dispose
             // removes it.
             _reviewCamera.PropertyChanged += OnReviewCameraPropertyChanged;
 
-            // The cast yields null rather than throwing if the resource is not a Brush;
-            // FindResource itself throws when the key is absent.
             _selectedBrush = Application.Current.FindResource("SelectionBrush") as Brush;
             _unselectedBrush = Application.Current.FindResource("ColorGrayBrush") as Brush;
         }
@@ -82,9 +79,6 @@ namespace iXTrigger.UiMain.UiReview
 
         #region Implementation
 
-        /// <summary>
-        /// Forwards the raw mouse event to the camera, which handles the slider press.
-        /// </summary>
         public void OnFocusSliderPreviewMouseLeftButtonDown(object source, MouseButtonEventArgs e)
         {
             _reviewCamera.OnFocusSliderPreviewMouseLeftButtonDown(source, e);
@@ -141,9 +135,6 @@ namespace iXTrigger.UiMain.UiReview
 
         public Brush FocusSliderBrush => _reviewCamera.FocusSliderBrush;
 
-        /// <summary>
-        /// Selection brush when the slider is expanded, gray brush otherwise.
-        /// </summary>
         public Brush FocusControlBrush
         {
             get

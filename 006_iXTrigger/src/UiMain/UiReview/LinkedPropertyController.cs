@@ -49,7 +49,6 @@ namespace iXTrigger.UiMain.UiReview
                 return;
             }
 
-            // Creates the group on first use of a property id.
             if (!_linkableControls.ContainsKey(linkableControl.PropertyId))
             {
                 _linkableControls[linkableControl.PropertyId] = new List<LinkableControlViewModel>();
@@ -225,7 +224,6 @@ namespace iXTrigger.UiMain.UiReview
         public bool EnableLink
         {
             get { return _enableLink; }
-            // Changing link mode recomputes the enable state of every group at once.
             set
             {
                 _enableLink = value;
