@@ -230,7 +230,6 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
                     OnImageReceived,
                     _selectImageForViewing,
                     _cameraSettingsSet);
-                // Only expected cameras get a tab and a connection.
                 if (camera.IsExpected)
                 {
                     AddTab(aerialCameraViewModel, Tabs);
@@ -293,8 +292,6 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
 
     private void OnImageReceived(string fullPath)
     {
-        // Images are dropped when no project is open. Otherwise the path is queued, and the queue
-        // adds it to the current project.
         if (_addImagesToProject && _projectManager.CurrentProject != null)
         {
             _imageQueue.Add(fullPath);
@@ -338,7 +335,6 @@ internal class CameraSettingsViewModel : MainWindowContents, IDataEventHandler
         get => _selectedTab;
         set
         {
-            // The menu is rebuilt only when the selection actually changes.
             if (Set(ref _selectedTab, value))
             {
                 SetupTabMenu(_selectedTab);

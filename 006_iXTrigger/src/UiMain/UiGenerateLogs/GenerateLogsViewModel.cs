@@ -8,7 +8,6 @@ namespace iXTrigger.UiMain.UiGenerateLogs
         private bool _generateExifLog = true;
         private bool _overwriteExistingFiles;
 
-
         /// <summary>
         /// Derived from both flags, so each flag setter also raises a change for this property.
         /// </summary>
@@ -21,8 +20,6 @@ namespace iXTrigger.UiMain.UiGenerateLogs
             {
                 _generateImageIdLog = value;
                 NotifyOfPropertyChange(() => GenerateImageIdLog);
-                // Without this, anything bound to AnyLogSelected would keep its old value after
-                // this flag changes.
                 NotifyOfPropertyChange(() => AnyLogSelected);
             }
         }
