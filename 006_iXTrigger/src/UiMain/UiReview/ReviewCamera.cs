@@ -1054,10 +1054,10 @@ namespace iXTrigger.UiMain.UiReview
             if (!IsConnected || !IsFocusControlAvailable || slider.ActualWidth <= 0)
                 return;
 
-            var p = e.GetPosition(slider);
+            var position = e.GetPosition(slider);
             // Maps the click to a value along the track. Example: width 200, X 50, range 0 to 1000
             // gives t 0.25 and 250. A click left of the handle at 400 steps by -10.
-            double t = System.Math.Clamp(p.X / slider.ActualWidth, 0.0, 1.0);
+            double t = Math.Clamp(position.X / slider.ActualWidth, 0.0, 1.0);
             if (slider.IsDirectionReversed)
                 t = 1.0 - t;
 
@@ -1066,7 +1066,7 @@ namespace iXTrigger.UiMain.UiReview
 
             // The step is clamped to the encoder range. Marking the event handled stops the slider
             // from also jumping to the click.
-            EncoderTarget = System.Math.Clamp(EncoderTarget + delta, MinEncoderTarget, MaxEncoderTarget);
+            EncoderTarget = Math.Clamp(EncoderTarget + delta, MinEncoderTarget, MaxEncoderTarget);
             e.Handled = true;
         }
         #endregion Properties
